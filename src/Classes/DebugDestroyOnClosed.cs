@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class DebugDestroyOnClosed : MonoBehaviour {
+
+    public void OnPopupClosed() {
+        Destroy(gameObject);
+    }
+
+}

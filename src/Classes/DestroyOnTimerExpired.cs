@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class DestroyOnTimerExpired : MonoBehaviour {
+
+    public void OnTimerExpired() {
+        Destroy(gameObject);
+    }
+
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class DummySendMessage : MonoBehaviour {
+
+    public void sendMessageProxy(string message) {
+        SendMessageUpwards(message);
+    }
+
+}

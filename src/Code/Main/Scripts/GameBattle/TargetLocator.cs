@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[AddComponentMenu("CW/Target Locator")]
+public class TargetLocator : MonoBehaviour
+{
+    public float m_size = 1;
+}

@@ -1,0 +1,10 @@
+using System;
+
+public class PopupButtonVisible : Attribute
+{
+    public readonly PopupController.BaseType[] m_visibleTypes;
+    public PopupButtonVisible(PopupController.BaseType[] visibleTypes)
+    {
+        this.m_visibleTypes = visibleTypes;
+    }
+}

@@ -428,7 +428,7 @@ public class WeaponController : KillableController
 
         if (m_weapon.m_muzzleTransforms.Length > 0 && !m_weapon.m_useShotAnimEvents)
         {
-            if (m_weapon.projectile.m_type == Projectile.Type.BEAM)
+            if (m_weapon.projectile.m_type == Projectile.Type.Trace)
             {
                 if (m_vehicle != null && m_vehicle.isMoving)
                 {
@@ -628,7 +628,7 @@ public class WeaponController : KillableController
             {
                 if (!m_weapon.m_useShotAnimEvents)
                 {
-                    if (m_weapon.projectile.m_type == Projectile.Type.BEAM)
+                    if (m_weapon.projectile.m_type == Projectile.Type.Trace)
                     {
                         updateTrace();
                     }
@@ -642,7 +642,7 @@ public class WeaponController : KillableController
                     playShot();
                 }
             }
-            else if (!m_actshotWS.isAnimLooped() && m_weapon.projectile.m_type != Projectile.Type.BEAM)
+            else if (!m_actshotWS.isAnimLooped() && m_weapon.projectile.m_type != Projectile.Type.Trace)
             {
                 m_stateMachine.changeState(StateID.FollowTarget);
             }
@@ -655,7 +655,7 @@ public class WeaponController : KillableController
 
     void removeTraceProjectiles()
     {
-        if (m_curProjs != null && m_weapon.projectile != null && m_weapon.projectile.m_type == Projectile.Type.BEAM)
+        if (m_curProjs != null && m_weapon.projectile != null && m_weapon.projectile.m_type == Projectile.Type.Trace)
         {
             bool isTargetOnLOSAndInRange = false;
 
@@ -692,7 +692,7 @@ public class WeaponController : KillableController
             return;
         }
 
-        if (m_curProjs != null && m_weapon.projectile.m_type == Projectile.Type.BEAM)
+        if (m_curProjs != null && m_weapon.projectile.m_type == Projectile.Type.Trace)
         {
             for (int i = 0; i < m_curProjs.Length; ++i)
             {
@@ -714,7 +714,7 @@ public class WeaponController : KillableController
             m_ammoInClip = m_shotWS.animEvents.Count;
         }
 
-        if (m_actshotWS.isAnimLooped() || m_actshotWS.isFXLooped() || weapon.projectile.m_type == Projectile.Type.BEAM)
+        if (m_actshotWS.isAnimLooped() || m_actshotWS.isFXLooped() || weapon.projectile.m_type == Projectile.Type.Trace)
         {
             foreach (Transform t in m_weapon.m_muzzleTransforms)
             {

@@ -3,7 +3,7 @@ using System;
 public class PopupButtonVisible : Attribute
 {
     public readonly PopupController.BaseType[] m_visibleTypes;
-    public PopupButtonVisible(PopupController.BaseType[] visibleTypes)
+    public PopupButtonVisible(params PopupController.BaseType[] visibleTypes)
     {
         this.m_visibleTypes = visibleTypes;
     }

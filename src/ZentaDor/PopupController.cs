@@ -197,7 +197,7 @@ public class PopupController : MonoBehaviour
                     ElementVisibility.m_currentBaseType = BaseType.HomeBase;
                 else if (p.isResourceBase())
                 {
-                    if (p.GetPlanetOwnerType() == ePlanetOwnerType.Player)
+                    if (p.GetPlanetOwnerType() == ePlanetOwnerType.Me)
                         ElementVisibility.m_currentBaseType = BaseType.OwnResourceBase;
                     else
                         ElementVisibility.m_currentBaseType = BaseType.Scout;
@@ -211,7 +211,7 @@ public class PopupController : MonoBehaviour
             {
                 ElementVisibility.m_currentBaseType = BaseType.Scout;
             }
-            else if (playerMode == PlayfieldPlayerController.Mode.Attack)
+            else if (playerMode == PlayfieldPlayerController.Mode.Combat)
             {
                 ElementVisibility.m_currentBaseType = BaseType.Combat;
             }
@@ -227,7 +227,7 @@ public class PopupController : MonoBehaviour
             this.m_showPopup = true;
             this.m_showButtons = true;
         }
-        else if (playerMode == PlayfieldPlayerController.Mode.Attack)
+        else if (playerMode == PlayfieldPlayerController.Mode.Combat)
         {
             this.m_showPopup = false;
             this.m_showButtons = false;

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System;
 using System.Linq;
 using I2.Loc;
-using ArabicSupport;
 using UnityEngine.UI;
 
 public class LoadingScreen : MonoBehaviour

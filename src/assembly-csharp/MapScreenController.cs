@@ -15,7 +15,7 @@ public class MapScreenController : CWScreen
     public void updateJournalElementsNumber(ButtonNotification notification)
     {
         var readTimeStamp = TimeUtil.ConvertDateTimeToUnix(JournalScreenController.getReadTimestampTicks());
-        var unreadMessages = PrefabSingleton<Player>.instance.m_offlineEvents.Count(x => x.Value != null && x.Value.offlineEventType != global::OfflineEvent.eOfflineEventType.MY_CHAT_MESSAGE && x.Value.timestamp > readTimeStamp);
+        var unreadMessages = PrefabSingleton<Player>.instance.m_offlineEvents.Count(x => x.Value != null && x.Value.offlineEventType != eOfflineEventTypes.NoEvent && x.Value.timestamp > readTimeStamp);
         if (notification)
         {
             notification.setValue(unreadMessages);

@@ -130,7 +130,7 @@ public class BuildingUpgradeDialog : CWScreen {
 				m_requiredUraniumEnableDisabler.changeGraphic(player.m_playerProfile.uranium >= m_upgradeEconomy.m_uranium);
 				m_upgradeTimeText.text = HumanReadableTimer.formatTime(m_upgradeEconomy.m_timeToFinish, false);
 			} else if (m_requirementsText && m_currentBuilding != null)
-				m_requirementsText.text = Singleton<EconomyController>.instance.getEconomyFailReason(m_typeName, m_level + 1, m_upgradeEconomy, BuildScreen.buildScreenMode.Upgrade );
+				m_requirementsText.text = Singleton<EconomyController>.instance.getEconomyFailReason(m_typeName, m_level + 1, m_upgradeEconomy, BuildScreen.buildScreenMode.Upgrade, 0 );
 			
 		}
 			

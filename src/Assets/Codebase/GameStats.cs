@@ -1035,7 +1035,7 @@ internal class GameStats : Singleton<GameStats>
 
         foreach(var p in pc.Planets)
         {
-            if (p.GetPlanetOwnerType() ==  eOwnerType.Player)
+            if (p.GetPlanetOwnerType() ==  ePlanetOwnerType.Me)
             {
                 ownedPlanetCount++;
             }

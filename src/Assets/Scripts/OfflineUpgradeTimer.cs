@@ -29,7 +29,7 @@ public class OfflineUpgradeTimer {
 		switch (m_type) {
 			case Building.eUpgradeProcessType.SelfUpgrade:
 				if (! String.IsNullOrEmpty(m_typeName)) {
-					if (m_specialBuildingType != Building.eSpecialBuildingType.Undefined) {
+					if (m_specialBuildingType != Building.eSpecialBuildingType.None) {
 						PrefabSingleton<Player>.instance.setSpecialBuilding(m_specialBuildingType, m_newBuildingLevel, m_typeName);
 					}
 					PrefabSingleton<Player>.instance.m_carbonMaxStorage += m_carbonWarehouseAddendum;

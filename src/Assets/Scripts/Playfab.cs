@@ -4,7 +4,6 @@ using PlayFab;
 using PlayFab.ClientModels;
 using PlayFab.Json;
 using PlayFab.Internal;
-using PlayFab.ConfigurationModels;
 using Facebook.Unity;
 using UnityEngine.Networking;
 using System;

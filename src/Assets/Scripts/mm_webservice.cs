@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Amazon;
 using Amazon.CognitoIdentity;
-using Amazon.CognitoIdentity.Model;
 using Amazon.DynamoDBv2;
 using Amazon.DynamoDBv2.DataModel;
 using Amazon.DynamoDBv2.Model;

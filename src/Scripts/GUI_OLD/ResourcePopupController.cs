@@ -255,6 +255,18 @@ public class ResourcePopupController : MonoBehaviour
 		return needToChangeYScale;
 	}
 	
+	public void showPopup()
+	{
+		if( popupCanvas != null )
+		{
+			popupCanvas.gameObject.SetActive( true );
+		}
+		if( m_canvasAnimator != null )
+		{
+			m_canvasAnimator.SetTrigger( "Show" );
+		}
+	}
+	
 	public bool isFollowedVisible()
 	{
 		return m_rectTransformToFollow.anchorMax.x > 0.01f && m_rectTransformToFollow.anchorMax.x < 0.99f

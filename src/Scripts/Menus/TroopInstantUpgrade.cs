@@ -124,7 +124,7 @@ public class TroopInstantUpgrade : MonoBehaviour
 
         bool isFulfilled = combinedEconomyData.isFulfilled(1);
 
-        QuantaStoreScreen.setScreenNameToReShow();
+        QuantaStoreScreen.setScreenNameToReShow(null);
         SmallCommonConfirmDialog confirmDialog = GUIController.instance.getScreenByType(ScreenType.confirmDialog) as SmallCommonConfirmDialog;
 
         if (isFulfilled || instantButtonClicked == false)

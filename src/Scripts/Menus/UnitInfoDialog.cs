@@ -152,7 +152,7 @@ public class UnitInfoDialog : MonoBehaviour
 			if (hero && hero.m_specialAbilityPrefab)
 			{
 				string heroAbilityClassName = hero.m_specialAbilityPrefab.name;
-				if (Singleton<GameData>.instance.getParam(heroAbilityClassName, "MissileDamage") != null)
+				if (Singleton<GameData>.instance.getParam(heroAbilityClassName, "MissileDamage", -1) != null)
 				{
 					if (getIntValuesFromSheet("DPS", out value, out addendum, out maxValue, heroAbilityClassName))
 					{

@@ -36,7 +36,7 @@ public class InboxElement : MonoBehaviour
 		m_backgroundEven.SetActive(even);
 		m_backgroundOdd.SetActive(!even);
 		
-		m_logo.sprite = Singleton<GameData>.instance.getSprite(message.m_logoType + "_logo");
+		m_logo.sprite = Singleton<GameData>.instance.getSprite(message.m_logoType + "_logo", -1, eSpriteSize.Small);
 		m_titleText.text = LocalizationManager.GetTermTranslation(m_inboxMessage.m_titleTerm);
         CWUtil.changeCaseIfNeeded(m_titleText);
         m_descriptionText.text = LocalizationManager.GetTermTranslation(m_inboxMessage.m_descriptionTerm);

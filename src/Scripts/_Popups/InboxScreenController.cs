@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DarkTonic.MasterAudio;
 using I2.Loc;
-using Soomla.Store;
 
 public class InboxScreenController : CWScreen
 {

@@ -111,7 +111,7 @@ public class IntroController : Singleton<IntroController>
 
     private IEnumerator nudgeSituationIntroAfterTime() 
     {
-        StoryController.StoryQueue sq = new StoryController.StoryQueue();
+        StoryController.StoryQueue sq = new StoryController.StoryQueue(null);
         sq.transparentBackground = true;
         
         switch (m_situationState) 
@@ -141,7 +141,7 @@ public class IntroController : Singleton<IntroController>
 
     public void onDialog1ShouldShow()
     {
-        StoryController.StoryQueue sq = new StoryController.StoryQueue();
+        StoryController.StoryQueue sq = new StoryController.StoryQueue(null);
         sq.transparentBackground = true;
         sq.storyID = "DLG 3.1";
         sq.autoAdvanceTimes = new List<float>(){1f};
@@ -158,7 +158,7 @@ public class IntroController : Singleton<IntroController>
             m_situationIntroAnimation.Blend("Intro_ship_loop", 1f, 0.2f);
         }
 
-        StoryController.StoryQueue sq = new StoryController.StoryQueue();
+        StoryController.StoryQueue sq = new StoryController.StoryQueue(null);
         sq.transparentBackground = true;
         sq.storyID = "DLG 3.2";
         sq.autoAdvanceTimes = new List<float> { 1f };
@@ -170,7 +170,7 @@ public class IntroController : Singleton<IntroController>
 
     public void onDialog3ShouldShow()
     {
-        StoryController.StoryQueue sq = new StoryController.StoryQueue();
+        StoryController.StoryQueue sq = new StoryController.StoryQueue(null);
 
         sq.transparentBackground = true;
         sq.storyID = "DLG 3.3";

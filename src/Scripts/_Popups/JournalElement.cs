@@ -75,7 +75,7 @@ public class JournalElement : MonoBehaviour
 		
 		string spriteName = (planet == null) ? string.Empty : (planet.cwTerrainType.ToString().ToLower() + "planet");
 		
-		m_planetSprite.sprite = Singleton<GameData>.instance.getSprite(spriteName);
+		m_planetSprite.sprite = Singleton<GameData>.instance.getSprite(spriteName, -1, eSpriteSize.Small);
 		
 		string eventSpriteName = null;
 		if(isScouted)
@@ -169,7 +169,7 @@ public class JournalElement : MonoBehaviour
 		if(m_quantaAmountText) m_quantaAmountText.text = quantaAmount.ToString();
 		updateQuantaVisibility();
 		
-		if(m_eventTypeSprite) m_eventTypeSprite.sprite = Singleton<GameData>.instance.getSprite(eventSpriteName);
+		if(m_eventTypeSprite) m_eventTypeSprite.sprite = Singleton<GameData>.instance.getSprite(eventSpriteName, -1, eSpriteSize.Small);
 		
 		bool unread = timestamp.Ticks > JournalScreenController.getReadTimestampTicks();
 		m_unreadIndicator.SetActive(unread);

@@ -44,7 +44,7 @@ public class ReplayScreen : CWScreen
 
 	public void onMapButton()
 	{
-		Singleton<GameController>.instance.goToGalaxyMap();
+		Singleton<GameController>.instance.goToGalaxyMap(false);
 	}
 
 	public void onSpeedButton()

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using DigitalOpusDll;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -172,7 +171,7 @@ public class PlanetPopup : MonoBehaviour {
 				if (m_opponent != null) {
 					Debug.Log("Opponent playerid: " + m_opponent.opponentId);
 					showRace = m_opponent.cached_opponentRace;
-					m_playerNameText.text = m_parentPlanet.getFriendlyName();
+					m_playerNameText.text = m_parentPlanet.getFriendlyName(false);
 					m_ownerMedalIcon.gameObject.SetActive(true);
 					m_ownerMedalIcon.sprite = CWUtil.getPlayerRankSprite((byte)showRace, (byte)m_opponent.cached_opponentRank);
 
@@ -187,7 +186,7 @@ public class PlanetPopup : MonoBehaviour {
 			break;
 			case ePlanetOwnerType.Scavenger:
 				showRace = -1;
-				m_playerNameText.text = m_parentPlanet.getFriendlyName();
+				m_playerNameText.text = m_parentPlanet.getFriendlyName(false);
 				m_ownerMedalIcon.gameObject.SetActive(false);
 
 				planetResourceSpecificIcon = m_parentPlanet.isResourceBase() ? "map_enemy" : "map_empty";
@@ -216,13 +215,13 @@ public class PlanetPopup : MonoBehaviour {
 				m_playerNameText.text = explicitName;
 			}
 		}
-		Debug.LogFormat("Clicked planetId: {0}, name {1}, aka {2}", m_parentPlanet.planetid, m_parentPlanet.planetName, m_parentPlanet.getFriendlyName());
+		Debug.LogFormat("Clicked planetId: {0}, name {1}, aka {2}", m_parentPlanet.planetid, m_parentPlanet.planetName, m_parentPlanet.getFriendlyName(false));
 
-		if (m_parentPlanet.resourceType != eResourceType.Nothing) {
+		if (m_parentPlanet.resourceType != eResourceType.None) {
 			planetResourceSpecificIcon = planetResourceSpecificIcon + "_" + m_parentPlanet.resourceType.ToString().ToLower();
 		}
 
-		m_planetTypeIcon.sprite = Singleton<GameData>.instance.getSprite(planetResourceSpecificIcon);
+		m_planetTypeIcon.sprite = Singleton<GameData>.instance.getSprite(planetResourceSpecificIcon, -1, eSpriteSize.Small);
 
 	//calculating the level of the root of the planet
 		if (m_parentPlanet.isResourceBase()) {
@@ -244,7 +243,7 @@ public class PlanetPopup : MonoBehaviour {
 		m_xpLevelText.text = xpLevel > -1 ? xpLevel.ToString() : "?";
 
 		string iconName = showRace == -1 ? "racelogo_scavenger" : "racelogo_" + CWUtil.getRaceName(showRace).ToLower();
-		m_raceIconRight.sprite = m_raceIconLeft.sprite = Singleton<GameData>.instance.getSprite(iconName);
+		m_raceIconRight.sprite = m_raceIconLeft.sprite = Singleton<GameData>.instance.getSprite(iconName, -1, eSpriteSize.Small);
 		m_raceIconLeft.gameObject.SetActive(m_owner != ePlanetOwnerType.Scavenger);
 		m_raceIconRight.gameObject.SetActive(m_owner == ePlanetOwnerType.Scavenger);
 

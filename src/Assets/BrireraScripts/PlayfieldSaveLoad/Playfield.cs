@@ -354,7 +354,7 @@ public class Playfield : BasicSingleton<Playfield>
 			}
 
 			if (Singleton<GameController>.instance.activePlanet.isResourceBase() &&
-				Singleton<GameController>.instance.activePlanet.GetPlanetOwnerType() == Planet.ePlanetOwnerType.Player &&
+				Singleton<GameController>.instance.activePlanet.GetPlanetOwnerType() == ePlanetOwnerType.Me &&
 				rebuildBaseOnNextOpen == true)
 			{
 				homeBaseRaidMode = Player.eHomeBaseRaidMode.TotalDestruction;
@@ -489,7 +489,7 @@ public class Playfield : BasicSingleton<Playfield>
 
 			if (!findSuitablePlace(building, 200, pos))
 			{
-				SystemMessages.showErrorMessageAt(SystemMessages.baseIsFullTerm);
+				SystemMessages.showErrorMessageAt(SystemMessages.baseIsFullTerm, SystemMessages.Location.NonBattle);
 				Debug.LogErrorFormat( "Could not find suitable place for {0}! Starting transform {1}, {2}", prefab,  building.transform.localPosition.x, building.transform.localPosition.z );
 
 				Destroy(buildingGameObject);
@@ -524,7 +524,7 @@ public class Playfield : BasicSingleton<Playfield>
 				building.m_upgradeTypeInProgess = Building.eUpgradeProcessType.None;
 
 			SystemMessages.showMessageAt((building.hasWeapon) ? SystemMessages.buildTurretFinishedTerm : SystemMessages.buildFinishedTerm, SystemMessages.Location.EvenInBattle,
-				CWUtil.getDisplayName(building.typeName), building.m_level);
+				null, CWUtil.getDisplayName(building.typeName), building.m_level);
 		}
 
         if (ResourceHUDScreenController.instance)
@@ -863,7 +863,7 @@ public class Playfield : BasicSingleton<Playfield>
 		if (showSystemMessage)
 		{
 			SystemMessages.showMessageAt(SystemMessages.upgradeFinishedTerm, SystemMessages.Location.EvenInBattle,
-				CWUtil.getDisplayName(b.typeName), level);
+				null, CWUtil.getDisplayName(b.typeName), level);
 		}
 
         if (ResourceHUDScreenController.instance)
@@ -1744,7 +1744,7 @@ public class Playfield : BasicSingleton<Playfield>
 			// Generate grid mesh only for editor (not needed in Game)
 			generateGridMesh();
 		}
-		else if (BasicSingleton<PlayfieldPlayerController>.instance.mode == PlayfieldPlayerController.Mode.Game)
+		else if (BasicSingleton<PlayfieldPlayerController>.instance.mode == PlayfieldPlayerController.Mode.Combat)
 		{
 			// Dropzone for game (in editor dropzones not instantiate)
 			foreach (var d in m_dropzones)

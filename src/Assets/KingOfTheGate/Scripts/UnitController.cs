@@ -415,7 +415,7 @@ public class UnitController : KillableController {
 	private void onImpactEnd(Projectile.ImpactType type) {
 		StateFX s=type==Projectile.ImpactType.Flame?m_flamingUS:m_electroShockedUS;
 		if (s!=null) {
-			s.stop(m_animCtrl,transform, false);
+			s.stop(m_animCtrl, false);
 		}
 	}
 

@@ -9,7 +9,6 @@ using Amazon.Runtime;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
-using Amazon.DynamoDBv2.DocumentModel;
 using Amazon.DynamoDBv2.DataModel;
 
 [Serializable]
@@ -270,7 +269,7 @@ public class Player : PrefabSingleton<Player>
         /* invictus : successfull base defenses */
         if (!hba.attackerWon)
         {
-			Achievement achieve = PrefabSingleton<AchievementController>.instance.GetAchievement(eAchievements.Invictus);
+			AchievementData achieve = PrefabSingleton<AchievementController>.instance.GetAchievement(eAchievements.Invictus);
             achieve.Increment(1);
 			achieve = PrefabSingleton<AchievementController>.instance.GetAchievement(eAchievements.BloodHonor);
             achieve.Increment(hba.attackerunits.Aggregate(0, (current, ou) => current + ou.UnitDied));
@@ -490,7 +489,7 @@ public class Player : PrefabSingleton<Player>
 			act.Invoke();
 
 		foreach(var planet in mapArea.planet_list.Select(po => po != null ? po.GetComponent<Planet>() : null).Where(p => p != null && !p.isHomeBase())) {
-			matchMaker.GeneratePlanetWithOpponent(Player.m_playerid, planet.planetid, galaxyData, plid => onePopulated(planetscount, act), (area > 1) ? Matchmaking.eGenerateCause.ARMY_RELATED : Matchmaking.eGenerateCause.PLYR_PLNTLST);
+			matchMaker.GeneratePlanetWithOpponent(Player.m_playerid, planet.planetid, galaxyData, plid => onePopulated(planetscount, act), (area > 1) ? Matchmaking.eGenerateCause.EXPLORATION : Matchmaking.eGenerateCause.EXPLORATION);
 		}
 	}
 
@@ -1171,7 +1170,7 @@ public class Player : PrefabSingleton<Player>
 			return;
 		}
 
-		if( building.m_specialBuildingType == Building.eSpecialBuildingType.INVALID ||
+		if( building.m_specialBuildingType == Building.eSpecialBuildingType.None ||
 		    building.m_specialBuildingType == Building.eSpecialBuildingType.LAST ||
 			building.m_specialBuildingType == Building.eSpecialBuildingType.Nature )
 		{
@@ -1187,7 +1186,7 @@ public class Player : PrefabSingleton<Player>
 
 		if( type == Building.eSpecialBuildingType.SpacePort )
 		{
-			m_actionPoints = Singleton<GameData>.instance.getParamInt( typeName, "SpacePortEnergy", newLevel );
+			m_actionPoints = Singleton<GameData>.instance.getParamInt( typeName, "SpacePortEnergy", newLevel, 0 );
 		}
 		if ( type == Building.eSpecialBuildingType.Hq )
 		{
@@ -1206,7 +1205,7 @@ public class Player : PrefabSingleton<Player>
 		int level = 0;
 		
 		if( m_specialBuildingLevels == null ||
-		    buildingType == Building.eSpecialBuildingType.INVALID ||
+		    buildingType == Building.eSpecialBuildingType.None ||
 		    buildingType == Building.eSpecialBuildingType.LAST )
 		{
 			return level;
@@ -1435,8 +1434,8 @@ public class Player : PrefabSingleton<Player>
 			},
 			ExpressionAttributeValues = new Dictionary<string, AttributeValue>() { 
 				{ ":timenow", new AttributeValue { N = timeNow.ToString() } },
-				{ ":online", new AttributeValue { N = ((byte)PlayerProfileTable.Online.STATE_ONLINE).ToString() } },
-				{ ":underattack", new AttributeValue { N = ((byte)PlayerProfileTable.Online.STATE_UNDER_ATTACK).ToString() } },
+				{ ":online", new AttributeValue { N = ((byte)eCurrentPlayerState.STATE_ONLINE).ToString() } },
+				{ ":underattack", new AttributeValue { N = ((byte)eCurrentPlayerState.STATE_UNDER_ATTACK).ToString() } },
 				{ ":timeout", new AttributeValue { N = (timeNow - 300).ToString() } }
 			},
 			ReturnValues = ReturnValue.NONE

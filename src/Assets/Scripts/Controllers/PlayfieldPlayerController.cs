@@ -54,7 +54,7 @@ public class PlayfieldPlayerController : BasicSingleton<PlayfieldPlayerControlle
         set {
 			m_prevMode = m_mode; 
 			m_mode = value;
-			SystemMessages.enableMessages( m_mode == Mode.Editor ? SystemMessages.Location.HomeBaseMode: SystemMessages.Location.EvenInBattle );
+			SystemMessages.enableMessages( m_mode == Mode.Editor ? SystemMessages.Location.NonBattle: SystemMessages.Location.EvenInBattle );
 		}
 	}
 
@@ -430,13 +430,13 @@ public class PlayfieldPlayerController : BasicSingleton<PlayfieldPlayerControlle
 
 		if( m_selectedTroopIdx >= 0 ) { // well, okay, but are we inside dropzone?
 			if ( BasicSingleton<Playfield>.instance.isInDropzone( fieldPos ) ) {
-				fieldPos = BasicSingleton<Playfield>.instance.forcePointIntoDropzone (fieldPos);
+				fieldPos = BasicSingleton<Playfield>.instance.forcePointIntoDropzone (fieldPos, 0.0f);
 				
 				Singleton<GameController>.instance.gcp.deployTroop( m_selectedTroopIdx, fieldPos );
 				m_selectedTroopIdx=-1;
 			}
 			else {
-				SystemMessages.showErrorMessageAt( "Attack and Scout/Invalid location" );
+				SystemMessages.showErrorMessageAt( "Attack and Scout/Invalid location", SystemMessages.Location.EvenInBattle );
                 
 				CWUtil.playSoundGroup("GUI/Battle/Invalid location");
 			}
@@ -449,7 +449,7 @@ public class PlayfieldPlayerController : BasicSingleton<PlayfieldPlayerControlle
 				Singleton<GameController>.instance.gcp.deployWeaponry( m_selectedWeaponryIdx, fieldPos, left );
 				}
 			} else {
-				SystemMessages.showErrorMessageAt( "Attack and Scout/Invalid location" );
+				SystemMessages.showErrorMessageAt( "Attack and Scout/Invalid location", SystemMessages.Location.EvenInBattle );
 				CWUtil.playSoundGroup( "GUI/Battle/Invalid location");
 			}
 		}

@@ -68,7 +68,7 @@ public class HomebaseScreenController : CWScreen
 	public void onBuildButton()
 	{
         BasicSingleton<Playfield>.instance.setSelectedBuildingDrop(false);
-        QuantaStoreScreen.setScreenNameToReShow();
+        QuantaStoreScreen.setScreenNameToReShow(null);
 		
 		GUIController.instance.showScreen(ScreenType.economy);
 	}

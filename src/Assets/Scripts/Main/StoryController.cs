@@ -6,7 +6,6 @@ using System.Linq;
 using DarkTonic.MasterAudio;
 using UnityEngine.SceneManagement;
 using Meta.Numerics.Statistics.Distributions;
-using ArabicSupport;
 
 public class StoryController : Singleton<StoryController>, IUIElementListener
 {
@@ -685,7 +684,7 @@ public class StoryController : Singleton<StoryController>, IUIElementListener
 	
 	public void onEconomyEvent(PendingEconomyOperation pendingEconomyOperation, bool finished = true)
 	{
-		if(pendingEconomyOperation == null || pendingEconomyOperation.m_operationType == PendingEconomyOperation.eOperationType.UNDEFINED
+		if(pendingEconomyOperation == null || pendingEconomyOperation.m_operationType == PendingEconomyOperation.eOperationType.INVALID
 		   || pendingEconomyOperation.m_operationType == PendingEconomyOperation.eOperationType.LAST)
 			return;
 		
@@ -962,7 +961,7 @@ public class StoryController : Singleton<StoryController>, IUIElementListener
 		foreach (Killable item in killables) 
 			item.curHP = item.m_maxHP; // failsafe
 
-		PrefabSingleton<Player>.instance.ClearTroops();
+		PrefabSingleton<Player>.instance.ClearTroops(Player.troopsEnum.NONE);
 		BasicSingleton<PlayfieldCameraController>.instance.userControlEnabled = true;
 		StoryControllerCallables.ManualNextStory();
 	}
@@ -1020,7 +1019,7 @@ public class StoryController : Singleton<StoryController>, IUIElementListener
 		LoadingScreen.instance.setProgressBar(0);
 		LoadingScreen.instance.setProgressBarMaxValue(4);
 		
-		PrefabSingleton<Player>.instance.ClearTroops();
+		PrefabSingleton<Player>.instance.ClearTroops(Player.troopsEnum.NONE);
 		setInTutorialMode(eTutorialStates.FinalGalaxy);
 		Singleton<GameController>.instance.activePlanet = null;
 		PrefabSingleton<Player>.instance.galaxyData = new GalaxyData();
@@ -1492,12 +1491,12 @@ public class StoryController : Singleton<StoryController>, IUIElementListener
 		
 		public static void onRemoveUnits()
 		{
-			PrefabSingleton<Player>.instance.ClearTroops();
+			PrefabSingleton<Player>.instance.ClearTroops(Player.troopsEnum.NONE);
 		}
 		
 		public static void onRemoveUnits2()
 		{
-			PrefabSingleton<Player>.instance.ClearTroops();
+			PrefabSingleton<Player>.instance.ClearTroops(Player.troopsEnum.NONE);
 		}
 	};
 

@@ -423,11 +423,11 @@ public class Projectile : CWGameObject, ISheetLoadable
                     if( trace != null && trace.m_snapToTarget )
                     {
                         Transform[] demoFXTrans = trace.getDemoFXTransforms();
-                        m_impactState.playFX( demoFXTrans );
+                        m_impactState.playFX( demoFXTrans, true );
                                     
                     }
                     else
-                        m_impactState.play( stateCtrl: null, startTrans: m_startTrans );
+                        m_impactState.play( null, m_startTrans );
 
                     m_impactState.setFXPos( new Vector3( 0, m_targetPos.y, dist ) );
                 }
@@ -577,7 +577,7 @@ public class Projectile : CWGameObject, ISheetLoadable
         {
             // Start impact fx
             if( m_impactState != null )
-                m_impactState.play( stateCtrl: m_animCtrl, startTrans: transform );
+                m_impactState.play( m_animCtrl, transform );
 
             // Destroy projectile
             m_destroyed = true;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
-using ArabicSupport;
 
 public class Building : Killable {
 	public enum eSpecialBuildingType {
@@ -303,7 +302,7 @@ public class Building : Killable {
     }
 
 	public void refreshResource() {
-		if (m_miner == null || m_miner.m_miningType == Miner.eMiningType.None)
+		if (m_miner == null || m_miner.m_miningType == eResourceType.None)
 			return;
 
 		m_showHarvestButtonOnly = !isSelected && m_miner.hasEnoughHarvestedToShowUpButton();
@@ -486,7 +485,7 @@ public class Building : Killable {
 					operation.m_operationType = PendingEconomyOperation.eOperationType.DeployBuilding;
 			}
 			else {
-				operation.m_targetBuilding = Playfield.instance.buildingLevelUp( this );
+				operation.m_targetBuilding = Playfield.instance.buildingLevelUp( this, null, true );
 				operation.m_operationType = PendingEconomyOperation.eOperationType.UpgradeBuilding;
 			}
 
@@ -519,7 +518,7 @@ public class Building : Killable {
         } else if (m_upgradeTypeInProgess == eUpgradeProcessType.LandingPadLoad &&
 			m_landingPadComponent != null && m_landingPadComponent.m_troop != null) {
 				
-            m_landingPadComponent.m_troop.finishLoading();
+            m_landingPadComponent.m_troop.finishLoading(true);
             m_landingPadComponent.updateDisplay();
 
 			operation.m_operationType = PendingEconomyOperation.eOperationType.LoadUnit;

@@ -117,7 +117,7 @@ public class GalaxyMapController : BasicSingleton<GalaxyMapController>
 
     void enableHomePlanet()
     {
-        if ((int)PrefabSingleton<Player>.instance.m_playerProfile.race == (int)CWServer.Race.ALTERIAN)
+        if ((int)PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Alterian)
         {
             if (m_alterianHomePlanet != null)
             {
@@ -582,7 +582,7 @@ public class GalaxyMapController : BasicSingleton<GalaxyMapController>
         else
             m_activeAreaPopup.showDiscoverButton();
 
-        if (m_activeAreaPopup.mode != GalaxyMapAreaPopup.eAreaPopupMode.Locked)
+        if (m_activeAreaPopup.mode != GalaxyMapAreaPopup.Mode.NotEnoughRadar)
         {
             Animator anim = m_activeAreaPopup.GetComponentInChildren<Animator>();
             if (anim)
@@ -821,7 +821,7 @@ public class GalaxyMapController : BasicSingleton<GalaxyMapController>
             destination += worldOffset;
         }
 
-        BasicSingleton<GalaxymapCameraController>.instance.playTransition(destination, m_panCameraToPlanetZoomIn, 0.2f, autoSwitchToIsometric: false, onTransitionEnds: onFinished);
+        BasicSingleton<GalaxymapCameraController>.instance.playTransition(destination, m_panCameraToPlanetZoomIn, 0.2f, onFinished: onFinished);
     }
 
     public float getPlanetPopupHeight()

@@ -212,7 +212,7 @@ public class PathfinderAgent : CWUpdatable
         }
 
         //if destination point is in invalid space
-        if (!Pathfinder.instance.isPointValid(goal, checkExtrudedArea: false))
+        if (!Pathfinder.instance.isPointValid(goal, false))
         {
             if (m_findCloserPointIfInvalid)
             {
@@ -475,7 +475,7 @@ public class PathfinderAgent : CWUpdatable
         if (!m_restrictToValidAreas) return;
 
         //restrict to playfield
-        if (!Pathfinder.instance.isPointValid(position, checkExtrudedArea: false))
+        if (!Pathfinder.instance.isPointValid(position, false))
         {
             position = Pathfinder.instance.getCloserEdgePoint(position);
         }

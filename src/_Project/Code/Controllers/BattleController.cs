@@ -160,7 +160,7 @@ public class BattleController : BasicSingleton<BattleController>
             return;
         }
 
-        string prefix = PrefabSingleton<Player>.instance.m_playerProfile.race == PlayerProfileData.Race.Alien ? "A_" : "T_";
+        string prefix = PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Alterian ? "A_" : "T_";
         string name = prefix + "RetreatingCarrier";
         GameObject obj = Singleton<CWFactory>.instance.create(name, -1);
         obj.transform.position = new Vector3(slot.position.x, -10.0f, slot.position.y);
@@ -207,7 +207,7 @@ public class BattleController : BasicSingleton<BattleController>
                 {
                     if (unit.hasWeapon &&
                         unit.weapon.m_target == null &&
-                        unit.vehicle.mode == Vehicle.Mode.Walk)     // was attacking things while on available flare area
+                        unit.vehicle.mode == Vehicle.Mode.Normal)     // was attacking things while on available flare area
                     {
                         m_unitsRequestOrder.Add(unit);
                     }
@@ -1400,7 +1400,7 @@ public class BattleController : BasicSingleton<BattleController>
     private void onEnterInit()
     {
         WeaponryManager.instance.initialize();
-        if(BasicSingleton<PlayfieldPlayerController>.instance.mode == PlayfieldPlayerController.Mode.battle)
+        if(BasicSingleton<PlayfieldPlayerController>.instance.mode == PlayfieldPlayerController.Mode.Combat)
         {
             BattleScreenController.instance.reset();
         }

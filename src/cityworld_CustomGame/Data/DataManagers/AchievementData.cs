@@ -148,7 +148,7 @@ public class AchievementData : AchievementDataBase
     public void SetProgress(int value)
     {
         var game = Singleton<GameController>.instance;
-        if (game.m_playMode != GameController.PlayMode.Normal || Singleton<StoryController>.instance.isInTutorialMode())
+        if (game.m_playMode != GameCommandProcessor.Mode.Normal || Singleton<StoryController>.instance.isInTutorialMode())
             return;
 
         int previousLevelIndex = GetCurrentLevel() - 1;

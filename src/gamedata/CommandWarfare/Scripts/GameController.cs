@@ -7,9 +7,7 @@ using DarkTonic.MasterAudio;
 using UnityEngine.Assertions;
 using Amazon.Runtime;
 using Amazon.DynamoDBv2;
-using Amazon.DynamoDBv2.Util;
 using Amazon.DynamoDBv2.Model;
-using Battlehub.Utils;
 using Facebook.Unity;
 
 public class GameController : Singleton<GameController>
@@ -179,7 +177,7 @@ public class GameController : Singleton<GameController>
                 ((flags & SaveFlags.Planet) != 0) && 
                 ((activePlanet) && 
                 (BasicSingleton<Playfield>.instance.m_planet == activePlanet) &&
-                (activePlanet.GetPlanetOwnerType() == ePlanetOwnerType.HumanPlayer)) &&
+                (activePlanet.GetPlanetOwnerType() == ePlanetOwnerType.Me)) &&
                     (activePlanet.isHomeBase() || activePlanet.isResourceBase())
                 )
             {
@@ -539,7 +537,7 @@ public class GameController : Singleton<GameController>
 
     private void onUpdatePlanet()
     {
-        if (m_saveActivePlanet && (activePlanet) && (activePlanet.GetPlanetOwnerType() == ePlanetOwnerType.HumanPlayer))
+        if (m_saveActivePlanet && (activePlanet) && (activePlanet.GetPlanetOwnerType() == ePlanetOwnerType.Me))
         {
             if (activePlanet.isHomeBase() || activePlanet.isResourceBase())
             {
@@ -707,7 +705,7 @@ public class GameController : Singleton<GameController>
                 // put it globally available
                 Singleton<PlayfieldDataController>.instance.playfieldData.m_playfieldSaveLoadData = planetBuildingData;
 
-                BasicSingleton<Playfield>.instance.initialize(planetBuildingData);
+                BasicSingleton<Playfield>.instance.initialize(planetBuildingData, false);
                 m_stateMachine.changeState(StateID.Planet);
             });
         }
@@ -941,7 +939,7 @@ public class GameController : Singleton<GameController>
 
         m_lastVisitedPlanet = m_activePlanet;
 
-        if ((m_activePlanet == planet) && (BasicSingleton<PlayfieldPlayerController>.instance.prevMode != PlayfieldPlayerController.Mode.Empty) && (BasicSingleton<PlayfieldPlayerController>.instance.mode != PlayfieldPlayerController.Mode.Empty))
+        if ((m_activePlanet == planet) && (BasicSingleton<PlayfieldPlayerController>.instance.prevMode != PlayfieldPlayerController.Mode.Replay) && (BasicSingleton<PlayfieldPlayerController>.instance.mode != PlayfieldPlayerController.Mode.Replay))
         {
             m_stateMachine.changeState(StateID.Planet);
         }

@@ -78,7 +78,7 @@ public class HomeBaseController : PrefabSingleton<HomeBaseController>
              && DarkTonic.MasterAudio.MasterAudio.OnlyPlaylistController.PlaylistName == "Homebase";
             if (!isCurrentPlaylist)
             {
-                DarkTonic.MasterAudio.DelayBetweenSongs.StartPlaylistDelayed("Homebase", 5f);
+                DelayBetweenSongs.StartPlaylistDelayed("Homebase", 5f);
             }
         }
         m_stateMachine.changeState(StateID.Intro);

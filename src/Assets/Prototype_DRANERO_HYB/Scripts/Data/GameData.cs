@@ -532,10 +532,10 @@ public class GameData : Singleton<GameData> {
 
         switch (PrefabSingleton<Player>.instance.m_playerProfile.race)
         {
-            case (int)Player.eRaceType.SPACE_MARINES:
+            case (int)Player.eRaceType.Alterian:
                 prefabRaceSuffix = 'A';
                 break;
-            case (int)Player.eRaceType.TERRAN_SOLDIERS:
+            case (int)Player.eRaceType.Terran:
                 prefabRaceSuffix = 'T';
                 break;
         }

@@ -418,7 +418,7 @@ public class ResourceBaseController : PrefabSingleton<ResourceBaseController>
 					{
 						Debug.LogFormat("Upgrading {0} mines to next level.", command.m_baseTypeName);
 					}
-					BasicSingleton<Playfield>.instance.minesLevelUp(command.m_baseTypeName);
+					BasicSingleton<Playfield>.instance.minesLevelUp(command.m_baseTypeName, -1, true);
 				}
 				else
 				{
@@ -451,7 +451,7 @@ public class ResourceBaseController : PrefabSingleton<ResourceBaseController>
 							Debug.LogFormat("Upgrading {0}, the random {1}. candidate of {2} possible.", command.m_baseTypeName, random + 1, candidates.Count);
 						}
 
-						BasicSingleton<Playfield>.instance.buildingLevelUp(candidates[random]);
+						BasicSingleton<Playfield>.instance.buildingLevelUp(candidates[random], null, true);
 					}
 				}
 				command.m_dynamicUpgradesCount--;

@@ -1,4 +1,3 @@
-using HedgehogTeam.EasyTouch;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -509,17 +509,17 @@ public class LoginUser : MonoBehaviour
                     if (toggle.name.Contains("lterian"))
                     {
                         // Terran
-                        m_race = (uint)Player.eRace.Terran;
+                        m_race = (uint)Player.eRaceType.Alterian;
                     }
                     else if (toggle.name.Contains("erran"))
                     {
                         // Solterian
-                        m_race = (uint)Player.eRace.Solterian;
+                        m_race = (uint)Player.eRaceType.Terran;
                     }
                     else if (toggle.name.Contains("utorial"))
                     {
                         // Tutorial
-                        m_race = (uint)Player.eRace.Solterian;
+                        m_race = (uint)Player.eRaceType.Terran;
                         Singleton<StoryController>.instance.InTutorialHack = StoryController.eTutorialStates.TutorialGalaxy;
                         if (toggle.name.Contains("ntro"))
                         {
@@ -531,7 +531,7 @@ public class LoginUser : MonoBehaviour
             else
             {
                 // Tutorial
-                m_race = (uint)Player.eRace.Solterian;
+                m_race = (uint)Player.eRaceType.Terran;
                 Singleton<StoryController>.instance.InTutorialHack = StoryController.eTutorialStates.TutorialGalaxy;
                 Singleton<GameController>.instance.m_showIntro = true;
             }

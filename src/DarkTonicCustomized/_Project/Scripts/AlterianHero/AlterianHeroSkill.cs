@@ -91,7 +91,7 @@ public class AlterianHeroSkill : Skill
         Vector2 direction = (m_targetPos - m_unit.position).normalized;
         Vehicle vehicle = m_unit.gameObject.GetComponent<Vehicle>();
         m_targetRot = (Mathf.Atan2(direction.x, direction.y) * (180f) + vehicle.m_rotationOffset) / Mathf.PI;
-        playAnim(m_skillAnimCtrl, update: false);
+        playAnim(m_skillAnimCtrl);
     }
 
     //--------------------------------------------------------------------------------

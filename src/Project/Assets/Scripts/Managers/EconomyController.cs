@@ -149,7 +149,7 @@ public class EconomyController : Singleton<EconomyController>, ISheetLoadable
         int hqLevel = PrefabSingleton<Player>.instance.getSpecialBuildingLevel(Building.eSpecialBuildingType.Hq);
         int maxAmount = 0;
         int atHqLevel = 0;
-        if(buildMode == BuildScreen.buildScreenMode.Construct)
+        if(buildMode == BuildScreen.buildScreenMode.Build)
         {
             maxAmount = Singleton<GameData>.instance.getMaxAmount(baseTypeName);
             atHqLevel = Singleton<GameData>.instance.getHqLevelOfMoreAmount(baseTypeName);
@@ -177,7 +177,7 @@ public class EconomyController : Singleton<EconomyController>, ISheetLoadable
                 return string.Format(I2.Loc.LocalizationManager.GetTermTranslation(hqRequiredTerm), requirement.m_hqLevel);
             }
         }
-        else if(buildMode == BuildScreen.buildScreenMode.Construct && builtAmount >= maxAmount && atHqLevel != 0)
+        else if(buildMode == BuildScreen.buildScreenMode.Build && builtAmount >= maxAmount && atHqLevel != 0)
         {
             if(atHqLevel != hqLevel)
             {
@@ -212,7 +212,7 @@ public class EconomyController : Singleton<EconomyController>, ISheetLoadable
 
     public void queueOperation(PendingEconomyOperation newOperation)
     {
-        if (newOperation == null || newOperation.m_operationType == PendingEconomyOperation.eOperationType.NONE
+        if (newOperation == null || newOperation.m_operationType == PendingEconomyOperation.eOperationType.INVALID
             || newOperation.m_operationType == PendingEconomyOperation.eOperationType.LAST) return;
 
         m_currentPendingOperation = newOperation;

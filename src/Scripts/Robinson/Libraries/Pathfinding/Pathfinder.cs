@@ -165,7 +165,7 @@ public class Pathfinder : BasicSingleton<Pathfinder>
     public void removeObstacle(PathfinderObstacle obstacle)
     {
         if (!m_obstacles.Contains(obstacle)) return;
-        if (BasicSingleton<PlayfieldPlayerController>.instance.mode != PlayfieldPlayerController.Mode.Local)
+        if (BasicSingleton<PlayfieldPlayerController>.instance.mode == PlayfieldPlayerController.Mode.Editor)
         {
             m_obstacles.Remove(obstacle);
             return;

@@ -197,7 +197,7 @@ public class EnhancedBuildingPopup : PopupController
             if (m_showButtons)
             {        
                 Troop landingTroop = m_building.m_landingPadComponent != null ? m_building.m_landingPadComponent.m_troop : null;        
-                if (m_building.m_upgradeTypeInProgess == Building.eUpgradeProcessType.NotUpgrading)
+                if (m_building.m_upgradeTypeInProgess == Building.eUpgradeProcessType.None)
                 {
                     showButton(m_buttonInfo, isInfoButtonCapable());
                     if (showButton(m_buttonResource, m_miner != null))
@@ -324,7 +324,7 @@ public class EnhancedBuildingPopup : PopupController
 
     public void onClickRushButton()
     {
-        if (m_building == null || m_building.m_upgradeTypeInProgess == Building.eUpgradeProcessType.NotUpgrading)
+        if (m_building == null || m_building.m_upgradeTypeInProgess == Building.eUpgradeProcessType.None)
             return;
 
         PendingEconomyOperation operation = new PendingEconomyOperation();
@@ -397,14 +397,14 @@ public class EnhancedBuildingPopup : PopupController
         else
         {
             string failReason = Singleton<EconomyController>.instance.getEconomyFailReason(
-                m_building.typeName, m_building.m_level, m_building.m_upgradeEconomy, BuildScreen.buildScreenMode.RemoveTerrain);
+                m_building.typeName, m_building.m_level, m_building.m_upgradeEconomy, BuildScreen.buildScreenMode.RemoveTerrain, 0);
             SystemMessages.showErrorMessage(failReason);
         }
     }
 
     public void onClickCancelUpgradeButton()
     {
-        if (m_building == null || m_building.m_upgradeTypeInProgess == Building.eUpgradeProcessType.NotUpgrading)
+        if (m_building == null || m_building.m_upgradeTypeInProgess == Building.eUpgradeProcessType.None)
             return;
 
         PendingEconomyOperation operation = new PendingEconomyOperation();
@@ -554,7 +554,7 @@ public class EnhancedBuildingPopup : PopupController
             }
             if (m_scoutDpsHolder)
             {
-                int dps = Singleton<GameData>.instance.getParamInt(m_building.typeName, "DPS", m_building.m_level);
+                int dps = Singleton<GameData>.instance.getParamInt(m_building.typeName, "DPS", m_building.m_level, -1);
                 m_scoutDpsHolder.SetActive(dps >= 0);
 
                 if (m_scoutDps)

@@ -8,7 +8,7 @@ public class EMPAbility : Weaponry, ISheetLoadable {
     public Projectile m_projectile;
 
     public override string getFxDir() {
-        return PrefabSingleton<Player>.instance.m_playerProfile.race == eRace.ALTERIAN ? "A_Hacking" : "T_EMP";
+        return PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Alterian ? "A_Hacking" : "T_EMP";
     }
 
     public bool IsInRange(Vector2 position) {

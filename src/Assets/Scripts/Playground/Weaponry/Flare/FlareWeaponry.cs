@@ -7,7 +7,7 @@ public class FlareWeaponry : Weaponry, ISheetLoadable {
     public Building m_targetBuilding;
 
     public override string getFxDir() {
-        return PrefabSingleton<Player>.instance.m_playerProfile.race == eRace.ALTERIAN ? "A_Homing_beacon" : "T_Homing_beacon";
+        return PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Alterian ? "A_Homing_beacon" : "T_Homing_beacon";
     }
 
     public override void initialize() {

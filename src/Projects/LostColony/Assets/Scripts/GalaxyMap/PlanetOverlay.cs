@@ -88,7 +88,7 @@ public class PlanetOverlay : MonoBehaviour
             m_planetNameText.gameObject.SetActive(displayPlanetName);
             if (displayPlanetName)
             {
-                m_planetNameText.text = m_planet.getFriendlyName();
+                m_planetNameText.text = m_planet.getFriendlyName(false);
                 m_planetNameText.changeCaseIfNeeded();
             }
         }
@@ -197,10 +197,10 @@ public class PlanetOverlay : MonoBehaviour
         // planet type icon
         if (m_planetTypeIcon)
         {
-            if (m_planet.resourceType != eResourceType.NONE){
+            if (m_planet.resourceType != eResourceType.None){
                 iconSpriteId = iconSpriteId + "_" + m_planet.resourceType.ToString().ToLower();
             }
-            m_planetTypeIcon.sprite = Singleton<GameData>.instance.getSprite(iconSpriteId);
+            m_planetTypeIcon.sprite = Singleton<GameData>.instance.getSprite(iconSpriteId, -1, eSpriteSize.Small);
         }
 
         if (owerType == ePlanetOwnerType.Scavenger && !m_planet.isResourceBase())
@@ -246,7 +246,7 @@ public class PlanetOverlay : MonoBehaviour
                 }
             }
             var iconName = displayRaceID == -1 ? "racelogo_scavenger" : "racelogo_" + CWUtil.getRaceName(displayRaceID).ToLower();
-            m_ownerRaceIcon.sprite = Singleton<GameData>.instance.getSprite(iconName);
+            m_ownerRaceIcon.sprite = Singleton<GameData>.instance.getSprite(iconName, -1, eSpriteSize.Small);
             m_ownerRaceIcon.gameObject.SetActive(active);
         }
     }

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+// The trail a vehicle leaves on the ground while m_emit is set.
+public class SkidMark : MonoBehaviour
+{
+	public bool m_emit = false;
+}

@@ -1,0 +1,10 @@
+/**
+ * The resources; the value indexes per-resource arrays.
+ */
+public enum eResourceType {
+	Iridium,
+	Carbon,
+	Uranium,
+	Quanta,
+	None
+}

@@ -1,0 +1,35 @@
+/**
+ * The screens that GUIController shows and hides.
+ */
+public enum ScreenType {
+	achievements,
+	battle,
+	buildingUpgrade,
+	confirmDialog,
+	economy,
+	evaluate,
+	homebase,
+	hqUpgradedDialog,
+	inbox,
+	journal,
+	landingPad,
+	landingPadOccupied,
+	languageConfirm,
+	leaderboard,
+	map,
+	networkError,
+	notEnoughQuantaDialog,
+	quantaStore,
+	rankUp,
+	replay,
+	researchCenter,
+	resources,
+	scout,
+	settings,
+	story,
+	systemMessages,
+	tutorialBaseAttacked,
+	tutorialNameInputDialog,
+	tutorialRaceConfirmDialog,
+	tutorialRaceSelect
+}

@@ -1,0 +1,6 @@
+public class ReinforcableTroop
+{
+    public string m_typeName;
+    public int m_unitCount;
+    public int m_iridiumCost;
+}

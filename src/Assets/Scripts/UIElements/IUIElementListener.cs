@@ -1,0 +1,6 @@
+public interface IUIElementListener
+{
+    int getListenerPriority();
+    eProcessControl process(UIElementModifier mod);
+    void onItemIdChange(UIElementModifier mod);
+}

@@ -1,0 +1,5 @@
+/**
+ * Marks a component whose [LoadFromSheet] fields SheetLoadable fills from the game data sheets.
+ */
+public interface ISheetLoadable {
+}

@@ -1,0 +1,7 @@
+/**
+ * Why the game stopped at the network error screen.
+ */
+public enum NetworkError {
+	ConnectionLost,
+	BaseIsUnderAttack
+}

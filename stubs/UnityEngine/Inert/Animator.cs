@@ -1,0 +1,67 @@
+// Stand-in for Unity's Animator (stubs/UnityEngine): keeps the parameters the code sets and the state last played; there is no controller or state machine, so no transition ever runs.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+
+    public class AnimatorControllerParameter
+    {
+        public string name;
+        public AnimatorControllerParameterType type;
+        internal object value;
+    }
+
+    public struct AnimatorStateInfo
+    {
+        private readonly string m_name;
+
+        internal AnimatorStateInfo(string name) { m_name = name; }
+
+        public bool IsName(string name) { return m_name == name; }
+    }
+
+    public class Animator : Behaviour
+    {
+        private static readonly List<string> s_hashedNames = new List<string>();
+        private readonly List<AnimatorControllerParameter> m_parameters = new List<AnimatorControllerParameter>();
+        private string m_stateName;
+
+        public static int StringToHash(string name)
+        {
+            if (!s_hashedNames.Contains(name)) s_hashedNames.Add(name);
+            return s_hashedNames.IndexOf(name) + 1;
+        }
+
+        public bool isInitialized => isActiveAndEnabled;
+
+        public int layerCount => 1;
+
+        // The parameters are those that the code has set so far.
+        public AnimatorControllerParameter[] parameters => m_parameters.ToArray();
+
+        public void SetTrigger(string name) { set(name, AnimatorControllerParameterType.Trigger, true); }
+
+        public void ResetTrigger(string name) { set(name, AnimatorControllerParameterType.Trigger, false); }
+
+        public void SetBool(string name, bool value) { set(name, AnimatorControllerParameterType.Bool, value); }
+
+        public bool GetBool(string name) { return m_parameters.FirstOrDefault(parameter => parameter.name == name)?.value as bool? ?? false; }
+
+        public void SetFloat(int id, float value) { set(s_hashedNames[id - 1], AnimatorControllerParameterType.Float, value); }
+
+        public void Play(string stateName) { m_stateName = stateName; }
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(m_stateName); }
+
+        public bool IsInTransition(int layerIndex) { return false; }
+
+        private void set(string name, AnimatorControllerParameterType type, object value)
+        {
+            AnimatorControllerParameter parameter = m_parameters.FirstOrDefault(existing => existing.name == name);
+            if (parameter == null) m_parameters.Add(parameter = new AnimatorControllerParameter { name = name, type = type });
+            parameter.value = value;
+        }
+    }
+}

@@ -1,0 +1,35 @@
+// Stand-in for Unity's UnityEngine.Events (stubs/UnityEngine): UnityEvent and UnityAction; listeners added at run time are called for real.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    [Serializable]
+    public class UnityEvent
+    {
+        [NonSerialized] private readonly List<UnityAction> m_listeners = new List<UnityAction>();
+
+        public void AddListener(UnityAction call) { m_listeners.Add(call); }
+
+        public void Invoke()
+        {
+            foreach (UnityAction call in m_listeners.ToArray()) call();
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0>
+    {
+        [NonSerialized] private readonly List<UnityAction<T0>> m_listeners = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call) { m_listeners.Add(call); }
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (UnityAction<T0> call in m_listeners.ToArray()) call(arg0);
+        }
+    }
+}

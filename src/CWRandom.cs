@@ -42,9 +42,12 @@ public static class CWRandom {
 		return m_state;
 	}
 
-	// spreads the seed's bits so that nearby seeds start far apart; never 0, which xorshift can't leave
+	// spreads the seed's bits (MurmurHash3's finalizer) so that nearby seeds start far apart; never 0, which xorshift can't leave
 	static uint mix(int seed) {
-		uint x = (uint)seed * 2654435761u ^ 0x9E3779B9u;
+		uint x = (uint)seed + 0x9E3779B9u;
+		x = (x ^ (x >> 16)) * 0x85ebca6bu;
+		x = (x ^ (x >> 13)) * 0xc2b2ae35u;
+		x ^= x >> 16;
 		return x != 0 ? x : 1u;
 	}
 }

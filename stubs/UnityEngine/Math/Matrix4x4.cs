@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Matrix4x4 (stubs/UnityEngine/Math): real 4x4 maths, column-major indexing as Unity.
+// Stand-in for Unity's UnityEngine.Matrix4x4 (stubs/UnityEngine/Math): real inverse and products, column-major indexing as Unity.
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -28,21 +28,7 @@ namespace UnityEngine
             }
         }
 
-        public float this[int row, int column]
-        {
-            get => this[row + column * 4];
-            set => this[row + column * 4] = value;
-        }
-
-        public static Matrix4x4 identity
-        {
-            get
-            {
-                Matrix4x4 m = new Matrix4x4();
-                m.m00 = m.m11 = m.m22 = m.m33 = 1f;
-                return m;
-            }
-        }
+        float at(int row, int column) => this[row + column * 4];
 
         public Matrix4x4 inverse
         {
@@ -52,7 +38,7 @@ namespace UnityEngine
                 for (int r = 0; r < 4; r++)
                 {
                     for (int c = 0; c < 4; c++)
-                        work[r, c] = this[r, c];
+                        work[r, c] = at(r, c);
                     work[r, r + 4] = 1.0;
                 }
                 for (int c = 0; c < 4; c++)
@@ -78,60 +64,9 @@ namespace UnityEngine
                 Matrix4x4 result = new Matrix4x4();
                 for (int r = 0; r < 4; r++)
                     for (int c = 0; c < 4; c++)
-                        result[r, c] = (float)work[r, c + 4];
+                        result[r + c * 4] = (float)work[r, c + 4];
                 return result;
             }
-        }
-
-        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
-        {
-            Vector3 axisX = rotation * new Vector3(scale.x, 0f, 0f);
-            Vector3 axisY = rotation * new Vector3(0f, scale.y, 0f);
-            Vector3 axisZ = rotation * new Vector3(0f, 0f, scale.z);
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = axisX.x; m.m10 = axisX.y; m.m20 = axisX.z;
-            m.m01 = axisY.x; m.m11 = axisY.y; m.m21 = axisY.z;
-            m.m02 = axisZ.x; m.m12 = axisZ.y; m.m22 = axisZ.z;
-            m.m03 = position.x; m.m13 = position.y; m.m23 = position.z;
-            m.m33 = 1f;
-            return m;
-        }
-
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float cot = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = cot / aspect;
-            m.m11 = cot;
-            m.m22 = (zFar + zNear) / (zNear - zFar);
-            m.m23 = 2f * zFar * zNear / (zNear - zFar);
-            m.m32 = -1f;
-            return m;
-        }
-
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            return MultiplyPoint3x4(point) / w;
-        }
-
-        public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
-            m00 * point.x + m01 * point.y + m02 * point.z + m03,
-            m10 * point.x + m11 * point.y + m12 * point.z + m13,
-            m20 * point.x + m21 * point.y + m22 * point.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 vector) => new Vector3(
-            m00 * vector.x + m01 * vector.y + m02 * vector.z,
-            m10 * vector.x + m11 * vector.y + m12 * vector.z,
-            m20 * vector.x + m21 * vector.y + m22 * vector.z);
-
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-        {
-            Matrix4x4 result = new Matrix4x4();
-            for (int r = 0; r < 4; r++)
-                for (int c = 0; c < 4; c++)
-                    result[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
-            return result;
         }
 
         public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(

@@ -36,7 +36,7 @@ namespace UnityEngine
                 }
                 return new Vector3(wrapDegrees(pitch * Mathf.Rad2Deg), wrapDegrees(yaw * Mathf.Rad2Deg), wrapDegrees(roll * Mathf.Rad2Deg));
             }
-            set { this = Euler(value); }
+            set { this = Euler(value.x, value.y, value.z); }
         }
 
         static float wrapDegrees(float angle)
@@ -55,8 +55,6 @@ namespace UnityEngine
 
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 

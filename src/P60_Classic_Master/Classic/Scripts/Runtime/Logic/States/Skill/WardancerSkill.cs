@@ -144,7 +144,7 @@ public class WardancerSkill : Skill
 	public void onWardancerHealAnimEvent()
 	{//called on animation
 		Transform t = transform;
-		playFX(t);
+		playFX(t, true);
 		playSound(t);
 	}
 

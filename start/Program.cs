@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 public static class Program
 {
@@ -10,16 +11,24 @@ public static class Program
     {
         int frames = 200;
         bool cloud = false;
-        foreach (string arg in args)
+        uint player = 0;
+        for (int i = 0; i < args.Length; i++)
         {
-            if (arg == "--cloud") cloud = true;
-            else frames = int.Parse(arg);
+            if (args[i] == "--cloud") cloud = true;
+            else if (args[i] == "--player") player = uint.Parse(args[++i]);
+            else frames = int.Parse(args[i]);
         }
 
-        Engine.Reset(Path.Combine(Path.GetTempPath(), "CommandWarfare"));
+        // The device's data folder starts empty; --player N is a device on which player N has logged in before.
+        string dataPath = Path.Combine(Path.GetTempPath(), "CommandWarfare");
+        if (Directory.Exists(dataPath)) Directory.Delete(dataPath, true);
+        Engine.Reset(dataPath);
+        if (player != 0) Player.storePlayerID(player);
+        SceneManager.sceneLoaded += onSceneLoaded;
         GameObject boot = new GameObject("GameController");
         boot.SetActive(false);
         GameController controller = boot.AddComponent<GameController>();
+        boot.AddComponent<Matchmaking>();
         controller.m_useAmazonCloud = cloud;
         boot.SetActive(true);
 
@@ -35,5 +44,15 @@ public static class Program
             }
         }
         return 0;
+    }
+
+    // Scenes are not written: the loading screen scene holds the LoadingScreen object, the others are only recorded.
+    static void onSceneLoaded(Scene scene, LoadSceneMode mode)
+    {
+        Console.WriteLine("Scene loaded: " + scene.name);
+        if (scene.name == "loadingscreen")
+        {
+            new GameObject("LoadingScreen").AddComponent<LoadingScreen>();
+        }
     }
 }

@@ -114,7 +114,7 @@ public class CWFactory : Singleton<CWFactory>
                     file.m_go = null;
                     file.m_assetPath = wholePath;
                     file.m_className = className;
-                    file.m_hash = className.GetHashCode();
+                    file.m_hash = MurMurHash3.Hash(className);
 
                     if (elems.Length > 1)
                     {

@@ -486,7 +486,7 @@ public class StoryDialog : CWScreen
 
         if (!m_shownStories.Contains(m_storyQueue.storyID))
         {
-            m_shownStories = string.Format("{0}{1}|", m_shownStories, m_storyQueue);
+            m_shownStories = string.Format("{0}{1}|", m_shownStories, m_storyQueue.storyID);
 
             Debug.LogWarningFormat("Story {0} has been shown. This should be saved for the player, but now i will SKIP it for debug reasons. Shown stories in this session: {1}", m_storyQueue.storyID, m_shownStories);
         }

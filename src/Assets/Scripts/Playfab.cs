@@ -412,7 +412,7 @@ public class Playfab : Singleton<Playfab>
     {
         RunCloudScriptRequest request = new RunCloudScriptRequest
         {
-            ActionId = resbase ? ((previousPlayer != string.Empty) ? "FindNewOpponentResource " : "MatchmakingResource") : "MatchmakingColony"
+            ActionId = resbase ? ((previousPlayer != string.Empty) ? "FindNewOpponentResource" : "MatchmakingResource") : "MatchmakingColony"
         };
 
         List<string> currentOpponents = new List<string>();

@@ -109,7 +109,7 @@ public class SlowTyper : MonoBehaviour
                 // progress relative to the audio clip time
                 m_fCursor = Mathf.InverseLerp(0, m_playSoundResult.ActingVariation.VarAudio.clip.length, m_playSoundResult.ActingVariation.VarAudio.time) * m_fullText.Length;
             }
-            else if (Mathf.Approximately(m_fCursor, m_fullText.Length))
+            else if (!Mathf.Approximately(m_fCursor, m_fullText.Length))
             {
                 // Hit the max when we have run out of vo, rather than by increasing m_fCursor like normal
                 m_fCursor = m_fullText.Length;

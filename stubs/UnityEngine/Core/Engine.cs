@@ -55,6 +55,9 @@ namespace UnityEngine
 
         public static void Reset(string persistentDataPath)
         {
+            // Objects end as in a scene unload (OnDisable, OnDestroy), so the game's static lists (CWUpdatable) let go of them.
+            for (int pass = 0; pass < 3 && s_objects.Count > 0; pass++)
+                foreach (var go in s_objects.Where(o => o.m_transform.m_parent == null).ToArray()) DestroyNow(go);
             foreach (var go in s_objects) Kill(go);
             s_objects.Clear();
             s_invokes.Clear();

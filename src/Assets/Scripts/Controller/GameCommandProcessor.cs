@@ -345,7 +345,7 @@ public class GameCommandProcessor {
 		
 		case Mode.Replay:
 
-						GameController.deltaTime = Time.time;
+						GameController.deltaTime = Time.deltaTime;
 						if (m_commandProcessingStarted) 
 						{
 							if (processCounter < replayData.m_FPS.Count)

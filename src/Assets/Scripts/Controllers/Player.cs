@@ -1599,7 +1599,7 @@ public class Player : PrefabSingleton<Player>
 						}
 						
 						if(planetList != null && planetList.Count > 0) {
-						    Singleton<GameController>.instance.m_maxRadarLvl1FastInvasionCount++;
+						    m_playerProfile.radar1FastInvCount++;
 							var planet = planetList[UnityEngine.Random.Range(0, planetList.Count)];
 							//create opponent
 							var matchmaker = Singleton<GameController>.instance.GetComponent<Matchmaking>();

@@ -279,7 +279,7 @@ public class Planet : MonoBehaviour
 		
         PSLog.Log (PSLog.FileFlag.Game, PSLog.Level.Normal, "Saving planet");
 
-        PlanetData updatedPlanetData = data ?? new PlanetData
+        PlanetData updatedPlanetData = data = data ?? new PlanetData
         {
             planetId = planetid,
             playerId = Player.m_playerid

@@ -666,7 +666,7 @@ public class BattleController : BasicSingleton<BattleController>
         }
 
         // Convert troops from user loadout.
-        PrefabSingleton<Player>.instance.getBattleTroopsAndWeaponries();
+        if (Singleton<GameController>.instance.m_playMode == GameCommandProcessor.Mode.Normal) PrefabSingleton<Player>.instance.getBattleTroopsAndWeaponries();
         int idx = 0;
         for (int i = 0; i < PrefabSingleton<Player>.instance.nTroops(); i++)
         {

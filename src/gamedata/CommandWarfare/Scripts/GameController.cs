@@ -1027,7 +1027,7 @@ public class GameController : Singleton<GameController>
             return;
         }
 
-        if ((m_stateMachine.currentState == GameController.StateID.Planet) && (BasicSingleton<PlayfieldPlayerController>.instance != null))
+        if ((m_stateMachine.currentState == GameController.StateID.Planet || m_stateMachine.currentState == GameController.StateID.Replay) && (BasicSingleton<PlayfieldPlayerController>.instance != null))
         {
             time = time + deltaTime;
             PlayfieldPlayerController.Mode mode = BasicSingleton<PlayfieldPlayerController>.instance.mode;

@@ -88,7 +88,7 @@ public class BuildElement : MonoBehaviour {
 		}
 
 		if(m_isWeaponry) {
-			if(m_owner == null && m_owner.m_buildMode != BuildScreen.buildScreenMode.Upgrade) {
+			if(m_owner == null || m_owner.m_buildMode != BuildScreen.buildScreenMode.Upgrade) {
 				return false;
 			}
 			if(m_prefabTypeName.IndexOf("Hero", System.StringComparison.OrdinalIgnoreCase) >= 0) {

@@ -68,6 +68,7 @@ public class PlayfieldDataController : Singleton<PlayfieldDataController>
         if (m_playfieldData.load(fileName))
         {
             success = true;
+            if (show) BasicSingleton<Playfield>.instance.initialize(m_playfieldData.m_playfieldSaveLoadData, true);
         }
         else
         {

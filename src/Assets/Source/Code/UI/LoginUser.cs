@@ -121,7 +121,7 @@ public class LoginUser : MonoBehaviour
     private void Start()
     {
         strErrorLabelStyle.normal.textColor = Color.red;
-        LoginState = eLoginState.LOGINSTATE_INVALID;
+        LoginState = eLoginState.LOGINSTATE_STARTLOGIN;
         switchGui(true);
         Transform obj = this.transform.Find("Panel");
         obj.gameObject.SetActive(false);
@@ -134,6 +134,7 @@ public class LoginUser : MonoBehaviour
     /// </summary>
     private void Update()
     {
+        if (LoginState == eLoginState.LOGINSTATE_STARTLOGIN || LoginState == eLoginState.LOGINSTATE_STARTREGISTER) LoginState++;
     }
 
     /// <summary>

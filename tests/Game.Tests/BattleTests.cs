@@ -1,0 +1,442 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+// A battle: the galaxy map, ui and planet scenes' parts, then the game's own entry points (attackPlanet, gcp's commands).
+public class BattleTests : GameTest
+{
+    const uint kEnemy = 99;
+
+    // Boots player 7 out of the tutorial to the home base; the enemy's home base is laid out as the enemy layout in the DynamoDB replacement.
+    static GameController homeBase(string race, int spaceport, string enemy, UnitData[] units)
+    {
+        // as at the game's start: another test may have loaded a profile and left listeners of its objects
+        Player.LoadingState = Player.ePlayerLoadingState.NEEDINIT;
+        ((IDictionary)typeof(MessageDispatcher).GetField("m_listeners", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        Singleton<StoryController>.instance.InTutorialHack = StoryController.eTutorialStates.NotInTutorial;
+        SceneManager.sceneLoaded += (scene, mode) =>
+        {
+            if (scene.name.StartsWith("galaxymap")) galaxyMapScene();
+            else if (scene.name == "uiscene") uiScene();
+            else if (scene.name == "planet")
+            {
+                planetScene();
+                GameObject camera = BasicSingleton<PlayfieldCameraController>.instance.gameObject;
+                camera.AddComponent<Camera>();
+                camera.AddComponent<Shaker>();
+            }
+        };
+        GameController controller = boot(useAmazonCloud: true);
+        for (int i = 0; i < 20 && controller.state != GameController.StateID.Login; i++) frames(1);
+        // While the login scene waits, the players' profiles are in the backend; then the player logs in as LoginUser does.
+        profile(7, "Me", race, spaceport, units.Length > 0 ? units : new[] { troop("T_Space_marine_unit", 5), troop("T_Goliath_unit", 2) });
+        PlanetData enemyHome = Matchmaking.SavePlanetFromTxtToAWS(kEnemy, Planet.HOMEBASE_ID, enemy, 101, 1);
+        PrefabSingleton<AmazonCloud>.instance.saveAsync(new MyPlayerProfileTable { playerid = kEnemy, name = "Enemy", race = 1, homebase = enemyHome, galaxyData = new GalaxyData() });
+        set(LoadingScreen.instance, "m_playerIdText", child(LoadingScreen.instance.gameObject, "PlayerId").AddComponent<Text>());
+        Singleton<Playfab>.instance.LoginWithCustomId("Me", 7, error => Player.storePlayerID(7));
+        for (int i = 0; i < 60 && controller.state != GameController.StateID.Planet; i++) frames(1);
+        return controller;
+    }
+
+    static void galaxyMapScene()
+    {
+        GameObject map = new GameObject("GalaxyMap");
+        child(map, "galaxymapRoot");
+        map.AddComponent<GalaxyMapRoot>();
+        planet(map, "Home", Planet.HOMEBASE_ID);
+        planet(map, "Enemy", 1);
+    }
+
+    static Planet planet(GameObject map, string name, short id)
+    {
+        Planet planet = child(map, name).AddComponent<Planet>();
+        planet.planetid = id;
+        planet.planetName = name;
+        planet.areaIndex = 1;
+        planet.resourceType = eResourceType.None;
+        return planet;
+    }
+
+    // The uiscene's part: GUIController with the battle, evaluation and resources screens.
+    static void uiScene()
+    {
+        GameObject gui = new GameObject("GUIController");
+        gui.SetActive(false);
+        BattleScreenController battle = screen<BattleScreenController>(gui, ScreenType.battle);
+        child(battle.gameObject, "Ship Units Layout Group");
+        child(battle.gameObject, "Abilities Layout Group");
+        battle.timeText = child(battle.gameObject, "Remaining Time").AddComponent<Text>();
+        battle.minutesBar = child(battle.gameObject, "Minutes").AddComponent<Image>();
+        battle.secondsBar = child(battle.gameObject, "Seconds").AddComponent<Image>();
+        GameObject templates = child(gui, "Templates");
+        templates.SetActive(false);
+        battle.unitPrefab = button(templates, "Unit Button");
+        battle.abilityPrefab = button(templates, "Ability Button");
+        EvaluateScreenController evaluate = screen<EvaluateScreenController>(gui, ScreenType.evaluate);
+        foreach (string name in new[] { "rewardsContainer", "lossesContainer", "victoryObject", "defeatObject" })
+        {
+            set(evaluate, name, child(evaluate.gameObject, name));
+        }
+        EvaluateElement element = new GameObject("Reward").AddComponent<EvaluateElement>();
+        element.image = child(element.gameObject, "Image").AddComponent<Image>();
+        element.amountText = child(element.gameObject, "Amount").AddComponent<Text>();
+        element.popupText = child(element.gameObject, "Popup").AddComponent<Text>();
+        evaluate.rewardAndLossElement = element.gameObject;
+        screen<ResourceHUDScreenController>(gui, ScreenType.resources).gameObject.SetActive(true);
+        gui.AddComponent<GUIController>();
+        gui.SetActive(true);
+    }
+
+    static T screen<T>(GameObject gui, ScreenType type) where T : CWScreen
+    {
+        GameObject go = child(gui, type.ToString());
+        go.SetActive(false);
+        T screen = go.AddComponent<T>();
+        screen.m_sceenType = type;
+        screen.m_tutorialVisibilities = new CWScreen.TutorialShowHideElements[0];
+        return screen;
+    }
+
+    static GameObject button(GameObject templates, string name)
+    {
+        GameObject go = child(templates, name);
+        BattleUnitButton button = go.AddComponent<BattleUnitButton>();
+        button.unitImage = child(go, "Image").AddComponent<Image>();
+        return go;
+    }
+
+    // A player who has played before: a profile with a home base laid out as the layout and an event queue, as NewUserSetup saves them.
+    static void profile(uint id, string name, string race, int spaceport, UnitData[] units)
+    {
+        OfflineEventTools.UploadEvent(id, new NullEvent(), null, true);
+        PlanetData home = Matchmaking.SavePlanetFromTxtToAWS(id, Planet.HOMEBASE_ID, race == "T" ? "home_terran" : "home_alterian", 0, 1, null, false);
+        List<BuildingData> buildings = home.buildings;
+        BuildingData port = buildings.Find(b => b.buildingId == (uint)CWFactory.instance.getBuildingPrefabID(race + "_Spaceport_1"));
+        port.buildingId = (uint)CWFactory.instance.getBuildingPrefabID(race + "_Spaceport_" + spaceport);
+        port.level = (byte)spaceport;
+        home.buildings = buildings;
+        PrefabSingleton<AmazonCloud>.instance.saveAsync(new MyPlayerProfileTable { playerid = id, name = name, race = (byte)(race == "T" ? 1 : 0), homebase = home,
+            galaxyData = new GalaxyData(), units = new List<UnitData>(units) });
+    }
+
+    static UnitData troop(string type, byte count)
+    {
+        return new UnitData { unitID = MurMurHash3.Hash(type), unitsReady = count, landingpadlevel = 1 };
+    }
+
+    // The player's galaxy holds the enemy as planet 1.
+    static Planet enemyPlanet()
+    {
+        PrefabSingleton<Player>.instance.galaxyData.enemyPlanets.Add(new GalaxyData.Opponent { opponentId = kEnemy, planetId = 1 });
+        return Singleton<PlanetController>.instance.Planets.First(p => p.planetid == 1);
+    }
+
+    // Player 7 attacks the enemy's home base from the home base, as the galaxy map's attack does.
+    static GameController attack(string race = "T", int spaceport = 1, string enemy = "101_n1_01_sc", params UnitData[] units)
+    {
+        GameController controller = homeBase(race, spaceport, enemy, units);
+        controller.attackPlanet(enemyPlanet());
+        frames(3);
+        return controller;
+    }
+
+    [Fact]
+    public void AttackStartsTheBattleWithTheSpacePortsActionPointsAndThePlayersWeaponries()
+    {
+        GameController controller = attack();
+        BattleController battle = BattleController.instance;
+
+        Assert.Equal(GameController.StateID.Planet, controller.state);
+        Assert.Equal(BattleController.StateID.StartBattle, battle.currentState);
+        Assert.Contains(Playfield.instance.buildings, b => b == battle.hqBuilding);
+        Assert.Equal(Singleton<GameData>.instance.getParamInt("T_Spaceport", "SpacePortEnergy", 1, 0), battle.m_calculatedActionPoints);
+        Assert.Equal(2, battle.nTroops());
+        Assert.Equal(PrefabSingleton<Player>.instance.nAvailableWeaponries(), WeaponryManager.instance.getWeaponryCount());
+        Assert.True(WeaponryManager.instance.getWeaponryCount() > 0 && WeaponryManager.instance.isWeaponryReady(0));
+        Assert.False(WeaponryManager.instance.anyWeaponryFired());
+
+        frames(BattleController.kBattleStartsInTime * 30 + 2);
+        Assert.Equal(BattleController.StateID.Battle, battle.currentState);
+        Assert.Empty(Engine.exceptions);
+    }
+
+    // The player presses a button of the battle screen, then taps the ground at a playfield point.
+    static void press(string container, int index)
+    {
+        BattleScreenController.instance.transform.Find(container).GetComponentsInChildren<BattleUnitButton>().First(b => b.buttonIndexForBattleController == index).onClick();
+    }
+
+    static void tap(Vector2 fieldPos)
+    {
+        Vector3 screen = PlayfieldPlayerController.instance.getCamera().WorldToScreenPoint(new Vector3(fieldPos.x, 0, fieldPos.y));
+        PlayfieldPlayerController.instance.onFingerTap(new FingerInput(0, screen, false));
+    }
+
+    [Fact]
+    public void ATroopTappedIntoTheDropZoneLandsPaysAndAttacks()
+    {
+        attack();
+        BattleController battle = BattleController.instance;
+        BattleTroop marines = battle.getTroop(0), goliaths = battle.getTroop(1);
+        int points = battle.m_calculatedActionPoints;
+
+        press("Ship Units Layout Group", 0);
+        tap(new Vector2(0, 0));
+        frames(2);
+        Assert.False(marines.m_deployed);
+        Assert.Equal(points, battle.m_calculatedActionPoints);
+
+        press("Ship Units Layout Group", 0);
+        tap(new Vector2(3, -50));
+        frames(2);
+        Assert.Equal(points - marines.getDeployCost(), battle.m_calculatedActionPoints);
+        Assert.True((marines.m_dropzoneSlot.position - new Vector2(3, -52)).magnitude <= 4);
+
+        press("Ship Units Layout Group", 1);
+        tap(new Vector2(-20, -50));
+        frames(90);
+        Assert.True(goliaths.getDeployCost() > battle.m_calculatedActionPoints);
+        Assert.False(goliaths.m_deployed);
+        Assert.True(marines.m_deployed);
+        Assert.Equal(marines.m_units, battle.activeUnits);
+        Assert.All(marines.m_units, unit => Assert.True((unit.position - marines.m_dropzoneSlot.position).magnitude < 5 && unit.vehicle.hasPath));
+
+        frames(300);
+        Assert.Contains(marines.m_units, unit => unit.weapon.m_target is Building);
+        Assert.Contains(Playfield.instance.buildings, b => b.m_playfieldObstacle != null && b.curHP < b.m_maxHP);
+        Assert.Empty(Engine.exceptions);
+    }
+
+    [Fact]
+    public void ThePathfinderLeadsAroundTheHqByAStar()
+    {
+        attack();
+        Vector2 hq = BattleController.instance.hqBuilding.position;
+        Vector2 start = hq - new Vector2(0, 12), end = hq + new Vector2(0, 12);
+        Vector2[] path = null;
+        Assert.False(Pathfinder.instance.checkLOS(start, end));
+
+        Pathfinder.instance.findPath(start, end, (found, success) => path = success ? found : new Vector2[0], -1);
+        frames(2);
+
+        Assert.True(path.Length > 2);
+        Assert.Equal(start, path[0]);
+        Assert.Equal(end, path[path.Length - 1]);
+        for (int i = 1; i < path.Length; i++)
+        {
+            Assert.True(Pathfinder.instance.checkLOS(path[i - 1], path[i]));
+        }
+    }
+
+    // The player presses the ability button of a weaponry type and taps its target; the weaponry flies in.
+    static void use(string type, Vector2 at)
+    {
+        Player player = PrefabSingleton<Player>.instance;
+        press("Abilities Layout Group", Enumerable.Range(0, player.nAvailableWeaponries()).First(i => player.getAvailableWeaponryPrefab(i).typeName == type));
+        tap(at);
+        frames(90);
+    }
+
+    static Building building(string type)
+    {
+        return Playfield.instance.buildings.First(b => b.typeName == type);
+    }
+
+    [Fact]
+    public void TerranWeaponriesActOnWhatIsInReach()
+    {
+        attack("T", 3, "101_n1_01_sc", troop("T_Hero", 1));
+        BattleController battle = BattleController.instance;
+        press("Ship Units Layout Group", 0);
+        tap(new Vector2(0, -50));
+        frames(90);
+        Unit hero = battle.m_hero;
+        Building hq = battle.hqBuilding, cannon = building("T_Cannon"), dragonfire = building("T_Dragonfire"), warehouse = building("T_Warehouse");
+        int points = battle.m_calculatedActionPoints;
+
+        use("T_rage", hero.position);
+        Assert.True(hero.GetComponent<RageUnitOp>().enabled);
+        use("T_Homing_beacon", cannon.position);
+        Assert.Equal(cannon, battle.buildingToAttack);
+        use("T_EMP", dragonfire.position);
+        Assert.True(dragonfire.isStunned);
+        use("T_Photon_torpedoes", hq.position);
+        Assert.True(hq.curHP <= hq.m_maxHP - Singleton<GameData>.instance.getParamInt("T_Photon_torpedoes", "Damage", 1, 0));
+        use("T_Hero_rocket", warehouse.position);
+        frames(90);
+        Assert.True(warehouse.curHP < warehouse.m_maxHP);
+        for (int i = 0; i < 600 && hero.curHP == hero.m_maxHP; i++) frames(1);
+        float wounded = hero.curHP;
+        use("T_Medkit", hero.position);
+        Assert.True(hero.curHP > wounded);
+        Assert.Equal(points - 6 * 2, battle.m_calculatedActionPoints);
+        Assert.Empty(Engine.exceptions);
+    }
+
+    [Fact]
+    public void AlterianWeaponriesActOnWhatIsInReach()
+    {
+        attack("A", 3, "101_n1_01_sc", troop("A_Arachnid_unit", 1), troop("A_Hero", 1));
+        BattleController battle = BattleController.instance;
+        press("Ship Units Layout Group", 0);
+        tap(new Vector2(0, -50));
+        press("Ship Units Layout Group", 1);
+        tap(new Vector2(-6, -50));
+        frames(90);
+        Unit raider = battle.getTroop(0).m_units[0], hero = battle.m_hero;
+        Building hq = battle.hqBuilding;
+        int points = battle.m_calculatedActionPoints;
+
+        use("A_Shield", raider.position);
+        float hp = raider.curHP;
+        raider.onHit(10f, 0f);
+        Assert.Equal(hp - 10f * (1f - 0.6f), raider.curHP, 3);
+        use("A_Invisibility", raider.position);
+        Assert.All(battle.findUnitsInRadius(raider.position, 5f), unit => Assert.False(unit.isVisible));
+        use("A_Pulse_cannon", hq.position);
+        Assert.True(hq.curHP <= hq.m_maxHP - Singleton<GameData>.instance.getParamInt("A_Pulse_cannon", "Damage", 1, 0));
+        // the hero's shock wave heals the wounded it sweeps over (the turrets keep firing at them)
+        Player player = PrefabSingleton<Player>.instance;
+        press("Abilities Layout Group", Enumerable.Range(0, player.nAvailableWeaponries()).First(i => player.getAvailableWeaponryPrefab(i).typeName == "A_Hero_healing"));
+        tap(raider.position);
+        float wounded = raider.curHP, healed = 0f;
+        for (int i = 0; i < 90; i++, frames(1)) healed = Mathf.Max(healed, raider.curHP);
+        Assert.Equal(raider.m_maxHP, healed);
+        Assert.True(wounded < healed);
+        Assert.Equal(points - 4 * 2, battle.m_calculatedActionPoints);
+        Assert.Empty(Engine.exceptions);
+    }
+
+    [Fact]
+    public void TurretsAndMinesKillTheUnitsThatComeInReach()
+    {
+        attack("T", 3, "103_n2_03_sc", troop("T_Space_marine_unit", 5));
+        BattleController battle = BattleController.instance;
+        Building dragonfire = Playfield.instance.buildings.First(b => b.typeName == "T_Dragonfire" && b.position == new Vector2(0, -14));
+        Building mine = Playfield.instance.buildings.First(b => b.typeName == "T_Land_mine");
+        Assert.Equal(Singleton<GameData>.instance.getParamInt("T_Dragonfire", "Damage", 1, 0), dragonfire.weapon.projectile.m_damage);
+
+        press("Ship Units Layout Group", 0);
+        tap(new Vector2(0, -50));
+        List<Unit> near = null;
+        for (int i = 0; i < 900 && mine.isAlive; i++)
+        {
+            near = battle.activeUnits.Where(unit => (unit.position - mine.position).magnitude < 5.5f).ToList();
+            frames(1);
+        }
+        Assert.False(mine.isAlive);
+        Assert.NotEmpty(near);
+        Assert.All(near, unit => Assert.False(unit.isAlive)); // the mine's blast (its sheet damage, 300) is more than a marine's HP
+        frames(600);
+
+        Assert.Equal(battle.getTroop(0).m_units.Length, battle.m_casualties.Single(c => c.type == "T_Space_marine_unit").amount);
+        Assert.Equal(0, battle.activeUnitCount);
+        Assert.True(dragonfire.isAlive); // the marine the mine spared fell to the turrets
+        Assert.Equal(BattleController.StateID.Eval, battle.currentState); // the whole army fell: a defeat
+        Assert.False(battle.m_victory);
+        Assert.Empty(Engine.exceptions);
+    }
+
+    // Marines and goliaths deployed on both sides of the drop zone, fought until the battle is evaluated.
+    static BattleController fightToTheEnd()
+    {
+        attack("T", 3, "101_n1_01_sc", troop("T_Space_marine_unit", 5), troop("T_Goliath_unit", 2));
+        BattleController battle = BattleController.instance;
+        press("Ship Units Layout Group", 0);
+        tap(new Vector2(0, -50));
+        press("Ship Units Layout Group", 1);
+        tap(new Vector2(10, -50));
+        for (int i = 0; i < 3000 && battle.currentState != BattleController.StateID.Eval; i++) frames(1);
+        return battle;
+    }
+
+    static T load<T>(uint id) where T : class, IAmazonFunctions
+    {
+        T loaded = null;
+        PrefabSingleton<AmazonCloud>.instance.loadAsync<T, uint>(id, (result, pid) => loaded = result.Result);
+        frames(2);
+        return loaded;
+    }
+
+    [Fact]
+    public void DestroyingTheHqWinsTheLootAndTellsTheDefender()
+    {
+        Player player = PrefabSingleton<Player>.instance;
+        BattleController battle = fightToTheEnd();
+        Loot loot = GameController.instance.activePlanet.GetPlanetLoot();
+        Assert.True(battle.m_victory);
+        Assert.False(battle.hqBuilding.isAlive);
+        Assert.True(loot.Iridium > 0);
+        Assert.Equal(2, player.m_playerProfile.medals);
+        Assert.Equal(loot.Iridium, player.m_playerProfile.iridium);
+        int fallen = battle.m_casualties.Where(c => c.type == "T_Space_marine_unit").Sum(c => c.amount);
+        Assert.Equal(battle.getTroop(0).m_units.Length - fallen, player.getTroop(0).m_unitCount);
+
+        HomebaseAttacked attacked = load<OfflineEventQueue>(kEnemy).events.Select(e => OfflineEventTools.ReadEvent(e)).OfType<HomebaseAttacked>().Single();
+        Assert.True(attacked.attackerWon);
+        Assert.Equal(7u, attacked.opponentID);
+        Thread.Sleep(3000); // GameController saves a profile once the last request is over two whole seconds (TimeUtil, wall clock) old
+        frames(2);
+        Assert.Equal(2, load<MyPlayerProfileTable>(7).medals);
+        Assert.Empty(Engine.exceptions);
+    }
+
+    [Fact]
+    public void TheRecordedBattleReplaysToTheSameOutcome()
+    {
+        BattleController battle = fightToTheEnd();
+        GameCommandProcessor gcp = GameController.instance.gcp;
+        string[] casualties = battle.m_casualties.Select(c => c.type + c.amount).ToArray();
+        int[] commandFrames = gcp.replayData.m_commandData.Select(c => c.m_frame).ToArray();
+        Assert.True(File.Exists(Application.persistentDataPath + "/replay.datcommand"));
+
+        // The evaluation screen's map button closes the battle; the planet popup's replay button replays it.
+        GUIController.instance.getScreenByType(ScreenType.evaluate).GetComponent<EvaluateScreenController>().onMapButtonClicked();
+        frames(5);
+        GameController.instance.replayBattle();
+        string[] replayed = null;
+        for (int i = 0; i < 3000 && battle.currentState != BattleController.StateID.ReplayEnded; i++)
+        {
+            replayed = battle.m_casualties.Select(c => c.type + c.amount).ToArray();
+            frames(1);
+        }
+
+        Assert.Equal(BattleController.StateID.ReplayEnded, battle.currentState);
+        Assert.Equal(commandFrames, gcp.replayData.m_commandData.Select(c => c.m_frame));
+        Assert.True(battle.m_victory);
+        Assert.False(battle.hqBuilding.isAlive);
+        Assert.Equal(casualties, replayed);
+        Assert.Empty(Engine.exceptions);
+    }
+
+    [Fact]
+    public void EndingTheBattleRetreatsTheUnitsAndEvaluatesADefeat()
+    {
+        attack("T", 3, "101_n1_01_sc", troop("T_Space_marine_unit", 5));
+        BattleController battle = BattleController.instance;
+        press("Ship Units Layout Group", 0);
+        tap(new Vector2(0, -50));
+        frames(200);
+        Assert.Equal(BattleController.StateID.Battle, battle.currentState);
+
+        PlayfieldPlayerController.instance.onEndBattleClicked();
+        frames(2);
+        Assert.Equal(BattleController.StateID.Retreat, battle.currentState);
+        for (int i = 0; i < 900 && battle.currentState == BattleController.StateID.Retreat; i++) frames(1);
+
+        Assert.Equal(BattleController.StateID.Eval, battle.currentState);
+        Assert.True(battle.m_battleRetired && !battle.m_victory);
+        Assert.Equal(0, PrefabSingleton<Player>.instance.m_playerProfile.medals);
+        Assert.Equal(battle.getTroop(0).m_units.Count(u => u.isAlive), PrefabSingleton<Player>.instance.getTroop(0).m_unitCount);
+        HomebaseAttacked attacked = load<OfflineEventQueue>(kEnemy).events.Select(e => OfflineEventTools.ReadEvent(e)).OfType<HomebaseAttacked>().Single();
+        Assert.False(attacked.attackerWon);
+        Assert.Empty(Engine.exceptions);
+    }
+}

@@ -1,7 +1,7 @@
 // Stand-in for PlayFab's client API (PlayFab.PlayFabClientAPI): an in-process PlayFab title kept in Application.persistentDataPath/playfab.json,
 // loaded again whenever that path changes: accounts found or created by login id, user data, statistics, leaderboards sorted from the statistics.
 // Facebook, Google and Game Center logins need the id that a signed-in user brings; with none the answer is "not signed in".
-// CloudScript is the title's server code: only its GetUserID (the "uid" user data) and matchmaking handlers are here; any other answers CloudScriptNotFound (HTTP 200).
+// CloudScript is the title's server code and is not here: RunCloudScript answers CloudScriptNotFound (the service itself answered, HTTP 200).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -87,15 +87,7 @@ namespace PlayFab
         {
             answer<RunCloudScriptResult>(() =>
             {
-                string me = currentUser();
-                var args = Newtonsoft.Json.Linq.JObject.FromObject(request.Params ?? new object());
-                User user;
-                if (request.ActionId == "GetUserID" && s_title.Users.TryGetValue((string)args["pfid"], out user) && user.Data.ContainsKey("uid"))
-                    return new RunCloudScriptResult { Results = user.Data["uid"] };
-                if (request.ActionId == "MatchmakingColony")
-                    return matchmaking(me, "vp", args, (int)args["low"] + ((int)args["high"] - (int)args["low"]) / 2);
-                if (request.ActionId == "MatchmakingResource" || request.ActionId == "FindNewOpponentResource")
-                    return matchmaking(me, (string)args["stat"], args, int.MaxValue);
+                currentUser();
                 throw failure(PlayFabErrorCode.CloudScriptNotFound, 200, "CloudScript handler " + request.ActionId + " not found: CloudScript is server code, not part of this build");
             }, resultCallback, errorCallback);
         }
@@ -232,18 +224,6 @@ namespace PlayFab
             s_title.Users.Where(user => among(user.Key) && user.Value.Statistics.ContainsKey(statisticName))
                 .OrderByDescending(user => user.Value.Statistics[statisticName]).ThenBy(user => user.Key, StringComparer.Ordinal)
                 .Select((user, position) => new PlayerLeaderboardEntry { PlayFabId = user.Key, StatValue = user.Value.Statistics[statisticName], Position = position }).ToList();
-
-        // The matchmaking handlers of the title's CloudScript: the player on the statistic's leaderboard nearest to the wanted value,
-        // other than the caller, the listed opponents and the previous opponent; answered as {pfid, uid, err}.
-        private static RunCloudScriptResult matchmaking(string me, string statisticName, Newtonsoft.Json.Linq.JObject args, int wanted)
-        {
-            var excluded = new HashSet<string> { me, (string)args["prevopp"] ?? "" };
-            excluded.UnionWith(args["opponents"]?.ToObject<List<string>>() ?? new List<string>());
-            var found = leaderboard(statisticName, user => !excluded.Contains(user) && s_title.Users[user].Data.ContainsKey("uid"))
-                .OrderBy(entry => Math.Abs((long)entry.StatValue - wanted)).FirstOrDefault();
-            object answer = found == null ? (object)new { err = 1 } : new { pfid = found.PlayFabId, uid = uint.Parse(s_title.Users[found.PlayFabId].Data["uid"]), err = 0 };
-            return new RunCloudScriptResult { Results = JsonConvert.SerializeObject(answer) };
-        }
 
         private static List<PlayerLeaderboardEntry> aroundCurrentUser(List<PlayerLeaderboardEntry> board, int maxResultsCount)
         {

@@ -1,11 +1,8 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -17,68 +14,22 @@ public class BattleTests : GameTest
     // Boots player 7 out of the tutorial to the home base; the enemy's home base is laid out as the enemy layout in the DynamoDB replacement.
     static GameController homeBase(string race, int spaceport, string enemy, UnitData[] units)
     {
-        // as at the game's start: another test may have loaded a profile and left listeners of its objects
-        Player.LoadingState = Player.ePlayerLoadingState.NEEDINIT;
-        ((IDictionary)typeof(MessageDispatcher).GetField("m_listeners", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-        Singleton<StoryController>.instance.InTutorialHack = StoryController.eTutorialStates.NotInTutorial;
-        SceneManager.sceneLoaded += (scene, mode) =>
-        {
-            if (scene.name.StartsWith("galaxymap")) galaxyMapScene();
-            else if (scene.name == "uiscene") uiScene();
-            else if (scene.name == "planet")
-            {
-                planetScene();
-                GameObject camera = BasicSingleton<PlayfieldCameraController>.instance.gameObject;
-                camera.AddComponent<Camera>();
-                camera.AddComponent<Shaker>();
-            }
-        };
-        GameController controller = boot(useAmazonCloud: true);
+        GameController controller = bootPastTheTutorial(screens, true, "Home", "Enemy");
         for (int i = 0; i < 20 && controller.state != GameController.StateID.Login; i++) frames(1);
         // While the login scene waits, the players' profiles are in the backend; then the player logs in as LoginUser does.
         profile(7, "Me", race, spaceport, units.Length > 0 ? units : new[] { troop("T_Space_marine_unit", 5), troop("T_Goliath_unit", 2) });
         PlanetData enemyHome = Matchmaking.SavePlanetFromTxtToAWS(kEnemy, Planet.HOMEBASE_ID, enemy, 101, 1);
         PrefabSingleton<AmazonCloud>.instance.saveAsync(new MyPlayerProfileTable { playerid = kEnemy, name = "Enemy", race = 1, homebase = enemyHome, galaxyData = new GalaxyData() });
-        set(LoadingScreen.instance, "m_playerIdText", child(LoadingScreen.instance.gameObject, "PlayerId").AddComponent<Text>());
-        Singleton<Playfab>.instance.LoginWithCustomId("Me", 7, error => Player.storePlayerID(7));
+        Player.storePlayerID(7);
+        logIn("Me", 7);
         for (int i = 0; i < 60 && controller.state != GameController.StateID.Planet; i++) frames(1);
         return controller;
     }
 
-    static void galaxyMapScene()
+    // The battle, evaluation and resources screens.
+    static void screens(GameObject gui)
     {
-        GameObject map = new GameObject("GalaxyMap");
-        child(map, "galaxymapRoot");
-        map.AddComponent<GalaxyMapRoot>();
-        planet(map, "Home", Planet.HOMEBASE_ID);
-        planet(map, "Enemy", 1);
-    }
-
-    static Planet planet(GameObject map, string name, short id)
-    {
-        Planet planet = child(map, name).AddComponent<Planet>();
-        planet.planetid = id;
-        planet.planetName = name;
-        planet.areaIndex = 1;
-        planet.resourceType = eResourceType.None;
-        return planet;
-    }
-
-    // The uiscene's part: GUIController with the battle, evaluation and resources screens.
-    static void uiScene()
-    {
-        GameObject gui = new GameObject("GUIController");
-        gui.SetActive(false);
-        BattleScreenController battle = screen<BattleScreenController>(gui, ScreenType.battle);
-        child(battle.gameObject, "Ship Units Layout Group");
-        child(battle.gameObject, "Abilities Layout Group");
-        battle.timeText = child(battle.gameObject, "Remaining Time").AddComponent<Text>();
-        battle.minutesBar = child(battle.gameObject, "Minutes").AddComponent<Image>();
-        battle.secondsBar = child(battle.gameObject, "Seconds").AddComponent<Image>();
-        GameObject templates = child(gui, "Templates");
-        templates.SetActive(false);
-        battle.unitPrefab = button(templates, "Unit Button");
-        battle.abilityPrefab = button(templates, "Ability Button");
+        battleScreen(gui);
         EvaluateScreenController evaluate = screen<EvaluateScreenController>(gui, ScreenType.evaluate);
         foreach (string name in new[] { "rewardsContainer", "lossesContainer", "victoryObject", "defeatObject" })
         {
@@ -86,30 +37,10 @@ public class BattleTests : GameTest
         }
         EvaluateElement element = new GameObject("Reward").AddComponent<EvaluateElement>();
         element.image = child(element.gameObject, "Image").AddComponent<Image>();
-        element.amountText = child(element.gameObject, "Amount").AddComponent<Text>();
-        element.popupText = child(element.gameObject, "Popup").AddComponent<Text>();
+        element.amountText = text(element.gameObject, "Amount");
+        element.popupText = text(element.gameObject, "Popup");
         evaluate.rewardAndLossElement = element.gameObject;
         screen<ResourceHUDScreenController>(gui, ScreenType.resources).gameObject.SetActive(true);
-        gui.AddComponent<GUIController>();
-        gui.SetActive(true);
-    }
-
-    static T screen<T>(GameObject gui, ScreenType type) where T : CWScreen
-    {
-        GameObject go = child(gui, type.ToString());
-        go.SetActive(false);
-        T screen = go.AddComponent<T>();
-        screen.m_sceenType = type;
-        screen.m_tutorialVisibilities = new CWScreen.TutorialShowHideElements[0];
-        return screen;
-    }
-
-    static GameObject button(GameObject templates, string name)
-    {
-        GameObject go = child(templates, name);
-        BattleUnitButton button = go.AddComponent<BattleUnitButton>();
-        button.unitImage = child(go, "Image").AddComponent<Image>();
-        return go;
     }
 
     // A player who has played before: a profile with a home base laid out as the layout and an event queue, as NewUserSetup saves them.

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
-using Object = UnityEngine.Object;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -14,7 +11,7 @@ public class GalaxyMapTests : GameTest
     [Fact]
     public void BuyingAnAreaExploresItAndFillsItsPlanetsWithOpponents()
     {
-        bootToGalaxyMap("vp");
+        bootToGalaxyMap();
         Player player = Player.instance;
         GalaxyMapArea area = GalaxyMapAreaEditor.instance.getArea(2);
         int iridium = player.m_playerProfile.iridium;
@@ -28,32 +25,34 @@ public class GalaxyMapTests : GameTest
         Assert.True(player.IsAreaDiscovered(2));
         Assert.Equal(1 << 2, player.galaxyData.exploredAreas[0] & (1 << 2));
         Assert.True(PlanetController.instance.getPlanet(1).gameObject.activeSelf);
-        Assert.Equal(ePlanetOwnerType.Scavenger, PlanetController.instance.getPlanet(1).GetPlanetOwnerType());
-        Assert.Equal(m_secondId, PlanetController.instance.getPlanet(2).GetOpponent().opponentId);
-        Assert.Equal("Second", PlanetController.instance.getPlanet(2).GetOpponent().cached_opponentName);
+        // Player matchmaking is CloudScript (server code, not here): the player colony falls back to a scavenger like the NPC colonies,
+        // each taking the next layout of the NPC queue; the resource base gets the layout of its own file.
+        Planet[] colonies = { PlanetController.instance.getPlanet(1), PlanetController.instance.getPlanet(2), PlanetController.instance.getPlanet(4) };
+        Assert.All(colonies, p => Assert.Equal(ePlanetOwnerType.Scavenger, p.GetPlanetOwnerType()));
+        Assert.All(colonies, p => Assert.Equal(0u, p.GetOpponent().opponentId));
+        Assert.All(colonies, p => Assert.InRange(p.GetOpponent().scavengerLayoutId, 101, 108)); // the NPC layouts
+        Assert.Equal(3, colonies.Select(p => p.GetOpponent().scavengerLayoutId).Distinct().Count());
         Assert.Equal(201, PlanetController.instance.getPlanet(3).GetOpponent().scavengerLayoutId);
         Assert.Empty(Engine.exceptions);
     }
 
     [Fact]
-    public void MatchmakingTakesNpcLayoutsByQueueAndFindNewOpponentReplacesAResourceBaseOwner()
+    public void MatchmakingTakesNpcLayoutsByQueueAndAScavengerResourceBaseOffersNoNewOpponent()
     {
-        bootToGalaxyMap("vp_3");
+        bootToGalaxyMap();
         Player.instance.m_playerProfile.npcQueue = new List<byte> { 3 };
         buyArea(GalaxyMapAreaEditor.instance.getArea(2));
         Planet resourceBase = PlanetController.instance.getPlanet(3);
 
         Assert.Equal(104, PlanetController.instance.getPlanet(1).GetOpponent().scavengerLayoutId);
-        Assert.Equal(m_rivalId, resourceBase.GetOpponent().opponentId);
+        Assert.Equal(ePlanetOwnerType.Scavenger, resourceBase.GetPlanetOwnerType());
 
+        // "Find new opponent" is for bases of other players (matched by CloudScript, not here): a scavenger's base never offers it.
         PlanetPopup popup = selectPlanet(resourceBase);
-        Assert.False(popup.m_findNewOpponentButton.gameObject.activeSelf);
         resourceBase.GetOpponent().discoverTime -= 4 * 24 * 3600;
         popup.populate();
-        popup.m_findNewOpponentButton.onClick.Invoke();
-        frames(5);
-
-        Assert.Equal(m_secondId, resourceBase.GetOpponent().opponentId);
+        Assert.True(popup.m_attackButton.gameObject.activeSelf);
+        Assert.False(popup.m_findNewOpponentButton.gameObject.activeSelf);
         Assert.Single(Player.instance.galaxyData.enemyPlanets, opponent => opponent.planetId == 3);
         Assert.Empty(Engine.exceptions);
     }
@@ -91,7 +90,7 @@ public class GalaxyMapTests : GameTest
     [Fact]
     public void AttackFromThePlanetPopupPaysTheAttackCostAndStartsTheBattle()
     {
-        GameController controller = bootToGalaxyMap("vp", profile => profile.units = new List<UnitData> { marines });
+        GameController controller = bootToGalaxyMap(profile => profile.units = new List<UnitData> { marines });
         buyArea(GalaxyMapAreaEditor.instance.getArea(2));
         Planet colony = PlanetController.instance.getPlanet(1);
         int iridium = Player.instance.m_playerProfile.iridium;
@@ -114,7 +113,7 @@ public class GalaxyMapTests : GameTest
     [Fact]
     public void ConqueredResourceBaseIsUpgradedAndItsIncomeComesHomeByCargoShipUpToTheHold()
     {
-        GameController controller = bootToGalaxyMap("vp", profile => profile.units = new List<UnitData> { marines });
+        GameController controller = bootToGalaxyMap(profile => profile.units = new List<UnitData> { marines });
         buyArea(GalaxyMapAreaEditor.instance.getArea(2));
         Planet resourceBase = PlanetController.instance.getPlanet(3);
         selectPlanet(resourceBase).m_attackButton.onClick.Invoke();
@@ -146,7 +145,7 @@ public class GalaxyMapTests : GameTest
     [Fact]
     public void RadarInvasionTakesAnOwnedColonyWithinTheSheetsCapAndReportsTheLoss()
     {
-        bootToGalaxyMap("vp", profile =>
+        bootToGalaxyMap(profile =>
         {
             // Built a radar; explored area 2 and conquered colonies 1 and 4; the radar last scanned a week ago.
             List<BuildingData> buildings = profile.homebase.buildings;
@@ -172,7 +171,7 @@ public class GalaxyMapTests : GameTest
     [Fact]
     public void RaidUploadedForThePlayerIsProcessedOnHisNextLoadAndListedInTheJournal()
     {
-        bootToGalaxyMap("vp", profile =>
+        bootToGalaxyMap(profile =>
         {
             profile.medals = 50;
             // The rival's game, on winning against the player's home base an hour ago.
@@ -196,7 +195,6 @@ public class GalaxyMapTests : GameTest
 
     private uint m_playerId;
     private uint m_rivalId;
-    private uint m_secondId;
 
     // The buy button of an area's popup: the discovery waits as an economy operation and fires when the player can pay.
     private static void buyArea(GalaxyMapArea area)
@@ -216,63 +214,32 @@ public class GalaxyMapTests : GameTest
         return popup;
     }
 
-    // A player registered past the tutorial, as the login scene's NewUserSetup does it.
-    private static uint register(string name)
-    {
-        StoryController.instance.InTutorialHack = StoryController.eTutorialStates.NotInTutorial;
-        new NewUserSetup { username = name, race = 1, callback = ok => Assert.True(ok) }.SetupNewUser();
-        frames(10);
-        return Player.m_playerid;
-    }
-
-    // The login scene's PlayFab sign-in, with the medals statistic as the player's game uploads it.
-    private static void signIn(string login, uint playerid, string statistic, int medals)
-    {
-        Playfab.instance.LoginWithCustomId(login, playerid, error => Playfab.instance.UpdateUserStats(new Dictionary<string, int> { { statistic, medals } }));
-        frames(5);
-    }
-
-    // Registers the player and two rivals (signed in to PlayFab with 120 and 80 medals on the statistic) on an earlier run, where
+    // Registers the player and a rival (signed in to PlayFab with 120 medals, as his game uploads them) on an earlier run, where
     // earlierRun changes the player's profile; then the player's run boots, signs him in to PlayFab, goes to the home base and opens the map.
-    private GameController bootToGalaxyMap(string rivalStatistic = "vp", Action<MyPlayerProfileTable> earlierRun = null)
+    private GameController bootToGalaxyMap(Action<MyPlayerProfileTable> earlierRun = null)
     {
-        Player.LoadingState = Player.ePlayerLoadingState.NEEDINIT;
         boot(useAmazonCloud: true);
-        playerIdText();
         frames(10);
-        m_playerId = register("Commander");
+        StoryController.instance.InTutorialHack = StoryController.eTutorialStates.NotInTutorial;
+        m_playerId = register("Commander", 1);
         MyPlayerProfileTable profile = Player.instance.m_playerProfile.GetPlayerProfileTable();
-        m_rivalId = register("Rival");
-        m_secondId = register("Second");
-        signIn("rival", m_rivalId, rivalStatistic, 120);
-        signIn("second", m_secondId, rivalStatistic, 80);
+        m_rivalId = register("Rival", 1);
+        Playfab.instance.LoginWithCustomId("rival", m_rivalId, error => Playfab.instance.UpdateUserStats(new Dictionary<string, int> { { "vp", 120 } }));
+        frames(5);
         if (earlierRun != null)
         {
             earlierRun(profile);
             AmazonCloud.instance.saveAsync(profile);
             frames(2);
         }
-        Engine.Reset(m_dataPath);
-        // Listeners of objects gone with the engine's reset (earlier runs and tests) stay in this static of the project: drop them.
-        ((System.Collections.IDictionary)typeof(MessageDispatcher).GetField("m_listeners", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        restart();
         Player.storePlayerID(m_playerId);
-        Player.LoadingState = Player.ePlayerLoadingState.NEEDINIT;
-        SceneManager.sceneLoaded += (scene, mode) =>
-        {
-            if (scene.name == "uiscene")
-                uiScene();
-            if (scene.name == "galaxymap")
-                galaxyMapScene();
-            if (scene.name == "planet")
-            {
-                planetScene();
-                BasicSingleton<PlayfieldCameraController>.instance.gameObject.AddComponent<Camera>();
-            }
-        };
+        onScene("uiscene", () => uiScene(screens));
+        onScene("galaxymap", galaxyMapScene);
+        onScene("planet", () => planetScene());
         GameController controller = boot(useAmazonCloud: true);
-        playerIdText();
         frames(1);
-        signIn("me", m_playerId, "vp", 0);
+        logIn("me", m_playerId);
         for (int i = 0; i < 60 && controller.state != GameController.StateID.Planet; i++)
             frames(1);
         controller.goToGalaxyMap(false);
@@ -280,26 +247,10 @@ public class GalaxyMapTests : GameTest
         return controller;
     }
 
-    // The loading screen's player id text (PlayFab's sign-in shows the id there).
-    private static void playerIdText()
+    // The uiscene's part: the map screen and its planet popup (its buttons press the popup), the journal, battle and scout screens, the
+    // resources HUD, and the InputManager.
+    private static void screens(GameObject gui)
     {
-        SceneManager.sceneLoaded += (scene, mode) =>
-        {
-            if (scene.name == "loadingscreen")
-            {
-                Text id = child(Object.FindObjectOfType<LoadingScreen>().gameObject, "PlayerId").AddComponent<Text>();
-                id.gameObject.AddComponent<I2.Loc.Localize>().Term = "Loading screen/PlayerId";
-                Object.FindObjectOfType<LoadingScreen>().m_playerIdText = id;
-            }
-        };
-    }
-
-    // The uiscene's part: GUIController with the map screen and its planet popup (its buttons press the popup), the journal, battle and
-    // scout screens, the resources HUD, and the InputManager.
-    private static void uiScene()
-    {
-        GameObject gui = new GameObject("GUIController");
-        gui.SetActive(false);
         GameObject templates = child(gui, "Templates");
         templates.SetActive(false);
         PlanetPopup popup = fill(child(screen<MapScreenController>(gui, ScreenType.map).gameObject, "PlanetPopup").AddComponent<PlanetPopup>());
@@ -308,32 +259,11 @@ public class GalaxyMapTests : GameTest
         JournalScreenController journal = fill(screen<JournalScreenController>(gui, ScreenType.journal));
         journal.m_journalPrefab = fill(child(templates, "JournalElement").AddComponent<JournalElement>()).gameObject;
         journal.m_journalDayOverviewPrefab = child(templates, "JournalDay");
-        BattleScreenController battle = screen<BattleScreenController>(gui, ScreenType.battle);
-        child(battle.gameObject, "Ship Units Layout Group");
-        child(battle.gameObject, "Abilities Layout Group");
-        battle.timeText = child(battle.gameObject, "Remaining Time").AddComponent<Text>();
-        battle.minutesBar = child(battle.gameObject, "Minutes").AddComponent<Image>();
-        battle.secondsBar = child(battle.gameObject, "Seconds").AddComponent<Image>();
-        battle.unitPrefab = child(templates, "Unit Button");
-        battle.abilityPrefab = child(templates, "Ability Button");
-        battle.unitPrefab.AddComponent<BattleUnitButton>().unitImage = battle.unitPrefab.AddComponent<Image>();
-        battle.abilityPrefab.AddComponent<BattleUnitButton>().unitImage = battle.abilityPrefab.AddComponent<Image>();
+        battleScreen(gui);
         screen<ResourceHUDScreenController>(gui, ScreenType.resources);
         ScoutScreenController scout = fill(screen<ScoutScreenController>(gui, ScreenType.scout));
         fill(scout.m_playerPanel = child(scout.gameObject, "PlayerPanel").AddComponent<PlayerPanel>());
-        gui.AddComponent<GUIController>();
-        gui.SetActive(true);
         new GameObject("InputManager").AddComponent<InputManager>();
-    }
-
-    private static T screen<T>(GameObject gui, ScreenType type) where T : CWScreen
-    {
-        GameObject go = child(gui, type.ToString());
-        go.SetActive(false);
-        T screen = go.AddComponent<T>();
-        screen.m_sceenType = type;
-        screen.m_tutorialVisibilities = new CWScreen.TutorialShowHideElements[0];
-        return screen;
     }
 
     // The inspector references of a piece of UI: a child object (with the component asked for) for each, empty arrays.
@@ -353,41 +283,24 @@ public class GalaxyMapTests : GameTest
         return component;
     }
 
-    // "GalaxyMap" > "galaxymapRoot" (shown with the map: planets, areas, controller), "galaxymapCamera".
+    // The map: the home planet in area 1; in area 2 (explored for 100 iridium) an NPC colony, a player colony, a carbon resource base
+    // (its layout's terrain, a hold of 500) and another NPC colony.
     private static void galaxyMapScene()
     {
-        GameObject root = new GameObject("GalaxyMap");
-        GameObject mapRoot = child(root, "galaxymapRoot");
-        mapRoot.SetActive(false);
-        root.AddComponent<GalaxyMapRoot>();
-        child(root, "galaxymapCamera").AddComponent<Camera>().gameObject.AddComponent<GalaxymapCameraController>();
-        Planet home = planet(mapRoot, "home_terran", 0, 1, Planet.eColonyType.NPC_PLANET, eResourceType.None);
-        Planet npc = planet(mapRoot, "Colony1", 1, 2, Planet.eColonyType.NPC_PLANET, eResourceType.None);
-        Planet pc = planet(mapRoot, "Colony2", 2, 2, Planet.eColonyType.PC_PLANET, eResourceType.None);
-        Planet resourceBase = planet(mapRoot, "201_c1_01_rb", 3, 2, Planet.eColonyType.NPC_PLANET, eResourceType.Carbon);
-        Planet npc2 = planet(mapRoot, "Colony3", 4, 2, Planet.eColonyType.NPC_PLANET, eResourceType.None);
-        resourceBase.maxCapacity = 500;
-        resourceBase.terrain = Resources.Load<GameObject>("Prefabs/Terrains/PlayfieldPrefabAsteroid");
-        GameObject areas = child(mapRoot, "Areas");
-        areas.AddComponent<MeshFilter>();
-        areas.AddComponent<MeshRenderer>();
-        areas.AddComponent<GalaxyMapAreaEditor>().area = new List<GalaxyMapArea>
+        galaxyMapScene(root =>
         {
-            new GalaxyMapArea { ID = 0 },
-            new GalaxyMapArea { ID = 1, planet_list = { home.gameObject }, adjacent_areas = { 2 } },
-            new GalaxyMapArea { ID = 2, ScanLevel = 0, ScanCoins = 100, planet_list = { npc.gameObject, pc.gameObject, resourceBase.gameObject, npc2.gameObject }, adjacent_areas = { 1 } },
-        };
-        mapRoot.AddComponent<GalaxyMapController>();
-    }
-
-    private static Planet planet(GameObject map, string name, short id, short area, Planet.eColonyType type, eResourceType resource)
-    {
-        Planet planet = child(map, name).AddComponent<Planet>();
-        planet.planetName = name;
-        planet.planetid = id;
-        planet.areaIndex = area;
-        planet.colonyType = type;
-        planet.resourceType = resource;
-        return planet;
+            Planet home = planet(root, "home_terran", 0);
+            Planet[] area2 = { planet(root, "Colony1", 1, 2), planet(root, "Colony2", 2, 2), planet(root, "201_c1_01_rb", 3, 2), planet(root, "Colony3", 4, 2) };
+            area2[1].colonyType = Planet.eColonyType.PC_PLANET;
+            area2[2].resourceType = eResourceType.Carbon;
+            area2[2].maxCapacity = 500;
+            area2[2].terrain = Resources.Load<GameObject>("Prefabs/Terrains/PlayfieldPrefabAsteroid");
+            return new List<GalaxyMapArea>
+            {
+                new GalaxyMapArea { ID = 0 },
+                new GalaxyMapArea { ID = 1, planet_list = { home.gameObject }, adjacent_areas = { 2 } },
+                new GalaxyMapArea { ID = 2, ScanLevel = 0, ScanCoins = 100, planet_list = area2.Select(p => p.gameObject).ToList(), adjacent_areas = { 1 } },
+            };
+        });
     }
 }

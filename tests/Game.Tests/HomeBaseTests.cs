@@ -1,51 +1,10 @@
 using System.Linq;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
 
 // The home base: the planet scene's playfield holding the player's buildings.
 public class HomeBaseTests : GameTest
 {
-    const uint kPlayer = 7;
-
-    // A player out of the tutorial booted to the home base. The galaxy map scene's part is a "GalaxyMap" holding the home planet
-    // (named after the layout the offline path loads); the planet scene's part is planetScene() with the camera on its controller
-    // and the playfield's grid mesh and material.
-    static GameController homeBase(bool cloud)
-    {
-        Singleton<StoryController>.instance.InTutorialHack = StoryController.eTutorialStates.NotInTutorial;
-        SceneManager.sceneLoaded += (scene, mode) =>
-        {
-            if (scene.name.StartsWith("galaxymap"))
-            {
-                GameObject map = new GameObject("GalaxyMap");
-                child(map, "galaxymapRoot");
-                map.AddComponent<GalaxyMapRoot>();
-                Planet home = child(map, "Home").AddComponent<Planet>();
-                home.planetid = Planet.HOMEBASE_ID;
-                home.planetName = "home_alterian";
-                home.areaIndex = 1;
-                home.resourceType = eResourceType.None;
-            }
-            else if (scene.name == "uiscene")
-            {
-                uiScene();
-            }
-            else if (scene.name == "planet")
-            {
-                Playfield playfield = planetScene();
-                BasicSingleton<PlayfieldCameraController>.instance.gameObject.AddComponent<Camera>();
-                playfield.gameObject.AddComponent<MeshFilter>();
-                playfield.gameObject.AddComponent<MeshRenderer>();
-                playfield.gridMaterial = Resources.Load<Material>("Materials/Grid");
-            }
-        };
-        GameController controller = boot(cloud);
-        frames(30);
-        return controller;
-    }
-
     // A registered player: the game's own new user setup stores the profile, home base and event queue in the DynamoDB replacement;
     // then the game starts again with the player's stored id.
     GameController cloudHomeBase()
@@ -53,43 +12,22 @@ public class HomeBaseTests : GameTest
         Singleton<StoryController>.instance.InTutorialHack = StoryController.eTutorialStates.NotInTutorial;
         boot();
         frames(20);
-        bool stored = false;
-        Player.m_playerid = kPlayer;
-        new NewUserSetup { playerid = kPlayer, username = "Me", race = 0, callback = success => stored = success }.SaveHomebase();
-        frames(5);
-        Assert.True(stored);
-        Engine.Reset(m_dataPath);
-        Player.storePlayerID(kPlayer);
-        return homeBase(true);
+        uint id = register("Me");
+        restart();
+        Player.storePlayerID(id);
+        return bootToHomeBase(screens, true);
     }
 
-    // The uiscene's part: GUIController with the home screen (its troops buttons), the resources HUD, the build screen (a tab for
-    // the support buildings), the landing pad's screens (a tab for the infantry) and the confirm dialog.
-    static void uiScene()
+    // The uiscene's screens: the home screen (its troops buttons), the resources HUD, the build screen (a tab for the support buildings), the landing pad's
+    // screens (a tab for the infantry) and the confirm dialog.
+    static void screens(GameObject gui)
     {
-        GameObject gui = new GameObject("GUIController");
-        gui.SetActive(false);
         child(screen<HomebaseScreenController>(gui, ScreenType.homebase).gameObject, "Troops").AddComponent<TroopInstantUpgrade>();
-        GameObject hud = screen<ResourceHUDScreenController>(gui, ScreenType.resources).gameObject;
-        foreach (string bar in new[] { "Iridium Bar", "Carbon Bar", "Uranium Bar", "Quanta Amount" })
-        {
-            child(child(hud, bar), "Amount").AddComponent<Text>().gameObject.AddComponent<Slider>();
-        }
+        resourceHud(gui);
         buildScreen(gui, ScreenType.economy, eBuildCategory.Support);
         buildScreen(gui, ScreenType.landingPad, eBuildCategory.Infantry);
         screen<LandingPadOccupiedDialog>(gui, ScreenType.landingPadOccupied);
-        SmallCommonConfirmDialog dialog = screen<SmallCommonConfirmDialog>(gui, ScreenType.confirmDialog);
-        dialog.m_titleText = child(dialog.gameObject, "Title").AddComponent<Text>();
-        dialog.m_titleText.gameObject.AddComponent<I2.Loc.Localize>();
-        dialog.m_descriptionText = child(dialog.gameObject, "Description").AddComponent<Text>();
-        dialog.m_costQuantaText = child(dialog.gameObject, "Cost").AddComponent<Text>();
-        dialog.m_removeCostText = child(dialog.gameObject, "RemoveCost").AddComponent<Text>();
-        dialog.m_iridiumText = child(dialog.m_iridiumLabel = child(dialog.gameObject, "Iridium"), "Amount").AddComponent<Text>();
-        dialog.m_carbonText = child(dialog.m_carbonLabel = child(dialog.gameObject, "Carbon"), "Amount").AddComponent<Text>();
-        dialog.m_uraniumText = child(dialog.m_uraniumLabel = child(dialog.gameObject, "Uranium"), "Amount").AddComponent<Text>();
-        dialog.m_quantaText = child(dialog.m_quantaLabel = child(dialog.gameObject, "Quanta"), "Amount").AddComponent<Text>();
-        gui.AddComponent<GUIController>();
-        gui.SetActive(true);
+        confirmDialog(gui);
     }
 
     static void buildScreen(GameObject gui, ScreenType type, eBuildCategory category)
@@ -100,16 +38,6 @@ public class HomeBaseTests : GameTest
         tab.m_categories = new[] { category };
         tab.m_layoutGroup = child(tab.gameObject, "Content").transform;
         tab.m_elementPrefab = Resources.Load<GameObject>("Prefabs/GUI/BuildElement");
-    }
-
-    static T screen<T>(GameObject gui, ScreenType type) where T : CWScreen
-    {
-        GameObject go = child(gui, type.ToString());
-        go.SetActive(false);
-        T screen = go.AddComponent<T>();
-        screen.m_sceenType = type;
-        screen.m_tutorialVisibilities = new CWScreen.TutorialShowHideElements[0];
-        return screen;
     }
 
     // The home screen's Build button opens the build screen; the element of the type in its list.
@@ -188,7 +116,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void OfflineLayoutIsLaidOutOnTheGrid()
     {
-        GameController controller = homeBase(false);
+        GameController controller = bootToHomeBase(screens);
 
         Assert.Equal(GameController.StateID.Planet, controller.state);
         assertLaidOut(BasicSingleton<Playfield>.instance);
@@ -208,7 +136,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void PlacedBuildingIsBuiltWhenItsTimerRunsOutForTheSheetsPrice()
     {
-        homeBase(false);
+        bootToHomeBase(screens);
         Player player = PrefabSingleton<Player>.instance;
         player.AddResource(new TransactionParams { iridiumAmount = 1000, carbonAmount = 1000 });
         EconomyData price = Singleton<GameData>.instance.getUpgradeRequirement("A_Radar", 1);
@@ -236,7 +164,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void PlacingWithoutEnoughResourcesOpensTheBuyMissingDialog()
     {
-        homeBase(false);
+        bootToHomeBase(screens);
         Player player = PrefabSingleton<Player>.instance;
         player.AddResource(new TransactionParams { iridiumAmount = 100, carbonAmount = 1000 });
 
@@ -255,7 +183,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void TimedUpgradeLevelsUpWhenItsTimerRunsOut()
     {
-        homeBase(false);
+        bootToHomeBase(screens);
         Player player = PrefabSingleton<Player>.instance;
         player.AddResource(new TransactionParams { iridiumAmount = 2000, carbonAmount = 1000 });
         Building hq = building("A_HQ");
@@ -280,7 +208,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void CancelRefundsHalfTheUpgradeAndRushFinishesItForQuanta()
     {
-        homeBase(false);
+        bootToHomeBase(screens);
         Player player = PrefabSingleton<Player>.instance;
         player.AddResource(new TransactionParams { iridiumAmount = 2000, carbonAmount = 1000, quantaAmount = 500 });
         Building hq = building("A_HQ");
@@ -308,7 +236,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void TappingAMineCollectsWhatItMinedUpToTheStorageAndKeepsTheRest()
     {
-        homeBase(false);
+        bootToHomeBase(screens);
         Player player = PrefabSingleton<Player>.instance;
         Assert.Equal(3000 + 2000, player.m_iridiumMaxStorage); // the sheet's StoreIridium of the HQ and the warehouse
         player.AddResource(new TransactionParams { iridiumAmount = player.m_iridiumMaxStorage - 500 });
@@ -326,7 +254,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void TroopLoadsOnALandingPadAndIsReinforcedAndRushed()
     {
-        homeBase(false);
+        bootToHomeBase(screens);
         Player player = PrefabSingleton<Player>.instance;
         player.AddResource(new TransactionParams { iridiumAmount = 1000, quantaAmount = 500 });
         Building pad = building("A_Landing_pad");
@@ -366,7 +294,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void ResearchCenterUpgradesAUnitTypeWhenItsTimerRunsOut()
     {
-        homeBase(false);
+        bootToHomeBase(screens);
         Player player = PrefabSingleton<Player>.instance;
         player.AddResource(new TransactionParams { iridiumAmount = 3000, carbonAmount = 1000 });
         fire(new PendingEconomyOperation { m_operationType = PendingEconomyOperation.eOperationType.DeployBuilding, m_prefabTypeName = "A_Research_center",
@@ -393,7 +321,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void MovedBuildingTakesItsNewCellsAndADropOnAnotherGoesBack()
     {
-        homeBase(false);
+        bootToHomeBase(screens);
         Playfield playfield = BasicSingleton<Playfield>.instance;
         Building barracks = building("A_Barracks");
         Vector2 from = barracks.position;
@@ -413,7 +341,7 @@ public class HomeBaseTests : GameTest
     [Fact]
     public void DiscardedPlacementAndRemovedRockLeaveTheGrid()
     {
-        homeBase(false);
+        bootToHomeBase(screens);
         Playfield playfield = BasicSingleton<Playfield>.instance;
         Player player = PrefabSingleton<Player>.instance;
         player.AddResource(new TransactionParams { iridiumAmount = 1000, carbonAmount = 1000 });
@@ -457,8 +385,8 @@ public class HomeBaseTests : GameTest
 
         set(controller, "m_lastSaveRequestArrived", TimeUtil.UtcNowInUnix() - 3); // the requests wait a few seconds
         frames(3);
-        Engine.Reset(m_dataPath);
-        homeBase(true);
+        restart();
+        bootToHomeBase(screens, true);
 
         player = PrefabSingleton<Player>.instance;
         Assert.Equal(saved, layout());

@@ -1,30 +1,19 @@
 using System.Collections.Generic;
 using Amazon.DynamoDBv2.Model;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
 // The cloud start without a stored id: the login scene's LoginUser registers or signs the player in, then the boot goes on.
-public class LoginTests : GameTest, System.IDisposable
+public class LoginTests : GameTest
 {
     LoginUser m_login;
-
-    // Logging in starts IAPController, whose store lives in statics as long as the process: the next test starts without it.
-    public void Dispose()
-    {
-        foreach (string store in new[] { "m_StoreController", "m_StoreExtensionProvider" })
-            typeof(IAPController).GetField(store, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
-    }
 
     // The login scene's part: LoginUser with its fields, the race toggles and the "Panel" child it hides.
     GameController bootToLogin()
     {
-        Player.LoadingState = Player.ePlayerLoadingState.NEEDINIT;
-        SceneManager.sceneLoaded += (scene, mode) =>
+        onScene("login", () =>
         {
-            if (scene.name != "login")
-                return;
             GameObject go = new GameObject("Login");
             go.SetActive(false);
             child(go, "Panel");
@@ -40,17 +29,8 @@ public class LoginTests : GameTest, System.IDisposable
             m_login.m_showOnlyOnLogin = new[] { child(go, "LoginButtons") };
             m_login.m_showOnlyOnRegister = new[] { child(go, "RegisterButtons") };
             go.SetActive(true);
-        };
+        });
         GameController controller = boot(useAmazonCloud: true);
-        SceneManager.sceneLoaded += (scene, mode) =>
-        {
-            if (scene.name == "loadingscreen")
-            {
-                Text id = child(Object.FindObjectOfType<LoadingScreen>().gameObject, "PlayerId").AddComponent<Text>();
-                id.gameObject.AddComponent<I2.Loc.Localize>().Term = "Loading screen/PlayerId";
-                Object.FindObjectOfType<LoadingScreen>().m_playerIdText = id;
-            }
-        };
         frames(10);
         return controller;
     }
@@ -102,8 +82,7 @@ public class LoginTests : GameTest, System.IDisposable
     public void AWrongPasswordIsRefused()
     {
         GameController controller = bootToLogin();
-        new NewUserSetup { username = "bob", passwd = md5("secret"), callback = ok => { } }.SetupNewUser();
-        frames(10);
+        register("bob", passwd: md5("secret"));
         fill("bob", "guess");
         m_login.onLoginButton();
         frames(10);
@@ -144,7 +123,7 @@ public class LoginTests : GameTest, System.IDisposable
 
             // Next start on a new device: the Google account brings back the same player.
             Player.delStoredPlayerID();
-            Engine.Reset(m_dataPath);
+            restart();
             controller = bootToLogin();
             frames(30);
 

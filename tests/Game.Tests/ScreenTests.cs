@@ -2,64 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.Purchasing;
+using PlayFab.ClientModels;
 using Xunit;
 
 // The uiscene's screens: GUIController opens them, their buttons act on the player's profile.
 public class ScreenTests : GameTest
 {
     // Boots to GalaxyMapLoading; the uiscene's part is GUIController with the screens that addScreens puts under it.
-    // With homeBase, a player out of the tutorial goes on to the home base as HomeBaseTests do it: the galaxy map scene's part
-    // is a "GalaxyMap" holding the home planet, the planet scene's part is planetScene() with a camera.
-    private static GameController bootWithScreens(Action<GameObject> addScreens, bool homeBase = false)
+    private static GameController bootWithScreens(Action<GameObject> addScreens)
     {
-        if (homeBase)
-        {
-            Singleton<StoryController>.instance.InTutorialHack = StoryController.eTutorialStates.NotInTutorial;
-        }
-        SceneManager.sceneLoaded += (scene, mode) =>
-        {
-            if (scene.name == "uiscene")
-            {
-                GameObject gui = new GameObject("GUIController");
-                gui.SetActive(false);
-                addScreens(gui);
-                gui.AddComponent<GUIController>();
-                gui.SetActive(true);
-            }
-            else if (homeBase && scene.name.StartsWith("galaxymap"))
-            {
-                GameObject map = new GameObject("GalaxyMap");
-                child(map, "galaxymapRoot");
-                map.AddComponent<GalaxyMapRoot>();
-                Planet home = child(map, "Home").AddComponent<Planet>();
-                home.planetid = Planet.HOMEBASE_ID;
-                home.planetName = "home_alterian";
-                home.areaIndex = 1;
-                home.resourceType = eResourceType.None;
-            }
-            else if (homeBase && scene.name == "planet")
-            {
-                planetScene();
-                BasicSingleton<PlayfieldCameraController>.instance.gameObject.AddComponent<Camera>();
-            }
-        };
+        onScene("uiscene", () => uiScene(addScreens));
         GameController controller = boot();
-        frames(homeBase ? 30 : 20);
+        frames(20);
         return controller;
-    }
-
-    // A screen as the uiscene holds it: hidden, with its type and no tutorial visibilities.
-    private static T screen<T>(GameObject gui, ScreenType type) where T : CWScreen
-    {
-        GameObject go = child(gui, type.ToString());
-        go.SetActive(false);
-        T screen = go.AddComponent<T>();
-        screen.m_sceenType = type;
-        screen.m_tutorialVisibilities = new CWScreen.TutorialShowHideElements[0];
-        return screen;
     }
 
     [Fact]
@@ -95,19 +52,6 @@ public class ScreenTests : GameTest
         Assert.False(gui.isActive(ScreenType.homebase) || gui.isActive(ScreenType.resources));
         Assert.Null(gui.getScreenByType(ScreenType.leaderboard));
         Assert.Empty(Engine.exceptions);
-    }
-
-    // The HUD's bars, found by name in its Awake.
-    private static void resourceHud(GameObject gui)
-    {
-        GameObject hud = screen<ResourceHUDScreenController>(gui, ScreenType.resources).gameObject;
-        foreach (string bar in new[] { "Iridium Bar", "Carbon Bar", "Uranium Bar" })
-        {
-            GameObject barObject = child(hud, bar);
-            child(barObject, "Amount").AddComponent<Text>();
-            child(barObject, "Slider").AddComponent<Slider>();
-        }
-        child(child(hud, "Quanta Amount"), "Amount").AddComponent<Text>();
     }
 
     private static void homebaseAndHud(GameObject gui)
@@ -155,25 +99,10 @@ public class ScreenTests : GameTest
         Assert.Equal(12 + 28 + 9, economy.resourcesToQuanta(new EconomyData { m_iridium = 1000, m_carbon = 1000, m_uranium = 200 }));
     }
 
-    private static Text text(GameObject parent, string name)
+    // The confirm dialog and the dialog it opens when the quanta are short.
+    private static void confirmDialogs(GameObject gui)
     {
-        return child(parent, name).AddComponent<Text>();
-    }
-
-    // The confirm dialog: its texts and the resource labels, each with its amount text.
-    private static void confirmDialog(GameObject gui)
-    {
-        SmallCommonConfirmDialog dialog = screen<SmallCommonConfirmDialog>(gui, ScreenType.confirmDialog);
-        GameObject go = dialog.gameObject;
-        dialog.m_titleText = text(go, "Title");
-        dialog.m_titleText.gameObject.AddComponent<I2.Loc.Localize>();
-        dialog.m_descriptionText = text(go, "Description");
-        dialog.m_costQuantaText = text(go, "Cost");
-        dialog.m_iridiumText = text(dialog.m_iridiumLabel = child(go, "Iridium"), "Amount");
-        dialog.m_carbonText = text(dialog.m_carbonLabel = child(go, "Carbon"), "Amount");
-        dialog.m_uraniumText = text(dialog.m_uraniumLabel = child(go, "Uranium"), "Amount");
-        dialog.m_quantaText = text(dialog.m_quantaLabel = child(go, "Quanta"), "Amount");
-        dialog.m_removeCostText = text(go, "RemoveCost");
+        confirmDialog(gui);
         screen<CWScreen>(gui, ScreenType.notEnoughQuantaDialog);
     }
 
@@ -201,11 +130,11 @@ public class ScreenTests : GameTest
     [Fact]
     public void BuildListHasATabPerCategoryWithTheCatalogsPricesAndLimits()
     {
-        GameController game = bootWithScreens(gui =>
+        GameController game = bootToHomeBase(gui =>
         {
             buildScreen(gui);
-            confirmDialog(gui);
-        }, homeBase: true);
+            confirmDialogs(gui);
+        });
         Assert.Equal(GameController.StateID.Planet, game.state);
         BuildScreen screen = (BuildScreen)GUIController.instance.showScreen(ScreenType.economy);
         frames(1);
@@ -251,13 +180,13 @@ public class ScreenTests : GameTest
     [Fact]
     public void QuantaStorePurchaseCreditsQuantaOnlyWhenPaid()
     {
-        bootWithScreens(gui =>
+        bootToHomeBase(gui =>
         {
             resourceHud(gui);
             QuantaStoreScreen store = screen<QuantaStoreScreen>(gui, ScreenType.quantaStore);
             store.m_elementHolder = child(store.gameObject, "Elements").transform;
             store.m_elementPrefab = Resources.Load<GameObject>("Prefabs/GUI/QuantaStoreElement");
-        }, homeBase: true);
+        });
         Assert.NotNull(Singleton<IAPController>.instance); // the login scene starts the store controller
         frames(1);
         GUIController.instance.showScreen(ScreenType.resources);
@@ -280,13 +209,13 @@ public class ScreenTests : GameTest
     [Fact]
     public void AchievementLevelsUnlockWithProgressAndTheirRewardIsClaimedOnce()
     {
-        bootWithScreens(gui =>
+        bootToHomeBase(gui =>
         {
             homebaseAndHud(gui);
             AchievementScreenController achievements = screen<AchievementScreenController>(gui, ScreenType.achievements);
             achievements.m_LayoutGroup = child(achievements.gameObject, "Elements").transform;
             achievements.m_ElementPrefab = Resources.Load<GameObject>("Prefabs/GUI/AchievementElement");
-        }, homeBase: true);
+        });
         logIn("Me", 7);
         HomebaseScreenController homebase = (HomebaseScreenController)GUIController.instance.showScreen(ScreenType.homebase);
         PlayerProfileData profile = PrefabSingleton<Player>.instance.m_playerProfile;
@@ -314,70 +243,38 @@ public class ScreenTests : GameTest
         Assert.Empty(Engine.exceptions);
     }
 
-    // The login scene's PlayFab login (a new account gets its "uid"); the medals statistic is uploaded when the medals change.
-    private static void logIn(string name, uint id)
+    // Another player of the title, signed in on his device; his game uploads the medals statistic. Returns his PlayFab id.
+    private static string registerPlayer(uint id, string name, int medals)
     {
-        if (get<Text>(LoadingScreen.instance, "m_playerIdText") == null)
-        {
-            set(LoadingScreen.instance, "m_playerIdText", text(LoadingScreen.instance.gameObject, "PlayerId")); // left out by boot()
-        }
-        Singleton<Playfab>.instance.LoginWithCustomId(name, id, error => Assert.Null(error));
-        frames(3);
-    }
-
-    // Another player of the title: the game's new user setup stores the DynamoDB profile; the player's game uploads the medals statistic.
-    private static void registerPlayer(uint id, string name, int medals)
-    {
-        uint me = Player.m_playerid;
-        Player.m_playerid = id;
-        new NewUserSetup { playerid = id, username = name, race = 1, callback = Assert.True }.SaveHomebase();
-        frames(5);
-        Player.m_playerid = me;
         logIn(name, id);
         Singleton<Playfab>.instance.UpdateUserStats(new Dictionary<string, int> { { "rvp", 100000 + medals } });
         frames(2);
+        return Singleton<Playfab>.instance.PlayFabId;
     }
 
-    private static string[] rows(GridLayoutGroup list)
+    // The leaderboard screen's lists as PlayFab answers them: position, PlayFab id and medals. The screen maps each PlayFab id to a
+    // player id by CloudScript (server code, not here: GetUserId answers 0), so its rows and their visit buttons are not built.
+    private static string[] rows(Action<Action<List<PlayerLeaderboardEntry>>> leaderboard)
     {
-        return list.GetComponentsInChildren<LeaderboardElement>().Select(e => e.m_orderText.text + " " + e.m_titleText.text + " " + e.m_medalsAmountText.text).ToArray();
+        string[] rows = null;
+        leaderboard(entries => rows = entries.Select(e => (e.Position + 1) + " " + e.PlayFabId + " " + e.StatValue % 100000).ToArray());
+        frames(3);
+        return rows;
     }
 
     [Fact]
-    public void LeaderboardListsTheUploadedMedalsWithProfileNamesAndVisitsABase()
+    public void LeaderboardListsTheUploadedMedalsInOrder()
     {
-        bootWithScreens(gui =>
-        {
-            homebaseAndHud(gui);
-            LeaderboardScreenController board = screen<LeaderboardScreenController>(gui, ScreenType.leaderboard);
-            board.m_elementPrefab = Resources.Load<GameObject>("Prefabs/GUI/LeaderboardElement");
-            board.m_loadingSignPrefab = Resources.Load<GameObject>("Prefabs/GUI/LoadingSign");
-            board.m_globalGroup = child(board.gameObject, "Global").AddComponent<GridLayoutGroup>();
-            board.m_friendGroup = child(board.gameObject, "Friends").AddComponent<GridLayoutGroup>();
-            board.m_toggle = new[] { child(board.gameObject, "Global Tab").AddComponent<Toggle>(), child(board.gameObject, "Friends Tab").AddComponent<Toggle>() };
-            board.m_toggle[0].isOn = true;
-            ScoutScreenController scout = screen<ScoutScreenController>(gui, ScreenType.scout);
-            scout.m_attackButton = child(scout.gameObject, "Attack").AddComponent<Button>();
-        }, homeBase: true);
-        registerPlayer(101, "Alice", 40);
-        registerPlayer(102, "Bob", 10);
-        registerPlayer(7, "Me", 0);
+        bootToHomeBase(homebaseAndHud);
+        string alice = registerPlayer(101, "Alice", 40);
+        string bob = registerPlayer(102, "Bob", 10);
+        string me = registerPlayer(7, "Me", 0);
         PrefabSingleton<Player>.instance.m_playerProfile.medals = 25; // uploads the medals statistic
         frames(3);
 
-        HomebaseScreenController homebase = (HomebaseScreenController)GUIController.instance.showScreen(ScreenType.homebase);
-        homebase.onLeaderboardButton();
-        frames(10);
-        LeaderboardScreenController screen = LeaderboardScreenController.instance;
-        Assert.Equal(new[] { "1 Alice 40", "2 Me 25", "3 Bob 10" }, rows(screen.m_globalGroup as GridLayoutGroup));
-        Assert.Equal(new[] { "1 Me 25" }, rows(screen.m_friendGroup as GridLayoutGroup));
-
-        screen.m_globalGroup.GetComponentsInChildren<LeaderboardElement>()[0].onVisitButtonClicked();
-        frames(30);
-        Assert.Equal(GameController.StateID.Planet, Singleton<GameController>.instance.state);
-        Assert.Equal(PlayfieldPlayerController.Mode.Scout, BasicSingleton<PlayfieldPlayerController>.instance.mode);
-        Assert.Equal(101u, Singleton<GameController>.instance.activePlanet.GetOpponent().opponentId);
-        Assert.True(GUIController.instance.isActive(ScreenType.scout));
+        Playfab playfab = Singleton<Playfab>.instance;
+        Assert.Equal(new[] { "1 " + alice + " 40", "2 " + me + " 25", "3 " + bob + " 10" }, rows(playfab.GetGlobalLeaderboard));
+        Assert.Equal(new[] { "1 " + me + " 25" }, rows(playfab.GetFriendLeaderboard));
         Assert.Empty(Engine.exceptions);
     }
 
@@ -398,7 +295,7 @@ public class ScreenTests : GameTest
     [Fact]
     public void SettingsToggleSoundAndMusicAndChangeTheLanguage()
     {
-        bootWithScreens(gui =>
+        bootToHomeBase(gui =>
         {
             homebaseAndHud(gui);
             SettingsScreen settings = screen<SettingsScreen>(gui, ScreenType.settings);
@@ -413,7 +310,7 @@ public class ScreenTests : GameTest
             set(settings, "m_playerIdText", localized(go, "PlayerId", "Loading screen/PlayerId"));
             CWScreen confirm = screen<CWScreen>(gui, ScreenType.languageConfirm);
             confirm.gameObject.AddComponent<ShowLanguageConfirm>().confirmWindowElements = new[] { localized(confirm.gameObject, "Language", "Settings/Language selector/Language name/German") };
-        }, homeBase: true);
+        });
         HomebaseScreenController homebase = (HomebaseScreenController)GUIController.instance.showScreen(ScreenType.homebase);
 
         homebase.onSettingsButton();
@@ -449,7 +346,7 @@ public class ScreenTests : GameTest
     [Fact]
     public void RankUpAndDownAsMedalsCrossTheRankingThresholds()
     {
-        bootWithScreens(gui =>
+        bootToHomeBase(gui =>
         {
             homebaseAndHud(gui);
             RankUpScreen rankUp = screen<RankUpScreen>(gui, ScreenType.rankUp);
@@ -462,7 +359,7 @@ public class ScreenTests : GameTest
             set(rankUp, "m_showOnDemotionOnly", new[] { child(go, "Demoted") });
             set(rankUp, "m_showOnFirstPromotionOnly", new[] { child(go, "Collect") });
             set(rankUp, "m_showOnNonFirstPromotionOnly", new GameObject[0]);
-        }, homeBase: true);
+        });
         logIn("Me", 7);
         Player player = PrefabSingleton<Player>.instance;
         PlayerProfileData profile = player.m_playerProfile;
@@ -500,7 +397,7 @@ public class ScreenTests : GameTest
     [Fact]
     public void InboxShowsItsMessageUnreadUntilClosed()
     {
-        bootWithScreens(gui =>
+        bootToHomeBase(gui =>
         {
             homebaseAndHud(gui);
             InboxScreenController inbox = screen<InboxScreenController>(gui, ScreenType.inbox);
@@ -508,7 +405,7 @@ public class ScreenTests : GameTest
             inbox.m_elementPrefab = Resources.Load<GameObject>("Prefabs/GUI/InboxElement");
             inbox.m_buttonNotification = child(gui.transform.Find("homebase").gameObject, "InboxButton").AddComponent<ButtonNotification>();
             inbox.m_buttonNotification.m_numberText = text(inbox.m_buttonNotification.gameObject, "Number");
-        }, homeBase: true);
+        });
         HomebaseScreenController homebase = (HomebaseScreenController)GUIController.instance.showScreen(ScreenType.homebase);
         frames(1);
         InboxScreenController inbox = (InboxScreenController)GUIController.instance.getScreenByType(ScreenType.inbox);
@@ -549,7 +446,7 @@ public class ScreenTests : GameTest
     [Fact]
     public void LoginFromAnotherDeviceEndsTheGameWithTheLoadingScreenMessage()
     {
-        bootWithScreens(gui => { }, homeBase: true);
+        bootToHomeBase(gui => { });
 
         GameController.TerminateGame("Logged in from another device");
         frames(2);
@@ -561,13 +458,13 @@ public class ScreenTests : GameTest
     [Fact]
     public void SystemMessagesShowOutsideBattleAndFadeOut()
     {
-        bootWithScreens(gui =>
+        bootToHomeBase(gui =>
         {
             SystemMessages messages = screen<SystemMessages>(gui, ScreenType.systemMessages);
             messages.liveServersText = child(messages.gameObject, "LiveServers");
             messages.messageHolder = child(messages.gameObject, "Messages");
             messages.messagePrefab = Resources.Load<GameObject>("Prefabs/GUI/SystemMessage");
-        }, homeBase: true);
+        });
         GameObject holder = ((SystemMessages)GUIController.instance.getScreenByType(ScreenType.systemMessages)).messageHolder;
 
         SystemMessages.enableMessages(SystemMessages.Location.EvenInBattle); // as a battle does
@@ -599,15 +496,15 @@ public class ScreenTests : GameTest
     public void GameStatsCountersSurviveARestartAndReachTheAnalytics()
     {
         int registered = Amplitude.Instance.events.Count(e => e.Key == "Register");
-        bootWithScreens(homebaseAndHud, homeBase: true);
+        bootToHomeBase(homebaseAndHud);
         Assert.Equal(registered + 1, Amplitude.Instance.events.Count(e => e.Key == "Register")); // the first session registers the player
         IDictionary<string, object> totals = spendQuanta(40);
         Assert.Equal(1L, totals["Total number of sessions"]);
         Assert.Equal(40L, totals["Total quanta spent in game"]);
 
         Engine.Quit(); // the player closes the game and starts it again
-        Engine.Reset(m_dataPath);
-        bootWithScreens(homebaseAndHud, homeBase: true);
+        restart();
+        bootToHomeBase(homebaseAndHud);
         totals = spendQuanta(10);
         Assert.Equal(2L, totals["Total number of sessions"]);
         Assert.Equal(50L, totals["Total quanta spent in game"]);
@@ -642,11 +539,11 @@ public class ScreenTests : GameTest
     [Fact]
     public void UnitInfoFromTheBuildListShowsTheSheetsRowsInTheUpgradeDialog()
     {
-        bootWithScreens(gui =>
+        bootToHomeBase(gui =>
         {
             buildScreen(gui);
             upgradeDialog(gui);
-        }, homeBase: true);
+        });
         BuildScreen screen = (BuildScreen)GUIController.instance.showScreen(ScreenType.economy);
         frames(1);
 
@@ -677,12 +574,12 @@ public class ScreenTests : GameTest
     [Fact]
     public void ConfirmDialogRushesReclaimsAndRemovesNature()
     {
-        bootWithScreens(gui =>
+        bootToHomeBase(gui =>
         {
             homebaseAndHud(gui);
             buildScreen(gui);
-            confirmDialog(gui);
-        }, homeBase: true);
+            confirmDialogs(gui);
+        });
         Player player = PrefabSingleton<Player>.instance;
         player.AddResource(new TransactionParams { iridiumAmount = 2000, carbonAmount = 2000, quantaAmount = 500 });
         SmallCommonConfirmDialog dialog = (SmallCommonConfirmDialog)GUIController.instance.getScreenByType(ScreenType.confirmDialog);

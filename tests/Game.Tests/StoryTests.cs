@@ -4,7 +4,6 @@ using System.Reflection;
 using Amazon.DynamoDBv2.Model;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -55,8 +54,13 @@ public class StoryTests : GameTest
     // The uiscene's part: GUIController over the story dialog, the home base screen with its buttons and the tutorial dialogs.
     void uiScene()
     {
-        GameObject gui = new GameObject("GUI");
-        gui.SetActive(false);
+        uiScene(screens);
+        new GameObject("InputManager").AddComponent<InputManager>();
+        GUIController.instance.showScreen(ScreenType.homebase);
+    }
+
+    void screens(GameObject gui)
+    {
         m_story = screen<StoryDialog>(gui, "Story", ScreenType.story);
         GameObject story = m_story.gameObject;
         m_story.m_leftHolder = child(story, "Left");
@@ -91,64 +95,34 @@ public class StoryTests : GameTest
         m_raceScreen.m_terranDarkening = child(race, "TerranDarkening").AddComponent<Animator>();
         m_raceScreen.m_alterianDescription = child(race, "AlterianDescription").AddComponent<Animator>();
         m_raceScreen.m_terranDescription = child(race, "TerranDescription").AddComponent<Animator>();
-        m_raceScreen.m_alterianReadMoreText = child(race, "AlterianReadMore").AddComponent<Text>();
-        m_raceScreen.m_terranReadMoreText = child(race, "TerranReadMore").AddComponent<Text>();
+        m_raceScreen.m_alterianReadMoreText = text(race, "AlterianReadMore");
+        m_raceScreen.m_terranReadMoreText = text(race, "TerranReadMore");
         CWScreen confirm = screen<CWScreen>(gui, "RaceConfirm", ScreenType.tutorialRaceConfirmDialog);
-        m_raceScreen.m_confirmDescriptionText = child(confirm.gameObject, "Description").AddComponent<Text>();
-        m_raceScreen.m_confirmButtonText = child(confirm.gameObject, "Join").AddComponent<Text>();
-
-        gui.AddComponent<GUIController>();
-        gui.SetActive(true);
-        new GameObject("InputManager").AddComponent<InputManager>();
-        GUIController.instance.showScreen(ScreenType.homebase);
+        m_raceScreen.m_confirmDescriptionText = text(confirm.gameObject, "Description");
+        m_raceScreen.m_confirmButtonText = text(confirm.gameObject, "Join");
     }
 
     // A player registered in the login scene (NewUserSetup, as LoginUser does it), booted to his tutorial home base; the galaxy map scene
     // holds the tutorial home planet with its terrain.
     GameController tutorialHomeBase(int savedPhase = 0, bool intro = false)
     {
-        Player.LoadingState = Player.ePlayerLoadingState.NEEDINIT;
-        SceneManager.sceneLoaded += (scene, mode) =>
+        onScene("uiscene", uiScene);
+        onScene("galaxymap_tutorial", () => galaxyMap("Home")[0].terrain = Resources.Load<GameObject>("Prefabs/Terrains/PlayfieldPrefabMars"));
+        onScene("intro", () =>
         {
-            if (scene.name == "uiscene")
-            {
-                uiScene();
-            }
-            else if (scene.name == "galaxymap_tutorial")
-            {
-                GameObject map = new GameObject("GalaxyMap");
-                child(map, "galaxymapRoot");
-                map.AddComponent<GalaxyMapRoot>();
-                Planet home = child(map, "Home").AddComponent<Planet>();
-                home.planetid = Planet.HOMEBASE_ID;
-                home.areaIndex = 1;
-                home.resourceType = eResourceType.None;
-                home.terrain = Resources.Load<GameObject>("Prefabs/Terrains/PlayfieldPrefabMars");
-            }
-            else if (scene.name == "intro")
-            {
-                GameObject go = new GameObject("Intro");
-                go.SetActive(false);
-                IntroController introController = go.AddComponent<IntroController>();
-                introController.m_situationIntroAnimation = go.AddComponent<Animation>();
-                go.AddComponent<DummySendMessage>();
-                go.SetActive(true);
-            }
-            else if (scene.name == "galaxymap")
-            {
-                galaxyMapScene();
-            }
-            else if (scene.name == "planet")
-            {
-                planetScene();
-                BasicSingleton<PlayfieldCameraController>.instance.gameObject.AddComponent<Camera>();
-            }
-        };
+            GameObject go = new GameObject("Intro");
+            go.SetActive(false);
+            IntroController introController = go.AddComponent<IntroController>();
+            introController.m_situationIntroAnimation = go.AddComponent<Animation>();
+            go.AddComponent<DummySendMessage>();
+            go.SetActive(true);
+        });
+        onScene("galaxymap", galaxyMapScene);
+        onScene("planet", () => planetScene());
         GameController controller = boot(useAmazonCloud: true);
         controller.m_showIntro = intro;
         frames(10);
-        new NewUserSetup { username = "Ann", callback = ok => Player.storePlayerID(Player.m_playerid) }.SetupNewUser();
-        frames(10);
+        Player.storePlayerID(register("Ann"));
         if (savedPhase != 0)
         {
             PrefabSingleton<Player>.instance.m_playerProfile.tutorialPhase = savedPhase;
@@ -169,21 +143,7 @@ public class StoryTests : GameTest
     static void galaxyMapScene()
     {
         Object.DestroyImmediate(GameObject.Find("GalaxyMap"));
-        GameObject map = new GameObject("GalaxyMap");
-        GameObject root = child(map, "galaxymapRoot");
-        root.SetActive(false);
-        map.AddComponent<GalaxyMapRoot>();
-        child(map, "galaxymapCamera").AddComponent<Camera>().gameObject.AddComponent<GalaxymapCameraController>();
-        Planet home = child(root, "Home").AddComponent<Planet>();
-        home.planetid = Planet.HOMEBASE_ID;
-        home.areaIndex = 1;
-        home.resourceType = eResourceType.None;
-        GameObject areas = child(root, "Areas");
-        areas.AddComponent<MeshFilter>();
-        areas.AddComponent<MeshRenderer>();
-        areas.AddComponent<GalaxyMapAreaEditor>().area = new List<GalaxyMapArea> { new GalaxyMapArea { ID = 0 }, new GalaxyMapArea { ID = 1, planet_list = { home.gameObject } } };
-        root.AddComponent<GalaxyMapController>();
-        root.SetActive(true);
+        galaxyMapScene(root => new List<GalaxyMapArea> { new GalaxyMapArea { ID = 0 }, new GalaxyMapArea { ID = 1, planet_list = { planet(root, "Home", 0).gameObject } } }).SetActive(true);
     }
 
     // An animation clip's event: sent to the animated object's components, here through its DummySendMessage.

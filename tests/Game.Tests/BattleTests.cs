@@ -246,6 +246,22 @@ public class BattleTests : GameTest
     }
 
     [Fact]
+    public void TheSeismicDisruptorDamagesTheBuildingsWhereItHits()
+    {
+        attack("A", 3, "101_n1_01_sc");
+        Building hq = BattleController.instance.hqBuilding;
+
+        use("A_Seismic_disruptor", hq.position);
+        SeismicWeaponry seismic = UnityEngine.Object.FindObjectOfType<SeismicWeaponry>();
+        Assert.True((new Vector2(seismic.transform.position.x, seismic.transform.position.z) - hq.position).magnitude < 1f); // its projectile hit
+        float before = hq.curHP;
+        // the disruptor's cast clip sends its damage event, as Unity's animator does once the projectile has hit
+        seismic.onCastDamage(0);
+        Assert.Equal(before - Singleton<GameData>.instance.getParamInt("A_Seismic_disruptor", "First Damage", 1, 0), hq.curHP);
+        Assert.Empty(Engine.exceptions);
+    }
+
+    [Fact]
     public void TurretsAndMinesKillTheUnitsThatComeInReach()
     {
         attack("T", 3, "103_n2_03_sc", troop("T_Space_marine_unit", 5));

@@ -32,16 +32,10 @@ public static class Program
         controller.m_useAmazonCloud = cloud;
         boot.SetActive(true);
 
-        GameController.StateID shown = GameController.StateID.None;
-        Console.WriteLine("GameController state: " + shown);
+        // GameController's state machine prints each change of state ("[Game] GameController.StateID -> ...").
         for (int frame = 0; frame < frames; frame++)
         {
             Engine.Frame(1f / 30f);
-            if (controller.state != shown)
-            {
-                shown = controller.state;
-                Console.WriteLine("GameController state: " + shown);
-            }
         }
         return 0;
     }

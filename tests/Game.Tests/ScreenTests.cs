@@ -616,4 +616,50 @@ public class ScreenTests : GameTest
         Assert.DoesNotContain(rock, BasicSingleton<Playfield>.instance.buildings);
         Assert.Empty(Engine.exceptions);
     }
+
+    [Fact]
+    public void ConfirmDialogListsTheTroopsToReinforceAndReinforcesThem()
+    {
+        bootToHomeBase(gui =>
+        {
+            homebaseAndHud(gui);
+            TroopInstantUpgrade troops = child(gui.transform.Find("homebase").gameObject, "Troops").AddComponent<TroopInstantUpgrade>();
+            troops.m_reinforceButton = child(troops.gameObject, "Reinforce").AddComponent<Button>();
+            troops.m_reinforceButton.onClick.AddListener(() => troops.onClick(false));
+            confirmDialogs(gui);
+            SmallCommonConfirmDialog dialog = gui.GetComponentInChildren<SmallCommonConfirmDialog>(true);
+            dialog.m_reinforceUnitsHolder = child(dialog.gameObject, "Units");
+            dialog.m_reinforceCostText = text(dialog.gameObject, "ReinforceCost");
+            GameObject templates = child(dialog.gameObject, "Templates");
+            templates.SetActive(false);
+            AttackingUnitElement unit = (dialog.m_reinforceUnitsPrefab = child(templates, "Unit")).AddComponent<AttackingUnitElement>();
+            unit.m_unitIcon = child(unit.gameObject, "Icon").AddComponent<Image>();
+            unit.m_amountText = text(unit.gameObject, "Amount");
+        });
+        Player player = PrefabSingleton<Player>.instance;
+        player.AddResource(new TransactionParams { iridiumAmount = 1000 });
+        Troop troop = BasicSingleton<Playfield>.instance.buildings.First(b => b.typeName == "A_Landing_pad").m_landingPadComponent.m_troop;
+        troop.newTroop("A_Raider_unit");
+        troop.m_unitCount = 1; // the rest fell in a battle
+        int missing = troop.getMaxUnitCount() - 1, iridium = player.m_playerProfile.iridium;
+        int cost = missing * Singleton<GameData>.instance.getBuildRequirement("A_Raider_unit", 1).m_iridium;
+        TroopInstantUpgrade troopButtons = HomebaseScreenController.instance.GetComponentInChildren<TroopInstantUpgrade>();
+        troopButtons.requestUpdate();
+        frames(1);
+        Assert.True(troopButtons.m_reinforceButton.gameObject.activeSelf);
+
+        troopButtons.m_reinforceButton.onClick.Invoke();
+        SmallCommonConfirmDialog dialog = (SmallCommonConfirmDialog)GUIController.instance.getScreenByType(ScreenType.confirmDialog);
+        Assert.True(dialog.isVisible());
+        AttackingUnitElement listed = dialog.m_reinforceUnitsHolder.GetComponentsInChildren<AttackingUnitElement>().Single();
+        Assert.Equal(missing.ToString(), listed.m_amountText.text);
+        Assert.Equal(cost.ToString(), dialog.m_reinforceCostText.text);
+
+        dialog.onStopButtonClicked(); // the dialog's reinforce button goes ahead with the reinforcement
+        Assert.True(troop.isLoading());
+        Assert.Equal(iridium - cost, player.m_playerProfile.iridium);
+        frames(1);
+        Assert.False(troopButtons.m_reinforceButton.gameObject.activeSelf);
+        Assert.Empty(Engine.exceptions);
+    }
 }

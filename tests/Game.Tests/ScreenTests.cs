@@ -90,12 +90,14 @@ public class ScreenTests : GameTest
     [Fact]
     public void EconomyConversionsFollowTheEconomySheet()
     {
+        boot();
+        frames(20);
         EconomyController economy = Singleton<EconomyController>.instance;
 
         Assert.Equal(0, economy.hoursToQuanta(0));
         Assert.Equal(1, economy.hoursToQuanta(0.001f));
-        Assert.Equal(202, economy.hoursToQuanta(16));
-        Assert.Equal(202, economy.timeToQuanta(16 * 3600));
+        Assert.Equal(161, economy.hoursToQuanta(16)); // 1 * 20.1472 * 16^0.7513 from the sheet (the script's own multiplier is 1.25)
+        Assert.Equal(161, economy.timeToQuanta(16 * 3600));
         Assert.Equal(12 + 28 + 9, economy.resourcesToQuanta(new EconomyData { m_iridium = 1000, m_carbon = 1000, m_uranium = 200 }));
     }
 

@@ -261,26 +261,8 @@ public class GalaxyMapTests : GameTest
         journal.m_journalDayOverviewPrefab = child(templates, "JournalDay");
         battleScreen(gui);
         screen<ResourceHUDScreenController>(gui, ScreenType.resources);
-        ScoutScreenController scout = fill(screen<ScoutScreenController>(gui, ScreenType.scout));
-        fill(scout.m_playerPanel = child(scout.gameObject, "PlayerPanel").AddComponent<PlayerPanel>());
+        scoutScreen(gui);
         new GameObject("InputManager").AddComponent<InputManager>();
-    }
-
-    // The inspector references of a piece of UI: a child object (with the component asked for) for each, empty arrays.
-    private static T fill<T>(T component) where T : Component
-    {
-        foreach (var field in typeof(T).GetFields().Where(f => f.DeclaringType == typeof(T) && !f.IsStatic && f.GetValue(component) == null))
-        {
-            if (field.FieldType.IsArray)
-                field.SetValue(component, Array.CreateInstance(field.FieldType.GetElementType(), 0));
-            else if (field.FieldType == typeof(GameObject))
-                field.SetValue(component, child(component.gameObject, field.Name));
-            else if (field.FieldType == typeof(Transform))
-                field.SetValue(component, child(component.gameObject, field.Name).transform);
-            else if (typeof(Component).IsAssignableFrom(field.FieldType))
-                field.SetValue(component, child(component.gameObject, field.Name).AddComponent(field.FieldType));
-        }
-        return component;
     }
 
     // The map: the home planet in area 1; in area 2 (explored for 100 iridium) an NPC colony, a player colony, a carbon resource base

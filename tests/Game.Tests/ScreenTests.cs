@@ -280,6 +280,42 @@ public class ScreenTests : GameTest
         Assert.Empty(Engine.exceptions);
     }
 
+    [Fact]
+    public void VisitingARivalsBaseScoutsItAndTheHomeButtonReturns()
+    {
+        // The galaxy map scene with its controller (found once the map has shown): arriving home marks the home area discovered.
+        Singleton<StoryController>.instance.InTutorialHack = StoryController.eTutorialStates.NotInTutorial;
+        onScene("uiscene", () => uiScene(gui => { homebaseAndHud(gui); scoutScreen(gui); new GameObject("InputManager").AddComponent<InputManager>(); }));
+        onScene("galaxymap", () => galaxyMapScene(root => new List<GalaxyMapArea> { new GalaxyMapArea(), new GalaxyMapArea { ID = 1, planet_list = { planet(root, "Home", 0).gameObject } } }));
+        onScene("planet", () => planetScene());
+        GameController controller = boot(useAmazonCloud: true);
+        for (int i = 0; i < 20 && controller.state != GameController.StateID.Login; i++) frames(1);
+        uint rival = register("Rival", 1);
+        uint me = register("Me");
+        Player.storePlayerID(me);
+        logIn("Me", me);
+        for (int i = 0; i < 60 && controller.state != GameController.StateID.Planet; i++) frames(1);
+        controller.goToGalaxyMap(false); // the player has looked at his map and come home
+        frames(1);
+        controller.goToHomeBase();
+        frames(30);
+
+        Singleton<Playfab>.instance.VisitHomebase(new GalaxyData.Opponent { opponentId = rival }, GameController.ScoutFrom.HomeBase); // a row's visit button
+        frames(30);
+        Assert.Equal(GameController.StateID.Planet, controller.state);
+        Assert.IsType<VisitPlanet>(controller.activePlanet);
+        Assert.Equal(PlayfieldPlayerController.Mode.Scout, PlayfieldPlayerController.instance.mode);
+        Assert.True(GUIController.instance.isActive(ScreenType.scout));
+        Assert.Contains(Playfield.instance.buildings, b => b.typeName == "T_HQ");
+
+        ScoutScreenController.instance.onMapButton(); // its home button: scouted from the home base
+        frames(30);
+        Assert.Same(Singleton<PlanetController>.instance.Homebase, controller.activePlanet);
+        Assert.Contains(Playfield.instance.buildings, b => b.typeName == "A_HQ");
+        Assert.True(GUIController.instance.isActive(ScreenType.homebase));
+        Assert.Empty(Engine.exceptions);
+    }
+
     private static Text localized(GameObject parent, string name, string term)
     {
         Text label = text(parent, name);

@@ -16,7 +16,7 @@ public class Planet : MonoBehaviour
 	public short            planetid = -1;	// used to index into galaxy data
 	public string           planetName;
 	public GameObject       terrain;
-	public eResourceType    resourceType;
+	public eResourceType    resourceType = eResourceType.None;
 	public uint             maxCapacity;
 	public uint             resourcePerHour = 100;
 	public bool             loaded;

@@ -355,6 +355,8 @@ public class HomeBaseTests : GameTest
 
         Building rock = building("Rock");
         BasicSingleton<PlayfieldPlayerController>.instance.selectBuilding(rock);
+        BasicSingleton<PlayfieldPlayerController>.instance.selectBuilding(building("A_HQ")); // another building tapped
+        BasicSingleton<PlayfieldPlayerController>.instance.selectBuilding(rock);
         EnhancedBuildingPopup.instance.onClickRemoveTerrainButton();
         confirmDialog().onRemoveButton();
         frames(1);

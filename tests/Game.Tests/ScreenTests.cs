@@ -182,6 +182,7 @@ public class ScreenTests : GameTest
     [Fact]
     public void QuantaStorePurchaseCreditsQuantaOnlyWhenPaid()
     {
+        // no login scene on this path: the game starts the store controller itself
         bootToHomeBase(gui =>
         {
             resourceHud(gui);
@@ -189,8 +190,6 @@ public class ScreenTests : GameTest
             store.m_elementHolder = child(store.gameObject, "Elements").transform;
             store.m_elementPrefab = Resources.Load<GameObject>("Prefabs/GUI/QuantaStoreElement");
         });
-        Assert.NotNull(Singleton<IAPController>.instance); // the login scene starts the store controller
-        frames(1);
         GUIController.instance.showScreen(ScreenType.resources);
         QuantaStoreScreen screen = (QuantaStoreScreen)GUIController.instance.showScreen(ScreenType.quantaStore);
         QuantaStoreElement[] packs = screen.m_elementHolder.GetComponentsInChildren<QuantaStoreElement>();

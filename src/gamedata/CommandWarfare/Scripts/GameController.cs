@@ -463,6 +463,7 @@ public class GameController : Singleton<GameController>
             Player.LoadingState = Player.ePlayerLoadingState.NEEDINIT;
             Player.m_playerid = storedUserId;
             PrefabSingleton<Player>.instance.initPlayerProfile(m_useAmazonCloud);
+            var iap = Singleton<IAPController>.instance;
         }
 
         if (Player.LoadingState == Player.ePlayerLoadingState.LOADED)

@@ -1,12 +1,14 @@
 // Stand-in for PlayFab's client API (PlayFab.PlayFabClientAPI): an in-process PlayFab title kept in Application.persistentDataPath/playfab.json,
 // loaded again whenever that path changes: accounts found or created by login id, user data, statistics, leaderboards sorted from the statistics.
 // Facebook, Google and Game Center logins need the id that a signed-in user brings; with none the answer is "not signed in".
-// CloudScript is the title's server code and is not here: RunCloudScript answers CloudScriptNotFound (the service itself answered, HTTP 200).
+// CloudScript, the title's server code, is not rebuilt: RunCloudScript answers each handler the game calls from the stored accounts, user data and
+// statistics, computed from the request; any other handler answers CloudScriptNotFound (the service itself answered, HTTP 200).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using PlayFab.ClientModels;
 using PlayFab.Internal;
 using UnityEngine;
@@ -85,11 +87,44 @@ namespace PlayFab
 
         public static void RunCloudScript(RunCloudScriptRequest request, ProcessApiCallback<RunCloudScriptResult> resultCallback, ErrorCallback errorCallback, object customData = null)
         {
-            answer<RunCloudScriptResult>(() =>
+            answer(() => new RunCloudScriptResult { Results = cloudScript(currentUser(), request.ActionId, JObject.FromObject(request.Params ?? new object())) }, resultCallback, errorCallback);
+        }
+
+        private static JToken cloudScript(string caller, string handler, JObject args)
+        {
+            switch (handler)
             {
-                currentUser();
-                throw failure(PlayFabErrorCode.CloudScriptNotFound, 200, "CloudScript handler " + request.ActionId + " not found: CloudScript is server code, not part of this build");
-            }, resultCallback, errorCallback);
+                case "GetUserID":
+                    User user;
+                    string uid = null;
+                    if (!s_title.Users.TryGetValue((string)args["pfid"] ?? "", out user) || !user.Data.TryGetValue("uid", out uid))
+                        throw failure(PlayFabErrorCode.AccountNotFound, 200, "CloudScript " + handler + ": no uid for " + args["pfid"]);
+                    return uid;
+                case "MatchmakingColony":
+                    return opponent(caller, "vp", args);
+                case "MatchmakingResource":
+                case "FindNewOpponentResource":
+                    return opponent(caller, (string)args["stat"], args);
+                case "ScavengerResbaseConquered":
+                    s_title.Users[caller].Statistics[(string)args["medalKey"]] = (int)args["newMedal"];
+                    save();
+                    return null;
+                default:
+                    throw failure(PlayFabErrorCode.CloudScriptNotFound, 200, "CloudScript handler " + handler + " not found");
+            }
+        }
+
+        // A player with a "uid" on the statistic, not the caller, the listed opponents nor prevopp: the nearest to the range between high and
+        // low when asked, then by PlayFab id. MMAnswer {pfid, uid, err = 0}, or err 1 when there is none.
+        private static JObject opponent(string caller, string statistic, JObject args)
+        {
+            var excluded = args["opponents"].Values<string>().Concat(new[] { caller, (string)args["prevopp"] }).ToList();
+            int? high = (int?)args["high"], low = (int?)args["low"];
+            Func<int, int> distance = value => high == null ? 0 : Math.Max(0, Math.Max(Math.Min(high.Value, low.Value) - value, value - Math.Max(high.Value, low.Value)));
+            var found = s_title.Users.Where(user => !excluded.Contains(user.Key) && user.Value.Data.ContainsKey("uid") && user.Value.Statistics.ContainsKey(statistic))
+                .OrderBy(user => distance(user.Value.Statistics[statistic]))
+                .ThenBy(user => user.Key, StringComparer.Ordinal).FirstOrDefault();
+            return found.Key == null ? new JObject { ["err"] = 1 } : new JObject { ["pfid"] = found.Key, ["uid"] = uint.Parse(found.Value.Data["uid"]), ["err"] = 0 };
         }
 
         public static void UpdateUserData(UpdateUserDataRequest request, ProcessApiCallback<UpdateUserDataResult> resultCallback, ErrorCallback errorCallback, object customData = null)

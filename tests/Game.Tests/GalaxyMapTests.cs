@@ -25,35 +25,48 @@ public class GalaxyMapTests : GameTest
         Assert.True(player.IsAreaDiscovered(2));
         Assert.Equal(1 << 2, player.galaxyData.exploredAreas[0] & (1 << 2));
         Assert.True(PlanetController.instance.getPlanet(1).gameObject.activeSelf);
-        // Player matchmaking is CloudScript (server code, not here): the player colony falls back to a scavenger like the NPC colonies,
-        // each taking the next layout of the NPC queue; the resource base gets the layout of its own file.
-        Planet[] colonies = { PlanetController.instance.getPlanet(1), PlanetController.instance.getPlanet(2), PlanetController.instance.getPlanet(4) };
+        // The player colony goes to the rival, matched on his medals; the NPC colonies each take the next layout of the NPC queue, the
+        // resource base, held by no player, the layout of its own file.
+        Planet rivals = PlanetController.instance.getPlanet(2);
+        Assert.Equal(ePlanetOwnerType.OtherPlayer, rivals.GetPlanetOwnerType());
+        Assert.Equal(m_rivalId, rivals.GetOpponent().opponentId);
+        Assert.Equal("Rival", rivals.GetOpponent().cached_opponentName);
+        Planet[] colonies = { PlanetController.instance.getPlanet(1), PlanetController.instance.getPlanet(4) };
         Assert.All(colonies, p => Assert.Equal(ePlanetOwnerType.Scavenger, p.GetPlanetOwnerType()));
-        Assert.All(colonies, p => Assert.Equal(0u, p.GetOpponent().opponentId));
         Assert.All(colonies, p => Assert.InRange(p.GetOpponent().scavengerLayoutId, 101, 108)); // the NPC layouts
-        Assert.Equal(3, colonies.Select(p => p.GetOpponent().scavengerLayoutId).Distinct().Count());
+        Assert.NotEqual(colonies[0].GetOpponent().scavengerLayoutId, colonies[1].GetOpponent().scavengerLayoutId);
         Assert.Equal(201, PlanetController.instance.getPlanet(3).GetOpponent().scavengerLayoutId);
         Assert.Empty(Engine.exceptions);
     }
 
     [Fact]
-    public void MatchmakingTakesNpcLayoutsByQueueAndAScavengerResourceBaseOffersNoNewOpponent()
+    public void MatchmakingTakesNpcLayoutsByQueueAndFindNewOpponentReplacesTheRivalOnAResourceBase()
     {
-        bootToGalaxyMap();
+        uint raider = 0;
+        bootToGalaxyMap(profile =>
+        {
+            // In their games the rival and then another player took the resource base from its scavengers.
+            Playfab.instance.IHaveConqueredAResourcebaseFromScavenger(3, 120);
+            logIn("raider", raider = register("Raider"));
+            Playfab.instance.IHaveConqueredAResourcebaseFromScavenger(3, 80);
+            frames(3);
+        });
         Player.instance.m_playerProfile.npcQueue = new List<byte> { 3 };
         buyArea(GalaxyMapAreaEditor.instance.getArea(2));
         Planet resourceBase = PlanetController.instance.getPlanet(3);
 
         Assert.Equal(104, PlanetController.instance.getPlanet(1).GetOpponent().scavengerLayoutId);
-        Assert.Equal(ePlanetOwnerType.Scavenger, resourceBase.GetPlanetOwnerType());
+        Assert.Equal(m_rivalId, resourceBase.GetOpponent().opponentId);
 
-        // "Find new opponent" is for bases of other players (matched by CloudScript, not here): a scavenger's base never offers it.
         PlanetPopup popup = selectPlanet(resourceBase);
         resourceBase.GetOpponent().discoverTime -= 4 * 24 * 3600;
         popup.populate();
-        Assert.True(popup.m_attackButton.gameObject.activeSelf);
-        Assert.False(popup.m_findNewOpponentButton.gameObject.activeSelf);
-        Assert.Single(Player.instance.galaxyData.enemyPlanets, opponent => opponent.planetId == 3);
+        Assert.True(popup.m_findNewOpponentButton.gameObject.activeSelf);
+        popup.m_findNewOpponentButton.onClick.Invoke();
+        frames(3);
+        GalaxyData.Opponent opponent = Assert.Single(Player.instance.galaxyData.enemyPlanets, o => o.planetId == 3);
+        Assert.Equal(raider, opponent.opponentId);
+        Assert.False(popup.m_findNewOpponentButton.gameObject.activeSelf); // just discovered
         Assert.Empty(Engine.exceptions);
     }
 
@@ -92,7 +105,7 @@ public class GalaxyMapTests : GameTest
     {
         GameController controller = bootToGalaxyMap(profile => profile.units = new List<UnitData> { marines });
         buyArea(GalaxyMapAreaEditor.instance.getArea(2));
-        Planet colony = PlanetController.instance.getPlanet(1);
+        Planet colony = PlanetController.instance.getPlanet(2); // the rival's
         int iridium = Player.instance.m_playerProfile.iridium;
         PlanetPopup popup = selectPlanet(colony);
         int cost = GameData.instance.getPlanetAttackCost().m_iridium;
@@ -107,6 +120,7 @@ public class GalaxyMapTests : GameTest
         Assert.Same(colony, controller.activePlanet);
         Assert.Equal(PlayfieldPlayerController.Mode.Combat, PlayfieldPlayerController.instance.mode);
         Assert.Equal(1, BattleController.instance.nTroops());
+        Assert.Contains(Playfield.instance.buildings, b => b.typeName == "T_HQ"); // the rival's home base, as he registered it
         Assert.Empty(Engine.exceptions);
     }
 

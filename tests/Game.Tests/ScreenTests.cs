@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Purchasing;
-using PlayFab.ClientModels;
 using Xunit;
 
 // The uiscene's screens: GUIController opens them, their buttons act on the player's profile.
@@ -245,38 +244,46 @@ public class ScreenTests : GameTest
         Assert.Empty(Engine.exceptions);
     }
 
-    // Another player of the title, signed in on his device; his game uploads the medals statistic. Returns his PlayFab id.
-    private static string registerPlayer(uint id, string name, int medals)
+    // Another player of the title: registered (his profile stored in DynamoDB), then signed in to PlayFab on his device (the new account
+    // gets his "uid"); his game uploads the medals statistic.
+    private static void registerPlayer(string name, int medals)
     {
-        logIn(name, id);
+        logIn(name, register(name));
         Singleton<Playfab>.instance.UpdateUserStats(new Dictionary<string, int> { { "rvp", 100000 + medals } });
         frames(2);
-        return Singleton<Playfab>.instance.PlayFabId;
     }
 
-    // The leaderboard screen's lists as PlayFab answers them: position, PlayFab id and medals. The screen maps each PlayFab id to a
-    // player id by CloudScript (server code, not here: GetUserId answers 0), so its rows and their visit buttons are not built.
-    private static string[] rows(Action<Action<List<PlayerLeaderboardEntry>>> leaderboard)
+    // The leaderboard screen: its tabs' toggles and lists, the row and loading sign prefabs.
+    private static void leaderboardScreen(GameObject gui)
     {
-        string[] rows = null;
-        leaderboard(entries => rows = entries.Select(e => (e.Position + 1) + " " + e.PlayFabId + " " + e.StatValue % 100000).ToArray());
-        frames(3);
-        return rows;
+        LeaderboardScreenController board = screen<LeaderboardScreenController>(gui, ScreenType.leaderboard);
+        board.m_elementPrefab = Resources.Load<GameObject>("Prefabs/GUI/LeaderboardElement");
+        board.m_loadingSignPrefab = Resources.Load<GameObject>("Prefabs/GUI/LoadingSign");
+        board.m_globalGroup = child(board.gameObject, "Global").AddComponent<GridLayoutGroup>();
+        board.m_friendGroup = child(board.gameObject, "Friends").AddComponent<GridLayoutGroup>();
+        board.m_toggle = new[] { child(board.gameObject, "Global Tab").AddComponent<Toggle>(), child(board.gameObject, "Friends Tab").AddComponent<Toggle>() };
+    }
+
+    // A list's rows: position, name and medals.
+    private static string[] rows(LayoutGroup list)
+    {
+        return list.GetComponentsInChildren<LeaderboardElement>().Select(e => e.m_orderText.text + " " + e.m_titleText.text + " " + e.m_medalsAmountText.text).ToArray();
     }
 
     [Fact]
-    public void LeaderboardListsTheUploadedMedalsInOrder()
+    public void LeaderboardScreenListsThePlayersByTheirUploadedMedalsWithTheirNames()
     {
-        bootToHomeBase(homebaseAndHud);
-        string alice = registerPlayer(101, "Alice", 40);
-        string bob = registerPlayer(102, "Bob", 10);
-        string me = registerPlayer(7, "Me", 0);
+        bootToHomeBase(gui => { homebaseAndHud(gui); leaderboardScreen(gui); });
+        registerPlayer("Alice", 40);
+        registerPlayer("Bob", 10);
+        registerPlayer("Me", 0);
         PrefabSingleton<Player>.instance.m_playerProfile.medals = 25; // uploads the medals statistic
         frames(3);
 
-        Playfab playfab = Singleton<Playfab>.instance;
-        Assert.Equal(new[] { "1 " + alice + " 40", "2 " + me + " 25", "3 " + bob + " 10" }, rows(playfab.GetGlobalLeaderboard));
-        Assert.Equal(new[] { "1 " + me + " 25" }, rows(playfab.GetFriendLeaderboard));
+        ((HomebaseScreenController)GUIController.instance.getScreenByType(ScreenType.homebase)).onLeaderboardButton();
+        frames(10);
+        Assert.Equal(new[] { "1 Alice 40", "2 Me 25", "3 Bob 10" }, rows(LeaderboardScreenController.instance.m_globalGroup));
+        Assert.Equal(new[] { "1 Me 25" }, rows(LeaderboardScreenController.instance.m_friendGroup));
         Assert.Empty(Engine.exceptions);
     }
 

@@ -513,7 +513,7 @@ public class ScreenTests : GameTest
         SystemMessages.enableMessages(SystemMessages.Location.NonBattle);
         frames(1);
         Text message = holder.GetComponentInChildren<Text>();
-        Assert.Equal("HOME BASE/OVERFLOW IRIDIUM", message.text);
+        Assert.Equal(I2.Loc.LocalizationManager.GetTermTranslation("Home Base/Overflow Iridium").ToUpperInvariant(), message.text);
         frames(30 * 12);
         Assert.Equal(0, holder.transform.childCount);
         Assert.Empty(Engine.exceptions);

@@ -99,6 +99,7 @@ public class GalaxyMapTests : GameTest
 
         Assert.True(cost > 0);
         Assert.Equal(cost.ToString(), popup.m_attackCost.text);
+        Assert.NotEmpty(popup.m_playerNameText.text);
         popup.m_attackButton.onClick.Invoke();
         frames(30);
 
@@ -165,6 +166,8 @@ public class GalaxyMapTests : GameTest
         Assert.Equal(GameData.instance.m_InvasionInfo[1].InvasionCap, colonies.Count(p => p.GetPlanetOwnerType() != ePlanetOwnerType.Me));
         Assert.Single(colonies, p => p.GetPlanetOwnerType() == ePlanetOwnerType.Me);
         Assert.Equal(1, Player.instance.m_playerProfile.radar1FastInvCount);
+        ((MapScreenController)GUIController.instance.getScreenByType(ScreenType.map)).onJournalButton();
+        Assert.NotEmpty(Assert.Single(JournalScreenController.instance.m_eventsHolder.GetComponentsInChildren<JournalElement>()).m_titleText.text);
         Assert.Empty(Engine.exceptions);
     }
 

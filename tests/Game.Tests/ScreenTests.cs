@@ -194,6 +194,7 @@ public class ScreenTests : GameTest
         GUIController.instance.showScreen(ScreenType.resources);
         QuantaStoreScreen screen = (QuantaStoreScreen)GUIController.instance.showScreen(ScreenType.quantaStore);
         QuantaStoreElement[] packs = screen.m_elementHolder.GetComponentsInChildren<QuantaStoreElement>();
+        Assert.NotEmpty(packs[0].m_titleText.text);
         Assert.Equal(Singleton<GameData>.instance.getQuantaPackAmounts().Select(amount => amount.ToString()), packs.Select(pack => pack.m_amountText.text));
         PlayerProfileData profile = PrefabSingleton<Player>.instance.m_playerProfile;
         int quanta = profile.quanta;
@@ -234,6 +235,7 @@ public class ScreenTests : GameTest
             .Single(e => e.m_Achievement == eAchievements.MedalOfHonor);
         int reward = levels[0].Reward + levels[1].Reward;
         Assert.Equal(reward.ToString(), element.m_RewardAmount2.text);
+        Assert.NotEmpty(element.m_Title.text);
         Assert.True(element.m_ClaimReward.gameObject.activeSelf);
         int quanta = profile.quanta;
 
@@ -412,6 +414,7 @@ public class ScreenTests : GameTest
         Assert.True(screen.isVisible());
         Assert.True(screen.transform.Find("Collect").gameObject.activeSelf);
         Assert.Equal(first.Reward.ToString(), screen.transform.Find("Reward").GetComponent<Text>().text);
+        Assert.NotEmpty(screen.transform.Find("RankName").GetComponent<Text>().text);
         int quanta = profile.quanta;
         screen.onContinueButton();
         frames(30);
@@ -452,6 +455,7 @@ public class ScreenTests : GameTest
         homebase.onInboxButton();
         InboxElement message = inbox.m_elementsHolder.GetComponentsInChildren<InboxElement>().Single();
         Assert.False(message.m_inboxMessage.m_read);
+        Assert.NotEmpty(message.m_titleText.text);
         Assert.Equal(message.m_unreadColor, message.m_dateText.color);
 
         GUIController.instance.hideScreen(ScreenType.inbox);
@@ -633,6 +637,7 @@ public class ScreenTests : GameTest
         // Reclaim: cancelling the construction asks first.
         select(laser).onClickCancelUpgradeButton();
         Assert.True(dialog.isVisible());
+        Assert.NotEmpty(dialog.m_descriptionText.text);
         dialog.onCancelButton();
         Assert.Equal(Building.eUpgradeProcessType.SelfUpgrade, laser.m_upgradeTypeInProgess);
 

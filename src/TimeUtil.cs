@@ -2,6 +2,7 @@ using System;
 
 /**
  * Unix timestamps (seconds since 1970-01-01 UTC), as the saved data holds them.
+ * 0 is "not set" both ways: it stands for DateTime(0) (Ticks == 0), as Troop and the upgrade timers take it.
  */
 public static class TimeUtil {
 
@@ -12,14 +13,14 @@ public static class TimeUtil {
 	}
 
 	public static DateTime ConvertUnixToDateTime(uint timestamp) {
-		return kUnixEpoch.AddSeconds(timestamp);
+		return timestamp == 0 ? new DateTime(0) : kUnixEpoch.AddSeconds(timestamp);
 	}
 
 	public static uint ConvertDateTimeToUnix(DateTime dateTime) {
 		if (dateTime.Kind == DateTimeKind.Local) {
 			dateTime = dateTime.ToUniversalTime();
 		}
-		return (uint)(dateTime - kUnixEpoch).TotalSeconds;
+		return dateTime.Ticks == 0 ? 0 : (uint)(dateTime - kUnixEpoch).TotalSeconds;
 	}
 
 	public static uint ConvertDateTimeToUnix(long utcTicks) {

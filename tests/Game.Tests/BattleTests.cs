@@ -89,6 +89,7 @@ public class BattleTests : GameTest
         Assert.Contains(Playfield.instance.buildings, b => b == battle.hqBuilding);
         Assert.Equal(Singleton<GameData>.instance.getParamInt("T_Spaceport", "SpacePortEnergy", 1, 0), battle.m_calculatedActionPoints);
         Assert.Equal(2, battle.nTroops());
+        Assert.Equal(new[] { 5, 2 }, new[] { battle.getTroop(0).m_units.Length, battle.getTroop(1).m_units.Length }); // as loaded in the pads, none added
         Assert.Equal(PrefabSingleton<Player>.instance.nAvailableWeaponries(), WeaponryManager.instance.getWeaponryCount());
         Assert.True(WeaponryManager.instance.getWeaponryCount() > 0 && WeaponryManager.instance.isWeaponryReady(0));
         Assert.False(WeaponryManager.instance.anyWeaponryFired());
@@ -294,7 +295,7 @@ public class BattleTests : GameTest
     // Marines and goliaths deployed on both sides of the drop zone, fought until the battle is evaluated.
     static BattleController fightToTheEnd()
     {
-        attack("T", 3, "101_n1_01_sc", troop("T_Space_marine_unit", 5), troop("T_Goliath_unit", 2));
+        attack("T", 3, "101_n1_01_sc", troop("T_Space_marine_unit", 10), troop("T_Goliath_unit", 2));
         BattleController battle = BattleController.instance;
         press("Ship Units Layout Group", 0);
         tap(new Vector2(0, -50));

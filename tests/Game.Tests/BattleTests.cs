@@ -62,10 +62,10 @@ public class BattleTests : GameTest
         return new UnitData { unitID = MurMurHash3.Hash(type), unitsReady = count, landingpadlevel = 1 };
     }
 
-    // The player's galaxy holds the enemy as planet 1.
-    static Planet enemyPlanet()
+    // The player's galaxy holds the enemy as planet 1, or a scavenger there with an npc layout (laid out from the game's file in the frame of the attack).
+    static Planet enemyPlanet(short scavengerLayout = 0)
     {
-        PrefabSingleton<Player>.instance.galaxyData.enemyPlanets.Add(new GalaxyData.Opponent { opponentId = kEnemy, planetId = 1 });
+        PrefabSingleton<Player>.instance.galaxyData.enemyPlanets.Add(new GalaxyData.Opponent { opponentId = scavengerLayout == 0 ? kEnemy : 0, planetId = 1, scavengerLayoutId = scavengerLayout });
         return Singleton<PlanetController>.instance.Planets.First(p => p.planetid == 1);
     }
 
@@ -293,9 +293,11 @@ public class BattleTests : GameTest
     }
 
     // Marines and goliaths deployed on both sides of the drop zone, fought until the battle is evaluated.
-    static BattleController fightToTheEnd()
+    static BattleController fightToTheEnd(short scavengerLayout = 0)
     {
-        attack("T", 3, "101_n1_01_sc", troop("T_Space_marine_unit", 10), troop("T_Goliath_unit", 2));
+        GameController controller = homeBase("T", 3, "101_n1_01_sc", new[] { troop("T_Space_marine_unit", 10), troop("T_Goliath_unit", 2) });
+        controller.attackPlanet(enemyPlanet(scavengerLayout));
+        frames(3);
         BattleController battle = BattleController.instance;
         press("Ship Units Layout Group", 0);
         tap(new Vector2(0, -50));
@@ -336,10 +338,11 @@ public class BattleTests : GameTest
         Assert.Empty(Engine.exceptions);
     }
 
+    // A scavenger's base, laid out in the frame that the home base's buildings are destroyed in; then its replay.
     [Fact]
     public void TheRecordedBattleReplaysToTheSameOutcome()
     {
-        BattleController battle = fightToTheEnd();
+        BattleController battle = fightToTheEnd(101);
         GameCommandProcessor gcp = GameController.instance.gcp;
         string[] casualties = battle.m_casualties.Select(c => c.type + c.amount).ToArray();
         int[] commandFrames = gcp.replayData.m_commandData.Select(c => c.m_frame).ToArray();

@@ -717,7 +717,10 @@ public class Playfield : BasicSingleton<Playfield>
 		foreach (var building in m_activeBuildings)
 		{
 			if (building != null)
+			{
+				building.gameObject.SetActive(false); // out of FindObjectsOfType now: the next base's graph is built before the frame ends
                 Destroy(building.gameObject);
+			}
 		}
 
 		m_activeBuildings.Clear();
@@ -725,7 +728,10 @@ public class Playfield : BasicSingleton<Playfield>
 		foreach (var building in m_buildings)
 		{
 			if (building != null)
+			{
+				building.gameObject.SetActive(false);
 				Destroy(building.gameObject);
+			}
 		}
 		m_buildings.Clear();
 

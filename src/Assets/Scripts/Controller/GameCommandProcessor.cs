@@ -337,7 +337,7 @@ public class GameCommandProcessor {
 		case Mode.Normal:
 					if (m_commandProcessingStarted) 
 					{
-						replayData.AddDeltaTime(GameController.deltaTime);
+						GameController.deltaTime = replayData.AddDeltaTime(GameController.deltaTime);
 						processCommands();
 						
 					}

@@ -338,13 +338,18 @@ public class BattleTests : GameTest
         Assert.Empty(Engine.exceptions);
     }
 
+    static string[] hitPoints()
+    {
+        return Playfield.instance.buildings.Select(b => b.typeName + b.position + b.curHP).ToArray();
+    }
+
     // A scavenger's base, laid out in the frame that the home base's buildings are destroyed in; then its replay.
     [Fact]
     public void TheRecordedBattleReplaysToTheSameOutcome()
     {
         BattleController battle = fightToTheEnd(101);
         GameCommandProcessor gcp = GameController.instance.gcp;
-        string[] casualties = battle.m_casualties.Select(c => c.type + c.amount).ToArray();
+        string[] casualties = battle.m_casualties.Select(c => c.type + c.amount).ToArray(), hp = hitPoints();
         int[] commandFrames = gcp.replayData.m_commandData.Select(c => c.m_frame).ToArray();
         Assert.True(File.Exists(Application.persistentDataPath + "/replay.datcommand"));
 
@@ -364,6 +369,7 @@ public class BattleTests : GameTest
         Assert.True(battle.m_victory);
         Assert.False(battle.hqBuilding.isAlive);
         Assert.Equal(casualties, replayed);
+        Assert.Equal(hp, hitPoints());
         Assert.Empty(Engine.exceptions);
     }
 

@@ -499,14 +499,14 @@ public class Weapon : CWUpdatable, ISheetLoadable
 			Vector2 normalized = vector.normalized;
 			float f = Mathf.Clamp(this.m_dispersion / 2f, 0f, 89.9f);
 			float num = Mathf.Tan(0.0174532924f * f) * vector.magnitude;
-			float d = UnityEngine.Random.Range(-num, num);
+			float d = CWRandom.Range(-num, num);
 			Vector2 vector2 = new Vector2(normalized.y, -normalized.x);
 			vector2 *= d;
 			target.x += vector2.x;
 			target.z += vector2.y;
 			f = Mathf.Clamp(this.m_dispersionVertical / 2f, 0f, 89.9f);
 			num = Mathf.Tan(0.0174532924f * f) * vector.magnitude;
-			float d2 = UnityEngine.Random.Range(-num, num);
+			float d2 = CWRandom.Range(-num, num);
 			Vector2 vector3 = new Vector2(normalized.x, normalized.y);
 			vector3 *= d2;
 			target.x += vector3.x;

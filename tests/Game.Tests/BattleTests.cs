@@ -41,6 +41,7 @@ public class BattleTests : GameTest
         element.popupText = text(element.gameObject, "Popup");
         evaluate.rewardAndLossElement = element.gameObject;
         screen<ResourceHUDScreenController>(gui, ScreenType.resources).gameObject.SetActive(true);
+        fill(screen<ReplayScreen>(gui, ScreenType.replay));
     }
 
     // A player who has played before: a profile with a home base laid out as the layout and an event queue, as NewUserSetup saves them.
@@ -293,17 +294,22 @@ public class BattleTests : GameTest
     }
 
     // Marines and goliaths deployed on both sides of the drop zone, fought until the battle is evaluated.
-    static BattleController fightToTheEnd(short scavengerLayout = 0)
+    static BattleController fightToTheEnd()
     {
         GameController controller = homeBase("T", 3, "101_n1_01_sc", new[] { troop("T_Space_marine_unit", 10), troop("T_Goliath_unit", 2) });
-        controller.attackPlanet(enemyPlanet(scavengerLayout));
+        controller.attackPlanet(enemyPlanet());
         frames(3);
-        BattleController battle = BattleController.instance;
         press("Ship Units Layout Group", 0);
         tap(new Vector2(0, -50));
         press("Ship Units Layout Group", 1);
         tap(new Vector2(10, -50));
-        for (int i = 0; i < 3000 && battle.currentState != BattleController.StateID.Eval; i++) frames(1);
+        return toTheEnd(BattleController.StateID.Eval);
+    }
+
+    static BattleController toTheEnd(BattleController.StateID end)
+    {
+        BattleController battle = BattleController.instance;
+        for (int i = 0; i < 3000 && battle.currentState != end; i++) frames(1);
         return battle;
     }
 
@@ -343,33 +349,43 @@ public class BattleTests : GameTest
         return Playfield.instance.buildings.Select(b => b.typeName + b.position + b.curHP).ToArray();
     }
 
-    // A scavenger's base, laid out in the frame that the home base's buildings are destroyed in; then its replay.
+    // A scavenger colony (layout 103), laid out in the frame that the home base's buildings are destroyed in: marines deployed in the
+    // battle's second step walk into its land mine, so who dies turns on the step they arrive in. Then its replay, at the replay screen's
+    // starting speed (two steps a frame, the deploy in the first of two).
     [Fact]
     public void TheRecordedBattleReplaysToTheSameOutcome()
     {
-        BattleController battle = fightToTheEnd(101);
-        GameCommandProcessor gcp = GameController.instance.gcp;
+        GameController controller = homeBase("T", 3, "101_n1_01_sc", new[] { troop("T_Space_marine_unit", 10) });
+        controller.attackPlanet(enemyPlanet(103));
+        frames(4);
+        press("Ship Units Layout Group", 0);
+        tap(new Vector2(-6, -50));
+        BattleController battle = toTheEnd(BattleController.StateID.Eval);
+        GameCommandProcessor gcp = controller.gcp;
         string[] casualties = battle.m_casualties.Select(c => c.type + c.amount).ToArray(), hp = hitPoints();
+        Vector2[] fallen = battle.Units.Select(u => u.position).ToArray();
         int[] commandFrames = gcp.replayData.m_commandData.Select(c => c.m_frame).ToArray();
+        Assert.Equal(new[] { 2 }, commandFrames);
         Assert.True(File.Exists(Application.persistentDataPath + "/replay.datcommand"));
 
         // The evaluation screen's map button closes the battle; the planet popup's replay button replays it.
         GUIController.instance.getScreenByType(ScreenType.evaluate).GetComponent<EvaluateScreenController>().onMapButtonClicked();
         frames(5);
-        GameController.instance.replayBattle();
-        string[] replayed = null;
+        controller.replayBattle();
+        List<Unit> units = null;
         for (int i = 0; i < 3000 && battle.currentState != BattleController.StateID.ReplayEnded; i++)
         {
-            replayed = battle.m_casualties.Select(c => c.type + c.amount).ToArray();
+            units = battle.Units.ToList(); // the replay's end clears them with its casualties
             frames(1);
         }
 
-        Assert.Equal(BattleController.StateID.ReplayEnded, battle.currentState);
+        Assert.Equal(2, ((ReplayScreen)GUIController.instance.getScreenByType(ScreenType.replay)).getSpeed());
         Assert.Equal(commandFrames, gcp.replayData.m_commandData.Select(c => c.m_frame));
-        Assert.True(battle.m_victory);
-        Assert.False(battle.hqBuilding.isAlive);
-        Assert.Equal(casualties, replayed);
+        Assert.Equal(casualties, units.Where(u => !u.isAlive).GroupBy(u => u.typeName).Select(g => g.Key + g.Count()));
+        Assert.Equal(fallen, units.Select(u => u.position)); // each where it fell in the battle
         Assert.Equal(hp, hitPoints());
+        Assert.Equal(BattleController.StateID.ReplayEnded, battle.currentState);
+        Assert.False(battle.m_victory);
         Assert.Empty(Engine.exceptions);
     }
 

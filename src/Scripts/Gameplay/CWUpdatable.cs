@@ -24,6 +24,10 @@ public abstract class CWUpdatable : MonoBehaviourExt {
 		m_readyToUpdate = true;
 	}
 
+	public virtual void OnEnable() {
+		m_readyToUpdate = true;
+	}
+
 	public virtual void OnDisable() {
 		m_readyToUpdate = false;
 	}

@@ -169,6 +169,11 @@ public class GameCommandProcessor {
 	{
 		get { return processCounter; }
 	}
+
+	public bool isProcessing
+	{
+		get { return m_commandProcessingStarted; }
+	}
 	
 	
 	public void deployTroop(int troopIdx, Vector2 groundPos)

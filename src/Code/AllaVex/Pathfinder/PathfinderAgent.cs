@@ -172,6 +172,7 @@ public class PathfinderAgent : CWUpdatable
         m_curMaxSpeed = m_maxSpeed;
         m_curRotationSpeed = m_rotationSpeed;
         m_agents.Add(this);
+        m_readyToUpdate = true;
     }
 
     public override void OnDisable()

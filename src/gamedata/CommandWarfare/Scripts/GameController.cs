@@ -1043,7 +1043,7 @@ public class GameController : Singleton<GameController>
                     speed = replayscreen.getSpeed();
                 }
 
-                for (int i = (m_playMode == GameCommandProcessor.Mode.Normal ? 1 : speed); i > 0; i--)
+                for (int i = (m_playMode == GameCommandProcessor.Mode.Normal || !_gcp.isProcessing ? 1 : speed); i > 0; i--)
                 {
                     if (_gcp != null)
                     {

@@ -169,12 +169,12 @@ public class BattleTests : GameTest
     }
 
     // The player presses the ability button of a weaponry type and taps its target; the weaponry flies in.
-    static void use(string type, Vector2 at)
+    static void use(string type, Vector2 at, int wait = 90)
     {
         Player player = PrefabSingleton<Player>.instance;
         press("Abilities Layout Group", Enumerable.Range(0, player.nAvailableWeaponries()).First(i => player.getAvailableWeaponryPrefab(i).typeName == type));
         tap(at);
-        frames(90);
+        frames(wait);
     }
 
     static Building building(string type)
@@ -247,19 +247,25 @@ public class BattleTests : GameTest
         Assert.Empty(Engine.exceptions);
     }
 
+    // Its projectile hits, its animator plays the cast clip, and the clip's events deal the first damage, then the second, then end it.
     [Fact]
     public void TheSeismicDisruptorDamagesTheBuildingsWhereItHits()
     {
         attack("A", 3, "101_n1_01_sc");
         Building hq = BattleController.instance.hqBuilding;
+        List<float> hitPoints = new List<float> { hq.curHP };
 
-        use("A_Seismic_disruptor", hq.position);
+        use("A_Seismic_disruptor", hq.position, 1);
         SeismicWeaponry seismic = UnityEngine.Object.FindObjectOfType<SeismicWeaponry>();
-        Assert.True((new Vector2(seismic.transform.position.x, seismic.transform.position.z) - hq.position).magnitude < 1f); // its projectile hit
-        float before = hq.curHP;
-        // the disruptor's cast clip sends its damage event, as Unity's animator does once the projectile has hit
-        seismic.onCastDamage(0);
-        Assert.Equal(before - Singleton<GameData>.instance.getParamInt("A_Seismic_disruptor", "First Damage", 1, 0), hq.curHP);
+        for (int i = 0; i < 300 && seismic; i++, frames(1))
+        {
+            if (hq.curHP != hitPoints.Last()) hitPoints.Add(hq.curHP);
+        }
+
+        Assert.False(seismic);
+        GameData data = Singleton<GameData>.instance;
+        float first = data.getParamInt("A_Seismic_disruptor", "First Damage", 1, 0), second = data.getParamInt("A_Seismic_disruptor", "Second Damage", 1, 0);
+        Assert.Equal(new[] { hq.m_maxHP, hq.m_maxHP - first, hq.m_maxHP - first - second }, hitPoints);
         Assert.Empty(Engine.exceptions);
     }
 

@@ -46,6 +46,8 @@ namespace UnityEngine
                 if (invoke.m_owner) Send(invoke.m_owner, invoke.m_method);
             }
             RunCoroutines(false);
+            foreach (var animator in s_objects.ToArray().SelectMany(go => go.m_components.OfType<Animator>()).ToArray())
+                animator.SendClipEvents();
             Run(behaviours, "LateUpdate");
             RunCoroutines(true);
             for (KeyValuePair<Object, float>[] due; (due = s_destroys.Where(d => d.Value <= Time.time).ToArray()).Length > 0;)

@@ -1,4 +1,5 @@
 // Stand-in for Unity's Animator (stubs/UnityEngine): keeps the parameters the code sets and the state last played; there is no controller or state machine, so no transition ever runs.
+// The one clip its controller would play is named in the prefab: enabling the Animator plays it on game time, and each of its events goes to the GameObject once.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -27,6 +28,9 @@ namespace UnityEngine
         private static readonly List<string> s_hashedNames = new List<string>();
         private readonly List<AnimatorControllerParameter> m_parameters = new List<AnimatorControllerParameter>();
         private string m_stateName;
+        [SerializeField] private AnimationClip m_Clip;
+        private float m_playedAt;
+        private int m_eventsSent;
 
         public static int StringToHash(string name)
         {
@@ -56,6 +60,24 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(m_stateName); }
 
         public bool IsInTransition(int layerIndex) { return false; }
+
+        private void OnEnable()
+        {
+            m_playedAt = Time.time;
+            m_eventsSent = 0;
+        }
+
+        // Unity's animation update (after Update): the events whose time has come, in time order, as SendMessage(functionName, intParameter).
+        internal void SendClipEvents()
+        {
+            if (m_Clip == null) return;
+            AnimationEvent[] events = m_Clip.events.OrderBy(clipEvent => clipEvent.time).ToArray();
+            while (m_on && m_eventsSent < events.Length && events[m_eventsSent].time <= Time.time - m_playedAt)
+            {
+                AnimationEvent clipEvent = events[m_eventsSent++];
+                foreach (MonoBehaviour behaviour in gameObject.GetComponents<MonoBehaviour>()) Engine.Send(behaviour, clipEvent.functionName, clipEvent.intParameter, true);
+            }
+        }
 
         private void set(string name, AnimatorControllerParameterType type, object value)
         {

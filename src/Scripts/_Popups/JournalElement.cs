@@ -178,7 +178,7 @@ public class JournalElement : MonoBehaviour
 	public void updateQuantaVisibility()
 	{
 		HomebaseAttacked homebaseAttacked = m_eventBase as HomebaseAttacked;
-		bool showQuantaPanel = homebaseAttacked != null && (homebaseAttacked.reward > 0 && homebaseAttacked.attackInfo.rewardCollected == 0);
+		bool showQuantaPanel = homebaseAttacked != null && (homebaseAttacked.reward > 0 && homebaseAttacked.attackInfo != null && homebaseAttacked.attackInfo.rewardCollected == 0);
 
 		var list = m_showIfHasQuanta.Where(go => go);
 		foreach(var go in list)

@@ -426,7 +426,7 @@ public class PlanetPopup : MonoBehaviour {
 				}
 
 				int collectAmount = args.reward;
-				bool showPanel = collectAmount != 0 && args.attackInfo.rewardCollected == 0;
+				bool showPanel = collectAmount != 0 && args.attackInfo != null && args.attackInfo.rewardCollected == 0;
 				if (m_earnableQuantaAmount) {
 					m_collectQuantaButton.gameObject.SetActive(showPanel);
 					m_earnableQuantaAmount.text = collectAmount.ToString();

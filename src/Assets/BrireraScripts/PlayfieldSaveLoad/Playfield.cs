@@ -277,7 +277,7 @@ public class Playfield : BasicSingleton<Playfield>
 			var buildingInst = building.GetComponent<Building>();
 			if (buildingInst)
 			{
-                buildingInst.m_level = buildingData.Level;
+                buildingInst.m_level = buildingLevel;
                 buildingInst.FillEconomy();
 
 				if( buildingInst.m_miner != null )
@@ -1087,7 +1087,7 @@ public class Playfield : BasicSingleton<Playfield>
 		}
 
 		setCellsAt(new Vector2(selectedBuilding.m_playfieldObstacle.transform.position.x, selectedBuilding.m_playfieldObstacle.transform.position.z),
-			selectedBuilding.m_playfieldObstacle.m_cellHeight, selectedBuilding.m_playfieldObstacle.m_cellWidth, selectedBuilding.id);
+			selectedBuilding.m_playfieldObstacle.m_cellWidth, selectedBuilding.m_playfieldObstacle.m_cellHeight, selectedBuilding.id);
 
 		registerObstacle(selectedBuilding.m_playfieldObstacle, false);
 
@@ -1444,7 +1444,7 @@ public class Playfield : BasicSingleton<Playfield>
 					cwGameObject = obstacle.GetComponentInParent<CWGameObject>();
 				}
 				setCellsAt(new Vector2(obstacle.transform.position.x, obstacle.transform.position.z),
-					obstacle.m_cellHeight, obstacle.m_cellWidth, cwGameObject != null ? cwGameObject.id : 0);
+					obstacle.m_cellWidth, obstacle.m_cellHeight, cwGameObject != null ? cwGameObject.id : 0);
 			}
 		}
 	}
@@ -1454,7 +1454,7 @@ public class Playfield : BasicSingleton<Playfield>
 		m_obstacles.Remove(obstacle);
 		m_obstaclesToResolve.Remove(obstacle);
 
-		setCellsAt(new Vector2(obstacle.transform.position.x, obstacle.transform.position.z),	obstacle.m_cellHeight, obstacle.m_cellWidth, 0);
+		setCellsAt(new Vector2(obstacle.transform.position.x, obstacle.transform.position.z),	obstacle.m_cellWidth, obstacle.m_cellHeight, 0);
 		generateGridMesh();
 	}
 

@@ -349,6 +349,15 @@ public virtual float onHit(float damage, float immobiliseTime = 0)
 public virtual void selfDestroy()
 {
     onHit(curHP);
+    if (isAlive)
+    {
+        curHP = 0f;
+        if (m_onKilled != null)
+        {
+            m_onKilled();
+        }
+        kill();
+    }
 }
 
 public virtual void cancelStun()

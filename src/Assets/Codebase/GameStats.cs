@@ -799,7 +799,12 @@ internal class GameStats : Singleton<GameStats>
         }
 
         if (opponentPlayFabId != String.Empty)
-            return AddVar("Attempt." + opponentPlayFabId, 1);
+        {
+            string attemptKey = "Attempt." + opponentPlayFabId;
+            if (!variables.ContainsKey(attemptKey))
+                SetVar(attemptKey, GetPrefL(attemptKey));
+            return AddVar(attemptKey, 1);
+        }
 
         return 0;
     }

@@ -216,6 +216,8 @@ public class StateFX : CWUpdatable
                     {
                         //select a new one
                         setNewRandomAnimClip();
+                        collectAnimEvents();
+                        resetAnimEvents();
                     }
                     else
                     {
@@ -477,7 +479,7 @@ public class StateFX : CWUpdatable
         ParticleSystem[] pss = go.GetComponentsInChildren<ParticleSystem>();
         foreach (ParticleSystem ps1 in pss)
         {
-            if (ps.loop)
+            if (ps1.loop)
                 return 0;
 
             float time = ps1.duration + ps1.startLifetime;

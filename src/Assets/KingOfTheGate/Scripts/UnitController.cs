@@ -237,11 +237,13 @@ public class UnitController : KillableController {
 		m_vehicle.isEnabled=false;
 		m_unit.refreshHPBar();
 		DestroyUnitState du=((DestroyUnitState)m_destroyUS);
-		if (du.m_rotateToHitDir) {
+		if (du!=null && du.m_rotateToHitDir) {
 			Quaternion r=Quaternion.LookRotation(-m_killable.hitDir);
 			m_killable.transform.rotation=r;
 		}
-		m_destroyUS.play(m_animCtrl,m_killable.transform,false);
+		if (m_destroyUS!=null) {
+			m_destroyUS.play(m_animCtrl,m_killable.transform,false);
+		}
 		CWInvoke(new Action(endDestroy), m_destroyUS==null ? 0f : m_destroyUS.getAnimDuration());
 		ShakerTrigger.shake(transform,m_stateMachine.currentState);
 		m_vehicle.m_localAvoidanceRadius=0;

@@ -39,8 +39,10 @@ public class UnitTypeDescriptor {
 		m_upgradeEndTimeUtc = m_upgradeStartTimeUtc.AddSeconds(m_upgradeEconomy.m_timeToFinish);
 		m_upgradeDuration = (float)(m_upgradeEndTimeUtc - now).TotalSeconds;
 		
-		if (m_upgradeStartTimeUtc.Ticks == 0 || m_upgradeDuration <= 0f) {
+		if (m_upgradeStartTimeUtc.Ticks == 0) {
 			clearTimer();
+		} else if (m_upgradeDuration <= 0f) {
+			m_upgradeDuration = 0f;
 		}
 	}
 	

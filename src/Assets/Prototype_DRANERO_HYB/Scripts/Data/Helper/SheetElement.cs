@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 
 /**
@@ -17,7 +18,7 @@ public class SheetElement {
         if (string.IsNullOrEmpty(source))
             return;
 
-        if (!float.TryParse(source, out m_float))
+        if (!float.TryParse(source, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out m_float))
         {
             m_string = source;
         }

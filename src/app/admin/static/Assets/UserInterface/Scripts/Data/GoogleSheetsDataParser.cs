@@ -1,6 +1,7 @@
 using System.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using LitJson;
 
@@ -148,9 +149,9 @@ public class GoogleSheetsDataParser : GameDataParser
       }
       else // second part in sheet
       {
-        float.TryParse(json[i]["Max Iridium loot"].ToString(), out result.Percentages[(i - GOOGLESHEETS_MAX_LEVELS), 0]);
-        float.TryParse(json[i]["Max Carbon loot"].ToString(), out result.Percentages[(i - GOOGLESHEETS_MAX_LEVELS), 1]);
-        float.TryParse(json[i]["Max Uranium loot"].ToString(), out result.Percentages[(i - GOOGLESHEETS_MAX_LEVELS), 2]);
+        float.TryParse(json[i]["Max Iridium loot"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result.Percentages[(i - GOOGLESHEETS_MAX_LEVELS), 0]);
+        float.TryParse(json[i]["Max Carbon loot"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result.Percentages[(i - GOOGLESHEETS_MAX_LEVELS), 1]);
+        float.TryParse(json[i]["Max Uranium loot"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result.Percentages[(i - GOOGLESHEETS_MAX_LEVELS), 2]);
       }
     }
   }
@@ -214,7 +215,7 @@ public class GoogleSheetsDataParser : GameDataParser
       result[i].PlayerLevel = (uint)temp;
       Int32.TryParse(json[i]["Reward"].ToString(), out temp);
       result[i].Reward = (uint)temp;
-      float.TryParse(json[i]["ResMultiplier"].ToString(), out result[i].ResourceMultiplier);
+      float.TryParse(json[i]["ResMultiplier"].ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result[i].ResourceMultiplier);
     }
   }
 

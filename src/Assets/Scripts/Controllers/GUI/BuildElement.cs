@@ -107,6 +107,7 @@ public class BuildElement : MonoBehaviour {
 
 		bool alreadyLoaded = false;
         bool someSpaceLeft = true;
+		m_isAlreadyBuilding = false;
 		int requestedLevel = 1;
 		m_unitTypeDescriptor = PrefabSingleton<Player>.instance.getUnitTypeDescriptor(m_prefabTypeName);
 		// Determine number of instances of a given unit/building that a player already has.

@@ -1011,6 +1011,9 @@ public class Player : PrefabSingleton<Player>
 	{
 		PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, "Offline events loaded");
 		m_offlineEvents = new SortedList<uint, EventBase>();
+		m_EventInfos = new Dictionary<int, EventBase>();
+		foreach(var member in typeof(OfflineEventQueue).GetProperties().Where(prop => prop.Name.StartsWith("inf")))
+			m_EventInfos[int.Parse(member.Name.Substring(3))] = null;
 
 		if(result.Result != null) {
 			m_EventInfos = new Dictionary<int, EventBase>();

@@ -282,6 +282,7 @@ public class PlayfieldPlayerController : BasicSingleton<PlayfieldPlayerControlle
 					m_fingerIsOverGui = true;
 					return;
 				}
+				m_fingerIsOverGui = false;
 				if (m_fingerID == -1 || m_fingerCount <= 1 )
 				{
 					m_fingerID = finger.m_fingerID;

@@ -72,7 +72,7 @@ public class PlayfieldDataController : Singleton<PlayfieldDataController>
         }
         else
         {
-            m_playfieldData = null;
+            clear();
 
             Debug.Log("!!! PlayfieldDataController.load( string fileName): load error !!!");
         }

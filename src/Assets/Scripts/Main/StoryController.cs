@@ -520,7 +520,7 @@ public class StoryController : Singleton<StoryController>, IUIElementListener
 
 						// using Scheduler to commit changes even if SubController is destoyed
 
-						Singleton<Scheduler>.instance.DelayAction(() => m_addStories.Add(siCopy), float.Parse(siCopy.splitFlag("WAIT")[1]));
+						Singleton<Scheduler>.instance.DelayAction(() => { enqueueStory(siCopy); m_addStories.Add(siCopy); }, float.Parse(siCopy.splitFlag("WAIT")[1]));
 					}
 				}
 

@@ -698,10 +698,7 @@ public class Projectile : CWGameObject, ISheetLoadable
         if( m_destroyed )
             return;
 
-        if( m_type == Type.Trace )
-            kill();
-        else
-            m_destroyed = true;
+        kill();
     }
 
     //

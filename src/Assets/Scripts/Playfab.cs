@@ -217,12 +217,14 @@ public class Playfab : Singleton<Playfab>
 
     public void LoginWithGameCenter(Action<PlayFabError> callback)
     {
+        PlayFabSettings.TitleId = PrefabGameTitleId;
+
         Social.localUser.Authenticate((bool success) => {
             if (success)
             {
                 Debug.Log("Authentication successful");
 
-                PlayfabCall.LoginWithGameCenter(new LoginWithGameCenterRequest() { PlayerId = Social.localUser.id, TitleId = PlayFabSettings.TitleId, CreateAccount = false }, result =>
+                PlayfabCall.LoginWithGameCenter(new LoginWithGameCenterRequest() { PlayerId = Social.localUser.id, TitleId = PlayFabSettings.TitleId, CreateAccount = true }, result =>
                 {
                     if (result.NewlyCreated)
                     {
@@ -246,6 +248,7 @@ public class Playfab : Singleton<Playfab>
             else
             {
                 Debug.Log("Authentication failed");
+                callback(new PlayFabError { Error = PlayFabErrorCode.AccountNotFound });
                            
             }
 

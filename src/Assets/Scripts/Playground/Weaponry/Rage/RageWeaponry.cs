@@ -26,7 +26,6 @@ public class RageWeaponry : Weaponry, ISheetLoadable {
 
     public override void initialize() {
         base.initialize();
-        m_rageActiveTime = 15.0f;
         CWInvoke(kill, m_rageActiveTime);
     }
 

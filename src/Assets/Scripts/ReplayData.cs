@@ -289,8 +289,9 @@ public class ReplayData
             for(int j = 0; j < m_pathData[i].m_paths.Count; j++)
             {
                 UnityEngine.Debug.Log("path #" + i + " length=" + m_pathData[i].m_paths[j].Length);
-                writer.Write((Byte)m_pathData[i].m_paths[j].Length);
-                for(int k = 0; k < m_pathData[i].m_paths[j].Length; k++)
+                int pathlength = Math.Min(m_pathData[i].m_paths[j].Length, 254);
+                writer.Write((Byte)pathlength);
+                for(int k = 0; k < pathlength; k++)
                 {
                     writer.Write(m_pathData[i].m_paths[j][k]);
                 }

@@ -197,6 +197,15 @@ public class JournalScreenController : CWScreen
                     break;
             }
         }
+
+        //last (oldest) day => add its dayStats overview too
+        if (dayStats.m_firstTimestampOfDay.Ticks != 0L && m_defensesHighlight.enabled)
+        {
+            var lastDayOverview = (GameObject)Instantiate(m_journalDayOverviewPrefab);
+            lastDayOverview.transform.SetParent(m_eventsHolder, false);
+            JournalDayElement lastDayElement = lastDayOverview.GetComponent<JournalDayElement>();
+            if (lastDayElement) lastDayElement.create(dayStats);
+        }
     }
 
     public void filterElements(bool attacksButton)

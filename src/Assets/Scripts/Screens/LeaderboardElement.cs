@@ -55,7 +55,7 @@ public class LeaderboardElement : MonoBehaviour
                     cached_opponentName = m_playerProfileTable.name, 
                     cached_opponentRace = m_playerProfileTable.race, 
                     cached_opponentXPLevel = (byte)Singleton <GameData>.instance.getXpLevel(m_playerProfileTable.xp), 
-                    cached_opponentMedals = (byte)m_playerProfileTable.medals, 
+                    cached_opponentMedals = (ushort)(m_playerProfileTable.medals % 100000), 
                     cached_opponentRank = (sbyte)Math.Max(1, m_playerProfileTable.currentRank + 1), 
                     loot = new Loot{Iridium = -1} // just to be sure that no loot is calculated
         }, GameController.ScoutFrom.HomeBase);

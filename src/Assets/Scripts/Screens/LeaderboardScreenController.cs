@@ -191,6 +191,10 @@ public class LeaderboardScreenController : CWScreen
                     loadingDone(tab);
                     FillLeaderboard(ppts, tab);
                 }
+                else
+                {
+                    loadingDone(tab);
+                }
             });
         }
     }
@@ -209,13 +213,14 @@ public class LeaderboardScreenController : CWScreen
         foreach (var pair in m_downloadedUserDatas[tab])
         {
             //set the medals of the playable object to the medals of the leaderboard
-            ppts[pair.Second].medals = pair.First.StatValue;
+            if (ppts.ContainsKey(pair.Second)) ppts[pair.Second].medals = pair.First.StatValue;
         }
 
         var layoutGroup = getLayoutGroup(tab);
 
         foreach (var pair in m_downloadedUserDatas[tab])
         {
+            if (!ppts.ContainsKey(pair.Second)) continue;
             var element = (GameObject) Instantiate(m_elementPrefab);
             element.transform.SetParent(layoutGroup.transform, false);
             LeaderboardElement elementComponent = element.GetComponent<LeaderboardElement>();

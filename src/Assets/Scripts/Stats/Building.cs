@@ -148,7 +148,7 @@ public class Building : Killable {
 		float scale = width * 2.0f;
 		m_decal.transform.localScale = new Vector3(scale, scale, scale);
 
-		m_decal.GetComponent<Renderer>().sharedMaterial.SetTexture("_MainTex", tex);
+		m_decal.GetComponent<Renderer>().material.SetTexture("_MainTex", tex);
 		m_decal.name = "BuildingDecal";
 		m_decal.transform.rotation = q;
 

@@ -156,7 +156,7 @@ public class Troop
 
         PrefabSingleton<Player>.instance.updateUnitTypeDescriptors();
 
-        if (isHero()) return 1;
+        if (unitBaseType.Contains("Hero")) return 1;
 
         return (thisUTD.m_slotsNeeded == 0) ? 0 : Mathf.FloorToInt((float)(m_slotCapacity / thisUTD.m_slotsNeeded));
     }
@@ -315,7 +315,16 @@ public class Troop
     {
         m_loadingEnds = System.DateTime.UtcNow;
 
-        checkBuildCount();
+        var xpReward = m_multipliedBuildEconomy.m_xpReward;
+
+        if (m_loadStartTimeUtc.Ticks == 0)
+        {
+            m_unitCount += m_buildAmount;
+        }
+        else
+        {
+            checkBuildCount();
+        }
 
         //this is a weak function. must set the amount EVERYTIME this function is called because the loading circle uses it to adjust. if not, we start with 1,192 troopsize. 
         if (isHero())
@@ -323,7 +332,7 @@ public class Troop
             m_unitCount = 1;
         }
 
-        PrefabSingleton<Player>.instance.addXp(m_multipliedBuildEconomy.m_xpReward);
+        PrefabSingleton<Player>.instance.addXp(xpReward);
         clearTimer();
         
         //clearing the count will prompt refilling on entering

@@ -233,10 +233,11 @@ public class Unit : Killable
             float ret = float.PositiveInfinity;
             foreach (TargetLocator t in m_targetLocators)
             {
-                float f2 = t.m_size * t.m_size;
+                float f2 = t.m_size;
                 Vector3 tr = t.transform.position;
                 Vector2 tp = new Vector2(tr.x, tr.z);
-                float d2 = (tp - p).SqrMagnitude() - f2;
+                float d2 = Mathf.Max(0, (tp - p).magnitude - f2);
+                d2 *= d2;
                 
                 if (d2 < 0)
                 { 

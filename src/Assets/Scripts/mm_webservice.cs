@@ -84,45 +84,45 @@ public class OfflineEventQueue : ICloneable, IAmazonFunctions
 			procd = this.procd
 		};
 		input.inf1 = new MemoryStream();
-		this.inf1.WriteTo(input.inf1);
+		if (this.inf1 != null) this.inf1.WriteTo(input.inf1); else input.inf1 = null;
 		input.inf2 = new MemoryStream();
-		this.inf2.WriteTo(input.inf2);
+		if (this.inf2 != null) this.inf2.WriteTo(input.inf2); else input.inf2 = null;
 		input.inf3 = new MemoryStream();
-		this.inf3.WriteTo(input.inf3);
+		if (this.inf3 != null) this.inf3.WriteTo(input.inf3); else input.inf3 = null;
 		input.inf4 = new MemoryStream();
-		this.inf4.WriteTo(input.inf4);
+		if (this.inf4 != null) this.inf4.WriteTo(input.inf4); else input.inf4 = null;
 		input.inf5 = new MemoryStream();
-		this.inf5.WriteTo(input.inf5);
+		if (this.inf5 != null) this.inf5.WriteTo(input.inf5); else input.inf5 = null;
 		input.inf6 = new MemoryStream();
-		this.inf6.WriteTo(input.inf6);
+		if (this.inf6 != null) this.inf6.WriteTo(input.inf6); else input.inf6 = null;
 		input.inf7 = new MemoryStream();
-		this.inf7.WriteTo(input.inf7);
+		if (this.inf7 != null) this.inf7.WriteTo(input.inf7); else input.inf7 = null;
 		input.inf8 = new MemoryStream();
-		this.inf8.WriteTo(input.inf8);
+		if (this.inf8 != null) this.inf8.WriteTo(input.inf8); else input.inf8 = null;
 		input.inf9 = new MemoryStream();
-		this.inf9.WriteTo(input.inf9);
+		if (this.inf9 != null) this.inf9.WriteTo(input.inf9); else input.inf9 = null;
 		input.inf10 = new MemoryStream();
-		this.inf10.WriteTo(input.inf10);
+		if (this.inf10 != null) this.inf10.WriteTo(input.inf10); else input.inf10 = null;
 		input.inf11 = new MemoryStream();
-		this.inf11.WriteTo(input.inf11);
+		if (this.inf11 != null) this.inf11.WriteTo(input.inf11); else input.inf11 = null;
 		input.inf12 = new MemoryStream();
-		this.inf12.WriteTo(input.inf12);
+		if (this.inf12 != null) this.inf12.WriteTo(input.inf12); else input.inf12 = null;
 		input.inf13 = new MemoryStream();
-		this.inf13.WriteTo(input.inf13);
+		if (this.inf13 != null) this.inf13.WriteTo(input.inf13); else input.inf13 = null;
 		input.inf14 = new MemoryStream();
-		this.inf14.WriteTo(input.inf14);
+		if (this.inf14 != null) this.inf14.WriteTo(input.inf14); else input.inf14 = null;
 		input.inf15 = new MemoryStream();
-		this.inf15.WriteTo(input.inf15);
+		if (this.inf15 != null) this.inf15.WriteTo(input.inf15); else input.inf15 = null;
 		input.inf16 = new MemoryStream();
-		this.inf16.WriteTo(input.inf16);
+		if (this.inf16 != null) this.inf16.WriteTo(input.inf16); else input.inf16 = null;
 		input.inf17 = new MemoryStream();
-		this.inf17.WriteTo(input.inf17);
+		if (this.inf17 != null) this.inf17.WriteTo(input.inf17); else input.inf17 = null;
 		input.inf18 = new MemoryStream();
-		this.inf18.WriteTo(input.inf18);
+		if (this.inf18 != null) this.inf18.WriteTo(input.inf18); else input.inf18 = null;
 		input.inf19 = new MemoryStream();
-		this.inf19.WriteTo(input.inf19);
+		if (this.inf19 != null) this.inf19.WriteTo(input.inf19); else input.inf19 = null;
 		input.inf20 = new MemoryStream();
-		this.inf20.WriteTo(input.inf20);
+		if (this.inf20 != null) this.inf20.WriteTo(input.inf20); else input.inf20 = null;
 		return input;
 	}
 }
@@ -512,8 +512,8 @@ public class PlanetData : ICloneable, IAmazonFunctions
 		{
 			playerId = this.playerId,
 			planetId = this.planetId,
-			ver = this.ver,
-			data = xstr
+			data = xstr,
+			ver = this.ver
 		};
 		return input;
 	}
@@ -560,6 +560,7 @@ public class PlanetData : ICloneable, IAmazonFunctions
 				upgradeStarted=br.ReadUInt32();
 				ushort bufferLength=br.ReadUInt16();
 				this.buildingStream=new MemoryStream(br.ReadBytes(bufferLength));
+				__savedBuildingList=null;
 			}
 		}
 	}

@@ -36,9 +36,9 @@ internal static class AStarPath
                 neighbour.m_hCost = getDistance(neighbour, endNode);
                 neighbour.m_parent = currentNode;
 
-                if (openList.contains(neighbour)) continue;
+                if (!openList.contains(neighbour))
+                    openList.add(neighbour);
 
-                openList.add(neighbour);
                 openList.updateItem(neighbour);
             }
         }

@@ -315,7 +315,13 @@ public class LoginUser : MonoBehaviour
                             {
                                 Player.m_playerid =  playerid;
                                 Player.checkSetUserState(Player.m_playerid,
-                                    Player.eUserStateFlag.USER_WANTS_TO_LOG_IN, b => { AuthenticateUnitySocial(); });
+                                    Player.eUserStateFlag.USER_WANTS_TO_LOG_IN, b =>
+                                    {
+                                        if (b)
+                                            AuthenticateUnitySocial();
+                                        else
+                                            LoginState = eLoginState.LOGINSTATE_STARTLOGIN;
+                                    });
                             }
                         }
                     });
@@ -376,6 +382,11 @@ public class LoginUser : MonoBehaviour
 
         Singleton<Playfab>.instance.LoginWithGoogleAccount(accessToken, result =>
         {
+            if (result != null)
+            {
+                LoginState = eLoginState.LOGINSTATE_STARTLOGIN;
+                return;
+            }
             Singleton<Playfab>.instance.GetUserData(Singleton<Playfab>.instance.PlayFabId,
                 r2 =>
                 {
@@ -400,7 +411,10 @@ public class LoginUser : MonoBehaviour
                                 b => 
                                 {
                                     PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, "Checking user state login alloweed {0}", b);
-                                    StartGame();
+                                    if (b)
+                                        StartGame();
+                                    else
+                                        LoginState = eLoginState.LOGINSTATE_STARTLOGIN;
                                 });
                         }
                     }

@@ -311,7 +311,7 @@ public class PathfinderAgent : CWUpdatable
 
         if (m_rotateTransform)
         {
-            float newTargetRotation = (Mathf.Atan2(movingDirection.x, movingDirection.y) * 180 + m_rotationOffset) / Mathf.PI;
+            float newTargetRotation = Mathf.Atan2(movingDirection.x, movingDirection.y) * 180 / Mathf.PI + m_rotationOffset;
             float maxRotationAngle = m_curRotationSpeed * GameController.deltaTime;
             float rotation = Mathf.MoveTowardsAngle(transform.eulerAngles.y, newTargetRotation, maxRotationAngle);
 

@@ -90,7 +90,7 @@ public class AlterianHeroSkill : Skill
 
         Vector2 direction = (m_targetPos - m_unit.position).normalized;
         Vehicle vehicle = m_unit.gameObject.GetComponent<Vehicle>();
-        m_targetRot = (Mathf.Atan2(direction.x, direction.y) * (180f) + vehicle.m_rotationOffset) / Mathf.PI;
+        m_targetRot = Mathf.Atan2(direction.x, direction.y) * (180f) / Mathf.PI + vehicle.m_rotationOffset;
         playAnim(m_skillAnimCtrl);
     }
 

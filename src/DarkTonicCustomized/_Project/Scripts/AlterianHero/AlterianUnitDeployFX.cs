@@ -22,12 +22,12 @@ public class AlterianUnitDeployFX : MonoBehaviour
     private void animateUnitMaterial()
     {
         Renderer[] renderers = m_unit.GetComponentsInChildren<Renderer>();        
+        m_animTimer -= m_animSpeed * Time.deltaTime;
         foreach (Renderer rend in renderers)
         {
             if (rend.material.shader.name == "CW/UnitDeploy"
-                    && m_animTimer > 0)
+                    && m_animTimer > -m_animSpeed * Time.deltaTime)
             {
-                m_animTimer -= m_animSpeed * Time.deltaTime;
                 if (m_animTimer <= 0)
                 {
                     m_unit.restoreOriginalMaterials();

@@ -114,7 +114,7 @@ public class LandingPadComponent : MonoBehaviour
 					}
 
 					GameObject go = null;
-					if (!m_GameObjs.ContainsKey(m_troop.m_unitType))
+					if (!m_GameObjs.ContainsKey(m_troop.m_unitType) || m_GameObjs[m_troop.m_unitType] == null)
 					{
 						GameObject gameObject = Singleton<CWFactory>.instance.create(m_troop.m_unitType);
 						gameObject.SetActive(false);
@@ -244,6 +244,7 @@ public class LandingPadComponent : MonoBehaviour
 				DestroyImmediate(killable.gameObject);
 			}
 		}
+		currentKillables.Clear();
 
 		if (m_troop == null || m_troop.hasNoType())
 		{

@@ -104,6 +104,8 @@ public class Matchmaking : MonoBehaviour
         Planet origposition = Singleton<PlanetController>.instance.getPlanet(planet.planetid);
 
         EnemyBaseResult result = getScavResourceBase(origposition.resourceType, planet.planetid, cause);
+        if (result == null)
+            return 0;
 
         if (planet.isResourceBase())
         {
@@ -189,7 +191,7 @@ public class Matchmaking : MonoBehaviour
             };
         }
 
-        if (m_collectedResults[resourceBaseType].Count == 0)
+        if (!m_collectedResults.ContainsKey(resourceBaseType) || m_collectedResults[resourceBaseType].Count == 0)
         {
             PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Error, "  could not find suitable base for resourceBaseType {0}!", resourceBaseType);
             return null;

@@ -340,7 +340,7 @@ public static partial class MathUtil
 
 		}
 
-		return true;
+		return !float.IsPositiveInfinity(minDistSqr);
 	}
 
 	public static void Vector3ToEuler(Vector3 v, ref float pitch, ref float yaw)
@@ -439,7 +439,7 @@ public static partial class MathUtil
 	                                     ref float time)
 	{
 		Vector2 v2 = c2end - c2start;
-		Vector2 c1sc2sT = c2start - c1;
+		Vector2 c1sc2sT = c1 - c2start;
 		float c1sc2sDist = c1sc2sT.magnitude;
 
 		float rSum = r1+r2;

@@ -20,7 +20,7 @@ public class Miner : MonoBehaviourExt, ISheetLoadable
 
     public int getCollectableResources()
     {          
-        return Math.Min(m_maxHold, (int)((DateTime.UtcNow - m_lastMiningTimeUtc).TotalSeconds * (m_miningAmount / 3600.0f)));
+        return (int)Math.Min((double)m_maxHold, (DateTime.UtcNow - m_lastMiningTimeUtc).TotalSeconds * (m_miningAmount / 3600.0f));
     }
 
     private int getUnclampedCollectableResourcesSinceLastClick()

@@ -60,7 +60,7 @@ public class MonoBehaviourExt : MonoBehaviour {
 	public static List<I> FindObjectsOfInterface<I> () where I : class
 	{	
 		var allObjects = FindObjectsOfType<MonoBehaviour> ();
-		var components = allObjects.Select (behaviour => behaviour.GetComponent (typeof (I)));
+		var components = allObjects.Select (behaviour => behaviour as Component);
 		var castComponents = components.OfType<I> ();
 		
 		return castComponents.ToList ();

@@ -119,6 +119,7 @@ public class BattleTroop
         int maxCount = 22;
         int i = 0;
         while(i < m_units.Length) {
+            int placedBefore = i;
             for(int j = 0; j < maxCount; j++) {
                 //increase the vehicle coverage per row
                 float arcLength = r * 2 * Mathf.PI;
@@ -145,6 +146,12 @@ public class BattleTroop
 
                 //increase radius for next iteration
                 r+=wt;
+            }
+            if(i == placedBefore) {
+                // no valid point found in these rings: remaining units start at pos
+                while(i < m_units.Length) {
+                    m_units[i++].m_startPos = pos;
+                }
             }
         }
     }

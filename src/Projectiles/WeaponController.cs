@@ -412,6 +412,7 @@ public class WeaponController : KillableController
 	
 	void onLeaveWarmUp()
 	{
+        CWCancelInvoke(endWarmUp);
 	}
 	
 	public void endWarmUp()

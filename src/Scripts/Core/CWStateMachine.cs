@@ -68,8 +68,11 @@ public class CWStateMachine<TLabel> {
 
 		m_nextState = m_stateDictionary[newState];
 
-		if (m_currentState != null && m_currentState.m_onLeave != null) {
+		if (m_currentState != null) {
 			cancelAllInvokes();
+		}
+
+		if (m_currentState != null && m_currentState.m_onLeave != null) {
 			m_prevState = m_currentState;
 			m_currentState.m_onLeave();
 		}

@@ -40,7 +40,7 @@ public class ScoutScreenController : CWScreen {
 	
 	public void prepare()
 	{
-		m_attackButton.gameObject.SetActive( Singleton<GameController>.instance.activePlanet.canBeAttacked );
+		m_attackButton.gameObject.SetActive( Singleton<GameController>.instance.activePlanet != null && Singleton<GameController>.instance.activePlanet.canBeAttacked );
 		
 		if( m_playerPanel != null && Singleton<GameController>.instance.activePlanet != null )
 		{

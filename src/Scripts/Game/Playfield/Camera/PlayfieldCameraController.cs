@@ -659,7 +659,7 @@ public class PlayfieldCameraController : BasicSingleton<PlayfieldCameraControlle
 		setPos(currentPos);
 		if(m_useFade && m_transZoomTo != m_transZoomFrom)
 		{
-			PrefabSingleton<ScreenFader>.instance.setFade(m_transZoomTo > m_transZoomFrom?m_transDelta:1.0f-m_transDelta);
+			PrefabSingleton<ScreenFader>.instance.setFade(m_transZoomTo > m_transZoomFrom?m_transDelta/m_transTime:1.0f-m_transDelta/m_transTime);
 		}
 
 	}

@@ -135,7 +135,7 @@ public class TerranHeroController : KillableController, ISheetLoadable
         //calculate rotation vector
         Vector2 targetLoc = (m_targetPos - m_unit.position).normalized;
         Vehicle v = m_unit.gameObject.GetComponent<Vehicle>();
-        float newTargetRot = (Mathf.Atan2(targetLoc.x, targetLoc.y)*180 + v.m_rotationOffset) / Mathf.PI;
+        float newTargetRot = Mathf.Atan2(targetLoc.x, targetLoc.y) * 180 / Mathf.PI + v.m_rotationOffset;
         float rotationValue =  Mathf.MoveTowardsAngle(transform.eulerAngles.y, newTargetRot, m_rotSpeed * GameController.deltaTime);
         transform.eulerAngles = new Vector3(transform.eulerAngles.x, rotationValue, transform.eulerAngles.z);
     }

@@ -36,7 +36,7 @@ public abstract class CWUpdatable : MonoBehaviourExt {
 
 		var t = transform;
 		var childCount = t.childCount;
-		for (var i = 0; i < childCount; i++) {
+		for (var i = childCount - 1; i >= 0; i--) {
 			var child = t.GetChild(i);
 			var childCWUObj = child.GetComponent<CWUpdatable>();
 			if (childCWUObj != null) {
@@ -85,7 +85,7 @@ public abstract class CWUpdatable : MonoBehaviourExt {
 
 	public float getCWInvokeTime(Action func) {
 		CustomInvoke invoke = m_invokes.Find(x => x.m_func == func);
-		return invoke.m_time;
+		return invoke != null ? invoke.m_time : 0f;
 	}
 
 	public void setCWInvokeTime(Action func, float time) {

@@ -297,7 +297,7 @@ public class UnitInfoDialog : MonoBehaviour
 			int[] SectorListInfoRadar = new int[] { 0, 6, 11, 16, 21, 27, 33, 39, 45, 51, 57, 63, 69, 75, 82, 89, 95, 101, 108, 114, 120 };
 
 			value = SectorListInfoRadar[m_actualLevel];
-			addendum = showNextLevel ? SectorListInfoRadar[m_nextLevel] - value : 0;
+			addendum = m_showNextLevel ? SectorListInfoRadar[m_nextLevel] - value : 0;
 			UnitInfoRow.create(m_infoHolder, "Explorable sectors", "radar", value, addendum);
 		}
 		

@@ -652,7 +652,7 @@ public class TrackingManager : Singleton<TrackingManager>
     {
         var logParamsDictionary = CreateArgDictionary<UserParams>(userParams);
         var sessionEndDictionary = CreateArgDictionary<EndSessionParams>(endSessionParams);
-        TrackEventFunction("Session_end", logParamsDictionary, sessionEndDictionary);
+        TrackEventFunction("Session_end", sessionEndDictionary, logParamsDictionary);
     }
 
     /// <summary>

@@ -460,6 +460,10 @@ public class Pathfinder : BasicSingleton<Pathfinder>
             }
         }
 
+        if (closestNodeIndex < 0)
+        {
+            return;
+        }
         start.m_links.Add(closestNodeIndex);
     }
 
@@ -482,6 +486,10 @@ public class Pathfinder : BasicSingleton<Pathfinder>
                 closestNodeIndex = i;
                 closestDist = d;
             }
+        }
+        if (closestNodeIndex < 0)
+        {
+            return;
         }
         end.m_links.Add(closestNodeIndex);
         toNodes[closestNodeIndex].m_links.Add(toNodes.IndexOf(end));

@@ -69,7 +69,7 @@ public class SlowTyper : MonoBehaviour
             bool decaySpectrumBarValue = Mathf.Repeat(Time.time, m_spectrumBarDecayRate) < Mathf.Repeat(Time.time - Time.deltaTime, m_spectrumBarDecayRate);
             foreach (var spectrumBar in m_spectrumBars)
             {
-                if (spectrumBar == null) { return; }
+                if (spectrumBar == null) { continue; }
 
                 if (decaySpectrumBarValue)
                 {

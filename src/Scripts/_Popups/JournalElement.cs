@@ -60,11 +60,11 @@ public class JournalElement : MonoBehaviour
 		string title = null;
 		
 		System.DateTime timestamp = TimeUtil.ConvertUnixToDateTime(m_eventBase.timestamp);
-		if(planet.isHomeBase())
+		if(planet != null && planet.isHomeBase())
 		{
 			title = "Attack and Scout/Planet Type/Home Base";
 		}
-		else if(planet.isResourceBase())
+		else if(planet != null && planet.isResourceBase())
 		{
 			title = "Attack and Scout/Planet Type/Space Mine";
 		}

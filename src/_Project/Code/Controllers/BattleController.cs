@@ -53,6 +53,7 @@ public class BattleController : BasicSingleton<BattleController>
 
     Building m_hqBuilding = null;
     bool m_isEvalScreenShown = false;
+    bool m_tutorialEndScheduled = false;
     float m_evalStart;
 
     [HideInInspector]
@@ -623,6 +624,7 @@ public class BattleController : BasicSingleton<BattleController>
         }
 
         m_attackableBuildingCount = Playfield.instance.buildings.Sum(x => x.m_attackable ? 1 : 0);
+        m_tutorialEndScheduled = false;
         m_beforeAttack = true;
         m_battleTimer = 0;
         m_battleStartTime = GameController.time;
@@ -893,7 +895,7 @@ public class BattleController : BasicSingleton<BattleController>
     {
         return u1.getSize() < u2.getSize()
             ? 1
-            : -1;
+            : (u1.getSize() > u2.getSize() ? -1 : 0);
     }
 
 
@@ -2038,6 +2040,11 @@ public class BattleController : BasicSingleton<BattleController>
     {
 		if (Singleton<StoryController>.instance.isInTutorialMode() && Singleton<GameController>.instance.activePlanet.isHomeBase())
 		{
+			if (m_tutorialEndScheduled)
+			{
+				return;
+			}
+			m_tutorialEndScheduled = true;
 			Singleton<Scheduler>.instance.DelayAction(TutorialDelay, 4.7f);
 
 			return;

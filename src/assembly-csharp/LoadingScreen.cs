@@ -96,6 +96,7 @@ public class LoadingScreen : MonoBehaviour
         if (m_instance != null && m_instance != this)
         {
             DestroyImmediate(gameObject);
+            return;
         }
         m_instance = this;
 

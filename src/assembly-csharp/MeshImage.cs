@@ -33,6 +33,10 @@ public class MeshImage : MonoBehaviour
         }
 
         // create a copy of the mesh to manipulate
+        if (m_actualMesh != null)
+        {
+            if (Application.isPlaying) Destroy(m_actualMesh); else DestroyImmediate(m_actualMesh);
+        }
         m_actualMesh = UnityEngine.Object.Instantiate(m_sharedMesh == null ? m_meshFilter.sharedMesh : m_sharedMesh) as Mesh;
 
         var vertices = m_actualMesh.vertices;

@@ -11,6 +11,7 @@ namespace UnityEngine
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string version => "1.0";
         public static bool isEditor => false;
+        public static bool isPlaying => true;
         public static void OpenURL(string url) { Engine.openedUrls.Add(url); }
         public static void Quit() { Engine.Quit(); }
     }

@@ -10,6 +10,7 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
+        public bool isLoaded { get; internal set; }
     }
 
     public static class SceneManager
@@ -26,6 +27,8 @@ namespace UnityEngine.SceneManagement
 
         public static bool UnloadScene(string sceneName) { return s_loaded.Remove(sceneName); }
 
+        public static Scene GetSceneByName(string name) { return new Scene { name = name, isLoaded = s_loaded.Contains(name) }; }
+
         internal static void LoadPending()
         {
             foreach (var load in s_pending.ToArray())
@@ -39,7 +42,7 @@ namespace UnityEngine.SceneManagement
                     Time.LevelLoaded();
                 }
                 s_loaded.Add(load.Key);
-                sceneLoaded?.Invoke(new Scene { name = load.Key }, load.Value);
+                sceneLoaded?.Invoke(new Scene { name = load.Key, isLoaded = true }, load.Value);
             }
         }
 

@@ -732,7 +732,7 @@ public class GameController : Singleton<GameController>
     {
         
         // Unload Intro
-        if (m_showIntro)
+        if (m_showIntro && SceneManager.GetSceneByName("intro").isLoaded)
         {
             SceneManager.UnloadScene("intro");
         }

@@ -193,11 +193,11 @@ public class EconomyData {
         		&&  (m_radarLevel <= 0 || radarLevel 		>= m_radarLevel)
         		&&  (m_researchCenterLevel <= 0 || researchCenterLevel >= m_researchCenterLevel)
 
-        		&&  (m_carbon * amount 		<= 0 || profile.carbon 	>= m_carbon)
-        		&&  (m_uranium * amount 	<= 0 || profile.uranium	>= m_uranium)
-        		&&  (m_iridium * amount 	<= 0 || profile.iridium >= m_iridium)
+        		&&  (m_carbon * amount 		<= 0 || profile.carbon 	>= m_carbon * amount)
+        		&&  (m_uranium * amount 	<= 0 || profile.uranium	>= m_uranium * amount)
+        		&&  (m_iridium * amount 	<= 0 || profile.iridium >= m_iridium * amount)
 
-        		&&  (m_quanta * amount 		<= 0 || profile.quanta 	>= m_quanta);
+        		&&  (m_quanta * amount 		<= 0 || profile.quanta 	>= m_quanta * amount);
 	}
 
 	public override string ToString()
@@ -321,12 +321,12 @@ public class EconomyData {
         		&&  (m_radarLevel 	<= 0 || theoreticalState.m_radarLevel 		>= m_radarLevel)
         		&&  (m_researchCenterLevel 	<= 0 || theoreticalState.m_researchCenterLevel 		>= m_researchCenterLevel)
 
-        		&&  (m_carbon * amount 		<= 0 || theoreticalState.m_carbon 	>= m_carbon)
-        		&&  (m_uranium * amount 	<= 0 || theoreticalState.m_uranium	>= m_uranium)
-        		&&  (m_iridium * amount 	<= 0 || theoreticalState.m_iridium 	>= m_iridium)
+        		&&  (m_carbon * amount 		<= 0 || theoreticalState.m_carbon 	>= m_carbon * amount)
+        		&&  (m_uranium * amount 	<= 0 || theoreticalState.m_uranium	>= m_uranium * amount)
+        		&&  (m_iridium * amount 	<= 0 || theoreticalState.m_iridium 	>= m_iridium * amount)
         		
 
-        		&&  (m_quanta * amount 		<= 0 || theoreticalState.m_quanta 	>= m_quanta);
+        		&&  (m_quanta * amount 		<= 0 || theoreticalState.m_quanta 	>= m_quanta * amount);
 	}
 
 	public static EconomyData getPlayerEconomy()

@@ -24,7 +24,8 @@ public class AmazonCloud : PrefabSingleton<AmazonCloud>
         m_AskUser.SetActive(false);
         amazonServerMaxCallCount += amazonServerMaxCallInc;
 
-        while (amazonServerCallCount <= amazonServerMaxCallCount && savedActions.Count > 0)
+        var pending = savedActions.Count;
+        while (amazonServerCallCount <= amazonServerMaxCallCount && savedActions.Count > 0 && pending-- > 0)
         {
             var act = savedActions[0];
             savedActions.RemoveAt(0);

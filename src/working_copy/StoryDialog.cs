@@ -347,6 +347,7 @@ public class StoryDialog : CWScreen
         m_leftText.skipTyping ();
         m_centerText.skipTyping ();
         m_rightText.skipTyping ();
+        m_recapText.skipTyping ();
 
 		m_leftHolder.gameObject.SetActive(false);
 		m_centerHolder.gameObject.SetActive(false);
@@ -421,7 +422,7 @@ public class StoryDialog : CWScreen
     private IEnumerator autoAdvance(float autoAdvanceTime)
     {
         yield return new WaitForSeconds(0.1f);                
-        yield return !m_leftText.isTypingInProgress () && !m_centerText.isTypingInProgress () && !m_rightText.isTypingInProgress () && !m_recapText.isTypingInProgress ();
+        yield return new WaitWhile(() => m_leftText.isTypingInProgress () || m_centerText.isTypingInProgress () || m_rightText.isTypingInProgress () || m_recapText.isTypingInProgress ());
         if (m_playSoundResult != null && m_playSoundResult.ActingVariation != null)
             yield return new WaitWhile(()=>m_playSoundResult.ActingVariation.IsPlaying);
         yield return new WaitForSeconds(autoAdvanceTime);

@@ -149,6 +149,7 @@ public class SystemMessages : CWScreen
 
     public static void clearAllMessages ()
     {
+        if (!instance) return;
         foreach(Transform child in instance.messageHolder.transform)
         {
             if(child.gameObject)

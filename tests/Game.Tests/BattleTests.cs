@@ -418,4 +418,28 @@ public class BattleTests : GameTest
         Assert.False(attacked.attackerWon);
         Assert.Empty(Engine.exceptions);
     }
+
+    // The hero's first kill wins back the energy he cost: two full troops of marines land beside him, and all seventeen retreat.
+    [Fact]
+    public void EnergyWonInBattleDeploysMoreTroopsAndTheWholeArmyRetreats()
+    {
+        attack("T", 3, "101_n1_01_sc", troop("T_Space_marine_unit", 8), troop("T_Space_marine_unit", 8), troop("T_Hero", 1));
+        BattleController battle = BattleController.instance;
+        press("Ship Units Layout Group", 2);
+        tap(new Vector2(0, -50));
+        frames(2);
+        for (int i = 0; i < 1800 && battle.m_calculatedActionPoints < 16; i++) frames(1);
+        press("Ship Units Layout Group", 0);
+        tap(new Vector2(-10, -50));
+        press("Ship Units Layout Group", 1);
+        tap(new Vector2(10, -50));
+        frames(60);
+        Assert.Equal(17, battle.activeUnitCount);
+
+        PlayfieldPlayerController.instance.onEndBattleClicked();
+        Assert.Equal(BattleController.StateID.Eval, toTheEnd(BattleController.StateID.Eval).currentState);
+        Player player = PrefabSingleton<Player>.instance;
+        Assert.Equal(new[] { 8, 8 }, new[] { player.getTroop(0).m_unitCount, player.getTroop(1).m_unitCount });
+        Assert.Empty(Engine.exceptions);
+    }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 using Xunit;
 
@@ -30,5 +31,24 @@ public class DataTests : GameTest
 
         Assert.Equal(MurMurHash3.Hash("T_Cannon_2"), id);
         Assert.Equal("T_Cannon_2", Singleton<CWFactory>.instance.getBuildingPrefabName(id));
+    }
+
+    [Fact]
+    public void DecimalSheetValuesReadTheSameOnADeviceWithACommaDecimalSeparator()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            boot();
+            frames(20);
+
+            Assert.Equal(161, Singleton<EconomyController>.instance.hoursToQuanta(16));
+            Assert.Equal(1.05f, Singleton<GameData>.instance.m_Rankings[1].ResourceMultiplier);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -40,6 +40,19 @@ public class GalaxyMapTests : GameTest
     }
 
     [Fact]
+    public void AnAreaWithAnIridiumResourceBaseIsExploredThoughNoScavengerLayoutIsOfIridium()
+    {
+        bootToGalaxyMap();
+        GalaxyMapArea area = GalaxyMapAreaEditor.instance.getArea(2);
+        PlanetController.instance.getPlanet(3).resourceType = eResourceType.Iridium;
+        buyArea(area);
+
+        Assert.Equal(GalaxyMapArea.eDiscoverState.discovered, area.discovered);
+        Assert.True(Player.instance.IsAreaDiscovered(2));
+        Assert.Empty(Engine.exceptions);
+    }
+
+    [Fact]
     public void MatchmakingTakesNpcLayoutsByQueueAndFindNewOpponentReplacesTheRivalOnAResourceBase()
     {
         uint raider = 0;

@@ -292,6 +292,24 @@ public class HomeBaseTests : GameTest
     }
 
     [Fact]
+    public void InstantLoadFillsTheLandingPadAtOnce()
+    {
+        bootToHomeBase(screens);
+        Player player = PrefabSingleton<Player>.instance;
+        player.AddResource(new TransactionParams { iridiumAmount = 1000 });
+        Building pad = building("A_Landing_pad");
+        BasicSingleton<PlayfieldPlayerController>.instance.selectBuilding(pad);
+        EnhancedBuildingPopup.instance.onClickLoadButton();
+
+        buildElement("A_Raider_unit", ScreenType.landingPad).onClicked(false);
+        Troop troop = pad.m_landingPadComponent.m_troop;
+        Assert.False(troop.isLoading());
+        Assert.Equal(troop.getMaxUnitCount(), troop.m_unitCount);
+        Assert.Equal(1000 - troop.m_unitCount * Singleton<GameData>.instance.getBuildRequirement("A_Raider_unit", 1).m_iridium, player.m_playerProfile.iridium);
+        noExceptions();
+    }
+
+    [Fact]
     public void ResearchCenterUpgradesAUnitTypeWhenItsTimerRunsOut()
     {
         bootToHomeBase(screens);
@@ -397,6 +415,29 @@ public class HomeBaseTests : GameTest
         radar = building("A_Radar");
         Assert.Equal(Building.eUpgradeProcessType.SelfUpgrade, radar.m_upgradeTypeInProgess);
         Assert.Equal(started, TimeUtil.ConvertDateTimeToUnix(radar.m_startUpgradeUTC));
+        noExceptions();
+    }
+
+    [Fact]
+    public void UnitUpgradeThatRanOutWhileAwayIsFinishedOnTheNextStart()
+    {
+        GameController controller = cloudHomeBase();
+        PrefabSingleton<Player>.instance.AddResource(new TransactionParams { iridiumAmount = 3000, carbonAmount = 1000 });
+        fire(new PendingEconomyOperation { m_operationType = PendingEconomyOperation.eOperationType.DeployBuilding, m_prefabTypeName = "A_Research_center",
+            m_economyData = Singleton<GameData>.instance.getUpgradeRequirement("A_Research_center", 1), m_timedUpgrade = false });
+        frames(1);
+        BasicSingleton<PlayfieldPlayerController>.instance.selectBuilding(building("A_Research_center"));
+        UnitTypeDescriptor raider = PrefabSingleton<Player>.instance.getUnitTypeDescriptor("A_Raider_unit");
+        fire(new PendingEconomyOperation { m_operationType = PendingEconomyOperation.eOperationType.UpgradeUnit, m_prefabTypeName = "A_Raider_unit", m_economyData = raider.m_upgradeEconomy });
+        raider.m_upgradeStartTimeUtc = raider.m_upgradeStartTimeUtc.AddDays(-1); // started a day ago: it ran out while the game was closed
+        set(controller, "m_lastSaveRequestArrived", TimeUtil.UtcNowInUnix() - 3);
+        frames(3);
+        restart();
+        bootToHomeBase(screens, true);
+
+        raider = PrefabSingleton<Player>.instance.getUnitTypeDescriptor("A_Raider_unit");
+        Assert.False(raider.isUpgrading());
+        Assert.Equal(2, raider.m_level);
         noExceptions();
     }
 }

@@ -60,11 +60,11 @@ public class JournalElement : MonoBehaviour
 		string title = null;
 		
 		System.DateTime timestamp = TimeUtil.ConvertUnixToDateTime(m_eventBase.timestamp);
-		if(planet.isHomeBase())
+		if(planet != null && planet.isHomeBase())
 		{
 			title = "Attack and Scout/Planet Type/Home Base";
 		}
-		else if(planet.isResourceBase())
+		else if(planet != null && planet.isResourceBase())
 		{
 			title = "Attack and Scout/Planet Type/Space Mine";
 		}
@@ -178,7 +178,7 @@ public class JournalElement : MonoBehaviour
 	public void updateQuantaVisibility()
 	{
 		HomebaseAttacked homebaseAttacked = m_eventBase as HomebaseAttacked;
-		bool showQuantaPanel = homebaseAttacked != null && (homebaseAttacked.reward > 0 && homebaseAttacked.attackInfo.rewardCollected == 0);
+		bool showQuantaPanel = homebaseAttacked != null && (homebaseAttacked.reward > 0 && homebaseAttacked.attackInfo != null && homebaseAttacked.attackInfo.rewardCollected == 0);
 
 		var list = m_showIfHasQuanta.Where(go => go);
 		foreach(var go in list)

@@ -572,21 +572,21 @@ public class Player : PrefabSingleton<Player>
 			GameObject loadPrefab = m_playerProfile.race == 1
 				? CWFactory.instance.getPrefab("T_Space_marine_unit")
 				: CWFactory.instance.getPrefab("A_Raider_unit");
-			var players = new[]
+			var marineTroops = new[]
 			{
 				new DemoTroop {m_unitPrefab = loadPrefab, m_forcedUnitCount = 3},
 			};
-			InitTutorialAttackerTroops(players);
+			InitTutorialAttackerTroops(marineTroops);
 			break;
 		case troopsEnum.HERO_AND_MARINES:
 			GameObject heroPrefab = CWFactory.instance.getPrefab("T_Hero");
 			GameObject spaceMarinePrefab = CWFactory.instance.getPrefab("T_Space_marine_unit");
-			var players1 = new[]
+			var heroAndMarineTroops = new[]
 			{
 				new DemoTroop {m_unitPrefab = spaceMarinePrefab, m_forcedUnitCount = 3},
 				new DemoTroop {m_unitPrefab = heroPrefab, m_forcedUnitCount = 1, m_level = 1},
 			};
-			InitTutorialAttackerTroops(players1);
+			InitTutorialAttackerTroops(heroAndMarineTroops);
 			break;
 		default:
 			throw new ArgumentOutOfRangeException("troops", troops, null);
@@ -625,7 +625,7 @@ public class Player : PrefabSingleton<Player>
 					if (m_demoTroopPrefabs [idx] != null && m_demoTroopPrefabs [idx].m_unitPrefab != null) {
 						int emulatedLandingPadLevel = m_demoTroopPrefabs [idx].m_emulatedLandingPadLevel;
 						string baseName = CWUtil.getPrefabBaseClassName (m_demoTroopPrefabs [idx].m_unitPrefab.name);
-					    var now = new DateTime(0);
+					    var noLoadStart = new DateTime(0);
 					    int unitcount = 0;
 
 						UnitTypeDescriptor utd = getUnitTypeDescriptor (baseName);
@@ -634,7 +634,7 @@ public class Player : PrefabSingleton<Player>
 							utd.getValues ();
 						}
 
-						troop.loadSerializedData (baseName, unitcount, emulatedLandingPadLevel, now, null);
+						troop.loadSerializedData (baseName, unitcount, emulatedLandingPadLevel, noLoadStart, null);
 
 						troop.m_unitCount = (m_demoTroopPrefabs [idx].m_forcedUnitCount > 0)? m_demoTroopPrefabs [idx].m_forcedUnitCount : troop.getMaxUnitCount ();
 					}
@@ -654,7 +654,7 @@ public class Player : PrefabSingleton<Player>
 			troop.m_autoDeployTutorial = dt.m_autoDeployTutorial;
 			int emulatedLandingPadLevel = dt.m_emulatedLandingPadLevel;
 			string baseName = CWUtil.getPrefabBaseClassName(dt.m_unitPrefab.name);
-			DateTime now = new DateTime(0);
+			DateTime noLoadStart = new DateTime(0);
 			int unitcount = 0;
 			UnitTypeDescriptor utd = getUnitTypeDescriptor(baseName);
 			if (utd != null)
@@ -662,7 +662,7 @@ public class Player : PrefabSingleton<Player>
 				utd.m_level = dt.m_level;
 				utd.getValues();
 			}
-			troop.loadSerializedData(baseName, unitcount, emulatedLandingPadLevel, now, null);
+			troop.loadSerializedData(baseName, unitcount, emulatedLandingPadLevel, noLoadStart, null);
 			troop.m_unitCount = (dt.m_forcedUnitCount > 0) ? dt.m_forcedUnitCount : troop.getMaxUnitCount();
 			m_troopsInLandingPads.Add(troop);
 		}
@@ -1366,11 +1366,11 @@ public class Player : PrefabSingleton<Player>
 
 	public static void delStoredPlayerID()	// static
 	{
-		string lpItPrc = Application.persistentDataPath + "/" + LocalPlayerIDPath;
+		string playerIdFilePath = Application.persistentDataPath + "/" + LocalPlayerIDPath;
 		try
 		{
-			if (File.Exists (lpItPrc)) {
-				File.Delete (lpItPrc);
+			if (File.Exists (playerIdFilePath)) {
+				File.Delete (playerIdFilePath);
 			}
 		}
 		catch (Exception e)
@@ -1383,12 +1383,12 @@ public class Player : PrefabSingleton<Player>
 	public static uint getStoredPlayerID()	// static
 	{
 		uint pid = 0;
-		string lpItPrc = Application.persistentDataPath + "/" + LocalPlayerIDPath;
+		string playerIdFilePath = Application.persistentDataPath + "/" + LocalPlayerIDPath;
 		try
 		{
-			if (File.Exists (lpItPrc)) {
+			if (File.Exists (playerIdFilePath)) {
 				
-				StreamReader reader = new StreamReader (lpItPrc, Encoding.Default);
+				StreamReader reader = new StreamReader (playerIdFilePath, Encoding.Default);
 				string pids = reader.ReadLine ();
 				if (pids != null) {
 					pid = uint.Parse (pids);
@@ -1404,10 +1404,10 @@ public class Player : PrefabSingleton<Player>
 	
 	public static void storePlayerID(uint playerID)	// static
 	{
-		string lpItPrc = Application.persistentDataPath + "/" + LocalPlayerIDPath;
+		string playerIdFilePath = Application.persistentDataPath + "/" + LocalPlayerIDPath;
 		try
 		{
-			StreamWriter writer = File.CreateText (lpItPrc);			
+			StreamWriter writer = File.CreateText (playerIdFilePath);			
 			writer.Write (playerID);
 			writer.Close();
 		}
@@ -1580,15 +1580,15 @@ public class Player : PrefabSingleton<Player>
 				int max = Singleton<GameData>.instance.m_InvasionInfo[lvl].InvasionCap;
 				int current = planets.Count(p => p.isExplored() && p.isColony() && p.GetPlanetOwnerType() != ePlanetOwnerType.Me);
 				var planetsNC = planets.Count(p => p.isExplored() && p.isColony() && p.GetPlanetOwnerType() == ePlanetOwnerType.Me && p.colonyType == Planet.eColonyType.NPC_PLANET);
-				var planetsPVE = planets.Count(p => p.isExplored() && p.isColony() && p.GetPlanetOwnerType() == ePlanetOwnerType.Me && p.colonyType == Planet.eColonyType.PC_PLANET);
+				var planetsPVP = planets.Count(p => p.isExplored() && p.isColony() && p.GetPlanetOwnerType() == ePlanetOwnerType.Me && p.colonyType == Planet.eColonyType.PC_PLANET);
 				var chancesOfScavengerInvasion = planets.Count(p => p.isExplored() && p.isColony() && p.GetPlanetOwnerType() == ePlanetOwnerType.Scavenger);
 				var chancesOfPlayerInvasion = planets.Count(p => p.isExplored() && p.isColony() && p.GetPlanetOwnerType() == ePlanetOwnerType.OtherPlayer);
 
 				if (max > current) {
-				    if(planetsNC > 0 || planetsPVE > 0) {
+				    if(planetsNC > 0 || planetsPVP > 0) {
 						float offenderPVE = 0.16f * ((1.0f - (float)current / max) * Math.Max(1.0f - chancesOfScavengerInvasion / (0.5f * max), 0.1f));
 						float offenderPVP = 0.13f * ((1.0f - (float)current / max) * Math.Max(1.0f - chancesOfPlayerInvasion / (0.5f * max), 0.1f));
-						PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, "Invasion PVE chance: {0}%, PVP chance: {1}%", (planetsNC > 0) ? offenderPVE * 100.0f : 0, (planetsPVE > 0) ? offenderPVP * 100.0f : 0);
+						PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, "Invasion PVE chance: {0}%, PVP chance: {1}%", (planetsNC > 0) ? offenderPVE * 100.0f : 0, (planetsPVP > 0) ? offenderPVP * 100.0f : 0);
 		    
 						
 						List<Planet> planetList = null;
@@ -1596,7 +1596,7 @@ public class Player : PrefabSingleton<Player>
 						if(planetsNC > 0 && UnityEngine.Random.Range(0.0f, 1.0f) < offenderPVE) {
 							PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, " ..starting PVE invasion");
 							planetList = planets.Where(p => p.isExplored() && p.isColony() && p.GetPlanetOwnerType() == ePlanetOwnerType.Me && p.colonyType == Planet.eColonyType.NPC_PLANET).ToList();
-						} else if(planetsPVE > 0 && UnityEngine.Random.Range(0.0f, 1.0f) < offenderPVP) {
+						} else if(planetsPVP > 0 && UnityEngine.Random.Range(0.0f, 1.0f) < offenderPVP) {
 							PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, " ..starting PVP invasion");
 							planetList = planets.Where(p => p.isExplored() && p.isColony() && p.GetPlanetOwnerType() == ePlanetOwnerType.Me && p.colonyType == Planet.eColonyType.PC_PLANET).ToList();
 						}
@@ -1612,13 +1612,13 @@ public class Player : PrefabSingleton<Player>
 							continue;
 						}
 					} else {
-						PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, "No more invasions can be done. Invasion cap {0}/{1}, available PVE planets {2}, available PVP planets {3}", current, max, planetsNC, planetsPVE);
+						PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, "No more invasions can be done. Invasion cap {0}/{1}, available PVE planets {2}, available PVP planets {3}", current, max, planetsNC, planetsPVP);
 						//skip the time accumulated
 						m_playerProfile.lastInvasion += (TimeUtil.UtcNowInUnix() - m_playerProfile.lastInvasion) / waittime * waittime;
 						m_invasionGoingOn = false;
 					}
 				} else {
-					PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, "No more invasions can be done. Invasion cap {0}/{1}, available PVE planets {2}, available PVP planets {3}", current, max, planetsNC, planetsPVE);
+					PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, "No more invasions can be done. Invasion cap {0}/{1}, available PVE planets {2}, available PVP planets {3}", current, max, planetsNC, planetsPVP);
 					//skip the time accumulated
 					m_playerProfile.lastInvasion += (TimeUtil.UtcNowInUnix() - m_playerProfile.lastInvasion) / waittime * waittime;
 					m_invasionGoingOn = false;

@@ -1124,15 +1124,15 @@ public class Playfield : BasicSingleton<Playfield>
 
 	public bool isBuildingInPos(Building building, Vector2 pos)
     {
-        bool bPosClear = false;
+        bool bPosOnBuilding = false;
         PlayfieldObstacle buildingObstacle = building.GetComponent<PlayfieldObstacle>();
         Vector3 center = building.transform.position;
         if (center.x - buildingObstacle.m_cellWidth <= pos.x && center.x + buildingObstacle.m_cellWidth >= pos.x &&
             center.z - buildingObstacle.m_cellHeight <= pos.y && center.z + buildingObstacle.m_cellHeight >= pos.y)
         {
-            bPosClear = true;
+            bPosOnBuilding = true;
         }
-        return bPosClear;
+        return bPosOnBuilding;
     }
 
 	private bool isBuildingPosValid(Building building, Vector2 pos)
@@ -2172,27 +2172,27 @@ public class Playfield : BasicSingleton<Playfield>
 	{
 		if (HomebaseScreenController.instance != null && HomebaseScreenController.instance.gameObject.activeSelf)
 		{
-			var unfolded = m_landingPadComponents.Where(x => x.m_troop != null && x.m_troop.isPartial());
-			foreach (var unit in unfolded)
+			var partialPads = m_landingPadComponents.Where(x => x.m_troop != null && x.m_troop.isPartial());
+			foreach (var pad in partialPads)
 			{
-				unit.m_troop.load(unit.m_troop.m_unitType, true);
-				unit.m_building.startTimedUnitLoad();
-				unit.updateDisplay();
+				pad.m_troop.load(pad.m_troop.m_unitType, true);
+				pad.m_building.startTimedUnitLoad();
+				pad.updateDisplay();
 			}
 		}
 		else
 		{
-			var unfolded = PrefabSingleton<Player>.instance.m_troopsInLandingPads.Where(x => x.isPartial());
-			foreach (var unit in unfolded)
+			var partialTroops = PrefabSingleton<Player>.instance.m_troopsInLandingPads.Where(x => x.isPartial());
+			foreach (var troop in partialTroops)
 			{
-				unit.load(unit.m_unitType, true);
+				troop.load(troop.m_unitType, true);
 
 				PrefabSingleton<Player>.instance.m_offlineUpgradeTimers.Add(new OfflineUpgradeTimer()
 				{
 					m_type = Building.eUpgradeProcessType.LandingPadLoad,
-					m_troop = unit,
-					m_typeName = unit.m_unitType,
-					m_endTime  = unit.m_loadingEnds
+					m_troop = troop,
+					m_typeName = troop.m_unitType,
+					m_endTime  = troop.m_loadingEnds
 				});
 			}
 
@@ -2204,19 +2204,19 @@ public class Playfield : BasicSingleton<Playfield>
 	{
 		if (HomebaseScreenController.instance != null && HomebaseScreenController.instance.gameObject.activeSelf)
 		{
-			var unfolded = m_landingPadComponents.Where(x => x.m_troop != null && x.m_troop.isLoading());
-			foreach (var unit in unfolded)
+			var loadingPads = m_landingPadComponents.Where(x => x.m_troop != null && x.m_troop.isLoading());
+			foreach (var pad in loadingPads)
 			{
-				unit.m_building.rush();
+				pad.m_building.rush();
 			}
 		}
 		else
 		{
-			var unfolded = PrefabSingleton<Player>.instance.m_troopsInLandingPads.Where(x => x.isLoading());
-			foreach (var unit in unfolded)
+			var loadingTroops = PrefabSingleton<Player>.instance.m_troopsInLandingPads.Where(x => x.isLoading());
+			foreach (var troop in loadingTroops)
 			{
-				unit.rushWithQuanta();
-				unit.finishLoading(true);
+				troop.rushWithQuanta();
+				troop.finishLoading(true);
 			}
 			
 			PendingEconomyOperation op = new PendingEconomyOperation();

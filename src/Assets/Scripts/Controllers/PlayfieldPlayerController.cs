@@ -298,16 +298,16 @@ public class PlayfieldPlayerController : BasicSingleton<PlayfieldPlayerControlle
         
         if (go)
         {
-            MeshRenderer hay = (MeshRenderer)go.GetComponent<MeshRenderer>();
-            hay.materials[0].SetColor("_Color", newColor);
+            MeshRenderer meshRenderer = go.GetComponent<MeshRenderer>();
+            meshRenderer.materials[0].SetColor("_Color", newColor);
         }
     }
     public bool isSelectedColor(GameObject go, Color color)
     {
         if (go)
         {
-            MeshRenderer hay = (MeshRenderer)go.GetComponent<MeshRenderer>();
-            return hay.materials[0].GetColor("_Color") == color;
+            MeshRenderer meshRenderer = go.GetComponent<MeshRenderer>();
+            return meshRenderer.materials[0].GetColor("_Color") == color;
         }
         return false;
 

@@ -123,8 +123,8 @@ public class GalaxymapCameraController : BasicSingleton<GalaxymapCameraControlle
 	private bool moving = false;
 	
 	void translate(Vector3 act, Vector3 last) {
-		float qq = 0.5f;
-		velocity = qq*(last-act)+(1.0f-qq)*velocity;
+		float velocityBlend = 0.5f;
+		velocity = velocityBlend*(last-act)+(1.0f-velocityBlend)*velocity;
 		transform.position -= (act - last);
 	}
 	

@@ -323,7 +323,7 @@ public class GameCommandProcessor {
 	}
 	
 	
-	public void ProjectAllj()
+	public void onProjectileUpdate()
 	{
 
 	}

@@ -208,7 +208,7 @@ public class Projectile : CWGameObject, ISheetLoadable
             return;
 
         float  speed        = m_time*1.5f;
-        GameController.instance.gcp.ProjectAllj();
+        GameController.instance.gcp.onProjectileUpdate();
                 
         switch( m_type )
         {

@@ -1297,8 +1297,8 @@ public class Playfield : BasicSingleton<Playfield>
 		{
 			for (int px = 1; px < width; ++px)
 			{
-				float tx = -(px*cellSize - (int)x*cellSize - gridOrigo.x - width * 2) - gridSize;
-				float ty = -(py*cellSize - (int)y*cellSize - gridOrigo.y - height * 2) - gridSize;
+				float tx = -(px*cellSize - x*cellSize - gridOrigo.x - width * 2) - gridSize;
+				float ty = -(py*cellSize - y*cellSize - gridOrigo.y - height * 2) - gridSize;
 				Vector2 cellPos = new Vector2( tx+1.0f, ty+1.0f );
 				float r2 = (pos - cellPos).SqrMagnitude();
 				var effectiveRadiusSq = effectiveRadius * effectiveRadius;

@@ -326,8 +326,8 @@ public class PlayfieldDropzone : MonoBehaviour
         for (int i = 0; i < pos; ++i)
         {
             int offset = gloccells[i];
-            float localPosX = ((int)(offset % gridSize) - gridSize / 2) * cellSize + gridOrigo.x;
-            float localPosZ = ((int)(offset / gridSize) - gridSize / 2) * cellSize + gridOrigo.y;
+            float localPosX = ((offset % gridSize) - gridSize / 2) * cellSize + gridOrigo.x;
+            float localPosZ = ((offset / gridSize) - gridSize / 2) * cellSize + gridOrigo.y;
 
             int type = ((grid[offset - gridSize - 1] == m_id) ? 1 : 0) + ((grid[offset - gridSize] == m_id) ? 2 : 0) + ((grid[offset - gridSize + 1] == m_id) ? 4 : 0) + ((grid[offset - 1] == m_id) ? 8 : 0) + ((grid[offset + 1] == m_id) ? 16 : 0) + ((grid[offset + gridSize - 1] == m_id) ? 32 : 0) + ((grid[offset + gridSize] == m_id) ? 64 : 0) + ((grid[offset + gridSize + 1] == m_id) ? 128 : 0);
 

@@ -575,7 +575,7 @@ internal class GameStats : Singleton<GameStats>
     /// </summary>
     void LoadStats()
     {
-        sessionStartedMSec = Convert.ToInt64(GetPrefL("gameTimeMSec"));
+        sessionStartedMSec = GetPrefL("gameTimeMSec");
 
         List<string> keys = new List<string>(variables.Keys);
         foreach (var key in keys)
@@ -596,7 +596,7 @@ internal class GameStats : Singleton<GameStats>
                 continue;
             }
 
-            SetVar(key, currentPref.ToString());
+            SetVar(key, currentPref);
 
 
         }
@@ -1013,8 +1013,7 @@ internal class GameStats : Singleton<GameStats>
 	    param.Country_IP = Country_IP;
 
 	    param.Country_store = string.Empty;
-	    bool isMarketingUser = true;
-	    param.Marketing_user = isMarketingUser?true:false;
+	    param.Marketing_user = true;
 	    param.Platform = "Android";
 		param.OS = SystemInfo.operatingSystem;
 		param.Client_version = Application.version;
@@ -1022,8 +1021,7 @@ internal class GameStats : Singleton<GameStats>
 	    TimeZone localZone = TimeZone.CurrentTimeZone;
 	    param.UTC_offset = localZone.GetUtcOffset(DateTime.Now).TotalMinutes.ToString();
 
-		var now = DateTime.UtcNow;
-		param.Time_stamp = now.ToString();
+		param.Time_stamp = DateTime.UtcNow.ToString();
 
 		return param;
     }
@@ -1068,11 +1066,11 @@ internal class GameStats : Singleton<GameStats>
     }
     void SetVar(string key, string val)
     {
-        variables[key.ToString()] = val;
+        variables[key] = val;
     }
     void SetVar(string key, long val)
     {
-        variables[key.ToString()] = val;
+        variables[key] = val;
     }
     void SetVar(string key, Decimal val)
     {

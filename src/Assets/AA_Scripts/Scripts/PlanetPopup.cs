@@ -126,8 +126,7 @@ public class PlanetPopup : MonoBehaviour {
 		m_replayButton.gameObject.SetActive(planetIsResourceBase);
 		if (m_eventBase == null && m_owner == ePlanetOwnerType.OtherPlayer && m_opponent != null) {
 			DateTime discoverTime = TimeUtil.ConvertUnixToDateTime(m_opponent.discoverTime);
-			DateTime theNowTime = DateTime.UtcNow;
-			m_findNewOpponentButton.gameObject.SetActive(discoverTime < theNowTime.AddDays(
+			m_findNewOpponentButton.gameObject.SetActive(discoverTime < DateTime.UtcNow.AddDays(
 				planetIsColony ? -Singleton<EconomyController>.instance.m_daysBeforeNewOpponentButtonIsEnabledForColonies :
 				-Singleton<EconomyController>.instance.m_daysBeforeNewOpponentButtonIsEnabledForResourceBases)
 			);

@@ -657,8 +657,7 @@ public class GameData : Singleton<GameData> {
         
         if (level < 0)
         {
-            var r = Resources.Load<Sprite>(pathPrefix + baseName);
-            return r;
+            return Resources.Load<Sprite>(pathPrefix + baseName);
         }
         foreach (string sprite in m_spriteNames[spriteSize])
         {

@@ -51,7 +51,7 @@ public class DeployWeaponryCommandData : GameCommandData
 
     public override void Save(BinaryWriter writer)
     {
-        writer.Write((byte)0);
+        writer.Write((byte)GameCommand.DeployWeaponry);
         writer.Write((byte)weaponryIdx);
         writer.Write(groundPosX);
         writer.Write(groundPosY);
@@ -96,7 +96,7 @@ public class DeployTroopCommandData : GameCommandData
 
     public override void Save(BinaryWriter writer)
     {
-        writer.Write((byte)1);
+        writer.Write((byte)GameCommand.DeployTroop);
         writer.Write((byte)troopIdx);
         writer.Write(groundPosX);
         writer.Write(groundPosY);
@@ -139,7 +139,7 @@ public class EndBattleCommandData : GameCommandData
     }
     public override void Save(BinaryWriter writer)
     {
-        writer.Write((byte)2);
+        writer.Write((byte)GameCommand.EndBattle);
     }
 
     public override void Load(BinaryReader reader)

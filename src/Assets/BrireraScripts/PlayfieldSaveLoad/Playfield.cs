@@ -286,7 +286,7 @@ public class Playfield : BasicSingleton<Playfield>
 				if (buildingInst.m_landingPadComponent != null)
 				{
 					if (buildingInst.m_specialBuildingType == Building.eSpecialBuildingType.SpacePort)
-						buildingInst.m_landingPadComponent.m_markerIndex = 7;
+						buildingInst.m_landingPadComponent.m_markerIndex = HeroMarker.staticIndex;
 					else
 						buildingInst.m_landingPadComponent.m_markerIndex = landingPadIdx++;
 
@@ -464,7 +464,7 @@ public class Playfield : BasicSingleton<Playfield>
 			int highestLandingPadIndex = -1;
 			foreach(var landingPad in m_landingPadComponents)
 			{
-				if(landingPad == null || landingPad.m_markerIndex == 7)
+				if(landingPad == null || landingPad.m_markerIndex == HeroMarker.staticIndex)
 					continue;
 
 				highestLandingPadIndex = Mathf.Max (highestLandingPadIndex, landingPad.m_markerIndex);

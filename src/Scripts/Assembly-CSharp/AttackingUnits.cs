@@ -10,12 +10,12 @@ public class AttackingUnits : MonoBehaviour
 
 	private void Awake()
 	{
-		MessageDispatcher.addListener("OfflineUpgradeFinished", onOfflineUpgradeFinished);
+		MessageDispatcher.addListener(OfflineUpgradeTimer.onFinishedMessageType, onOfflineUpgradeFinished);
 	}
 
 	private void OnDestroy()
 	{
-		MessageDispatcher.removeListener("OfflineUpgradeFinished", onOfflineUpgradeFinished);
+		MessageDispatcher.removeListener(OfflineUpgradeTimer.onFinishedMessageType, onOfflineUpgradeFinished);
 	}
 
 	public void OnEnable()

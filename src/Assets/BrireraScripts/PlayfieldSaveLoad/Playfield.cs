@@ -2196,7 +2196,7 @@ public class Playfield : BasicSingleton<Playfield>
 				});
 			}
 
-			MessageDispatcher.sendMessage("OfflineUpgradeFinished");
+			MessageDispatcher.sendMessage(OfflineUpgradeTimer.onFinishedMessageType);
 		}
 	}
 
@@ -2223,7 +2223,7 @@ public class Playfield : BasicSingleton<Playfield>
 			op.m_operationType = PendingEconomyOperation.eOperationType.LoadUnit;
 			Singleton<StoryController>.instance.onEconomyEvent(op, true);
 			
-			MessageDispatcher.sendMessage("OfflineUpgradeFinished");
+			MessageDispatcher.sendMessage(OfflineUpgradeTimer.onFinishedMessageType);
 			
 		}
 	}

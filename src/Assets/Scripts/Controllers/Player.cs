@@ -1547,7 +1547,7 @@ public class Player : PrefabSingleton<Player>
 				}
 			}
 			m_offlineUpgradeTimersToDestroy.Clear();
-			MessageDispatcher.sendMessage("OfflineUpgradeFinished");
+			MessageDispatcher.sendMessage(OfflineUpgradeTimer.onFinishedMessageType);
 		}
 
 		if (m_nextUpdate)

@@ -34,12 +34,12 @@ public class GalaxyMapController : BasicSingleton<GalaxyMapController>
 
     void Awake()
     {
-        MessageDispatcher.addListener("OfflineUpgradeFinished", onOfflineUpgradeFinished);
+        MessageDispatcher.addListener(OfflineUpgradeTimer.onFinishedMessageType, onOfflineUpgradeFinished);
     }
 
     void OnDestroy()
     {
-        MessageDispatcher.removeListener("OfflineUpgradeFinished", onOfflineUpgradeFinished);
+        MessageDispatcher.removeListener(OfflineUpgradeTimer.onFinishedMessageType, onOfflineUpgradeFinished);
     }
 
     public void onOfflineUpgradeFinished( IMessage msg )

@@ -365,8 +365,8 @@ public class Weapon : CWUpdatable, ISheetLoadable
 			Transform[] muzzleTransforms = this.m_muzzleTransforms;
 			for (int i = 0; i < muzzleTransforms.Length; i++)
 			{
-				Transform transform = muzzleTransforms[i];
-				MasterAudio.StopAllSoundsOfTransform(transform);
+				Transform muzzle = muzzleTransforms[i];
+				MasterAudio.StopAllSoundsOfTransform(muzzle);
 			}
 		}
 	}
@@ -388,25 +388,25 @@ public class Weapon : CWUpdatable, ISheetLoadable
 	{
 		if (this.m_target != null)
 		{
-			Vector2 normalized = (this.m_attackHitPos - this.mountedOn.position).normalized;
-			this.m_targetRotation = Mathf.Atan2(normalized.x, normalized.y) * 180f / 3.14159274f;
+			Vector2 toTarget = (this.m_attackHitPos - this.mountedOn.position).normalized;
+			this.m_targetRotation = Mathf.Atan2(toTarget.x, toTarget.y) * 180f / 3.14159274f;
 		}
 		else if (this.m_updateIdleTarget)
 		{
-			Vector2 normalized2 = (this.m_idleTargetPos - this.mountedOn.position).normalized;
-			this.m_targetRotation = Mathf.Atan2(normalized2.x, normalized2.y) * 180f / 3.14159274f;
+			Vector2 toIdleTarget = (this.m_idleTargetPos - this.mountedOn.position).normalized;
+			this.m_targetRotation = Mathf.Atan2(toIdleTarget.x, toIdleTarget.y) * 180f / 3.14159274f;
 		}
 		if (this.m_projectile != null && this.m_projectile.m_type == Projectile.Type.Ballistic)
 		{
-			Quaternion quaternion;
-			Vector3 position = this.m_muzzleTransforms[0].position;
-			Vector3 vector = (this.m_target != null) ? new Vector3(this.m_attackHitPos.x, 0f, this.m_attackHitPos.y) : new Vector3(this.m_idleTargetPos.x, 0f, this.m_idleTargetPos.y);
+			Quaternion bearing;
+			Vector3 muzzlePos = this.m_muzzleTransforms[0].position;
+			Vector3 aimPoint = (this.m_target != null) ? new Vector3(this.m_attackHitPos.x, 0f, this.m_attackHitPos.y) : new Vector3(this.m_idleTargetPos.x, 0f, this.m_idleTargetPos.y);
 			if (BasicSingleton<BattleController>.instance.currentState == BattleController.StateID.Battle)
 			{
-				bool flag = MathUtil.calcProjectileBearing(position, vector, this.m_projectile.m_initialSpeed, out quaternion, this.m_projectile.m_ballisticHump, -9.81f);
+				bool flag = MathUtil.calcProjectileBearing(muzzlePos, aimPoint, this.m_projectile.m_initialSpeed, out bearing, this.m_projectile.m_ballisticHump, -9.81f);
 				if (flag)
 				{
-					this.m_targetVerticalRotation = 360f - quaternion.eulerAngles.x;
+					this.m_targetVerticalRotation = 360f - bearing.eulerAngles.x;
 				}
 			}
 		}
@@ -415,34 +415,34 @@ public class Weapon : CWUpdatable, ISheetLoadable
 
 	private float updateAngleToTarget()
 	{
-		float num = this.updateTargetRotation();
-		float num2 = Mathf.DeltaAngle(this.weaponRotation, num);
-		if (num2 < 0f)
+		float targetRot = this.updateTargetRotation();
+		float yawDelta = Mathf.DeltaAngle(this.weaponRotation, targetRot);
+		if (yawDelta < 0f)
 		{
-			num2 = Mathf.Abs(num2);
+			yawDelta = Mathf.Abs(yawDelta);
 		}
-		if (num2 >= 360f)
+		if (yawDelta >= 360f)
 		{
-			num2 -= 360f;
+			yawDelta -= 360f;
 		}
-		this.m_angleToTarget = num2;
-		float num3 = Mathf.DeltaAngle(this.localVertRot, this.targetVerticalRotation);
-		if (num3 < 0f)
+		this.m_angleToTarget = yawDelta;
+		float pitchDelta = Mathf.DeltaAngle(this.localVertRot, this.targetVerticalRotation);
+		if (pitchDelta < 0f)
 		{
-			num3 = Mathf.Abs(num3);
+			pitchDelta = Mathf.Abs(pitchDelta);
 		}
-		if (num3 >= 360f)
+		if (pitchDelta >= 360f)
 		{
-			num3 -= 360f;
+			pitchDelta -= 360f;
 		}
-		this.m_vertangleToTarget = num3;
-		return num2;
+		this.m_vertangleToTarget = pitchDelta;
+		return yawDelta;
 	}
 
 	private void updateTargetInLOS()
 	{
-		float num = this.updateAngleToTarget();
-		if (num <= 1f && this.m_vertangleToTarget <= 3f)
+		float yawDelta = this.updateAngleToTarget();
+		if (yawDelta <= 1f && this.m_vertangleToTarget <= 3f)
 		{
 			this.m_isTargetInLOSWithTolerance = true;
 			this.m_isTargetInLOS = true;
@@ -450,7 +450,7 @@ public class Weapon : CWUpdatable, ISheetLoadable
 		else
 		{
 			this.m_isTargetInLOS = false;
-			this.m_isTargetInLOSWithTolerance = (num <= this.m_angleTolerance && this.m_vertangleToTarget <= 3f);
+			this.m_isTargetInLOSWithTolerance = (yawDelta <= this.m_angleTolerance && this.m_vertangleToTarget <= 3f);
 		}
 	}
 
@@ -495,22 +495,22 @@ public class Weapon : CWUpdatable, ISheetLoadable
 		}
 		if (this.m_dispersion > 0f || this.m_dispersionVertical > 0f)
 		{
-			Vector2 vector = new Vector2(target.x, target.z) - new Vector2(this.m_muzzleTransforms[barrelIndex].position.x, this.m_muzzleTransforms[barrelIndex].position.z);
-			Vector2 normalized = vector.normalized;
-			float f = Mathf.Clamp(this.m_dispersion / 2f, 0f, 89.9f);
-			float num = Mathf.Tan(0.0174532924f * f) * vector.magnitude;
-			float d = CWRandom.Range(-num, num);
-			Vector2 vector2 = new Vector2(normalized.y, -normalized.x);
-			vector2 *= d;
-			target.x += vector2.x;
-			target.z += vector2.y;
-			f = Mathf.Clamp(this.m_dispersionVertical / 2f, 0f, 89.9f);
-			num = Mathf.Tan(0.0174532924f * f) * vector.magnitude;
-			float d2 = CWRandom.Range(-num, num);
-			Vector2 vector3 = new Vector2(normalized.x, normalized.y);
-			vector3 *= d2;
-			target.x += vector3.x;
-			target.z += vector3.y;
+			Vector2 toTarget = new Vector2(target.x, target.z) - new Vector2(this.m_muzzleTransforms[barrelIndex].position.x, this.m_muzzleTransforms[barrelIndex].position.z);
+			Vector2 aimDir = toTarget.normalized;
+			float halfSpreadDeg = Mathf.Clamp(this.m_dispersion / 2f, 0f, 89.9f);
+			float maxOffset = Mathf.Tan(0.0174532924f * halfSpreadDeg) * toTarget.magnitude;
+			float sideOffset = CWRandom.Range(-maxOffset, maxOffset);
+			Vector2 sideStep = new Vector2(aimDir.y, -aimDir.x);
+			sideStep *= sideOffset;
+			target.x += sideStep.x;
+			target.z += sideStep.y;
+			halfSpreadDeg = Mathf.Clamp(this.m_dispersionVertical / 2f, 0f, 89.9f);
+			maxOffset = Mathf.Tan(0.0174532924f * halfSpreadDeg) * toTarget.magnitude;
+			float aimOffset = CWRandom.Range(-maxOffset, maxOffset);
+			Vector2 aimStep = new Vector2(aimDir.x, aimDir.y);
+			aimStep *= aimOffset;
+			target.x += aimStep.x;
+			target.z += aimStep.y;
 		}
 		projectile.initialize(this.m_muzzleTransforms[barrelIndex], target, this);
 		return projectile;
@@ -526,15 +526,15 @@ public class Weapon : CWUpdatable, ISheetLoadable
 
 	private void initProjectile()
 	{
-		string name = this.mountedOn.typeName + "_projectile";
-		GameObject gameObject = Singleton<CWFactory>.instance.create(name, -1);
-		if (gameObject != null)
+		string projectileName = this.mountedOn.typeName + "_projectile";
+		GameObject projectileObject = Singleton<CWFactory>.instance.create(projectileName, -1);
+		if (projectileObject != null)
 		{
-			gameObject.SetActive(false);
-			this.m_projectile = gameObject.GetComponent<Projectile>();
+			projectileObject.SetActive(false);
+			this.m_projectile = projectileObject.GetComponent<Projectile>();
 			if (PrefabSingleton<Player>.instance.m_enableUpdateFromSheet)
 			{
-				SheetLoadable.loadParamsFromSheet(gameObject, this.mountedOn.m_level, this.mountedOn.typeName);
+				SheetLoadable.loadParamsFromSheet(projectileObject, this.mountedOn.m_level, this.mountedOn.typeName);
 			}
 		}
 	}
@@ -550,12 +550,12 @@ public class Weapon : CWUpdatable, ISheetLoadable
 
 	private void OnDrawGizmos()
 	{
-		float num = this.m_fireRangeMax;
-		Vector3 vector = this.m_muzzleTransforms[0].transform.forward;
-		Vector3 vector2 = Vector3.Cross(vector, Vector3.up);
+		float range = this.m_fireRangeMax;
+		Vector3 forward = this.m_muzzleTransforms[0].transform.forward;
+		Vector3 side = Vector3.Cross(forward, Vector3.up);
 		Vector3 position = this.m_muzzleTransforms[0].transform.position;
-		float f = Mathf.Clamp(this.m_dispersion / 2f, 0f, 89.9f);
-		float num2 = Mathf.Tan(0.0174532924f * f);
+		float halfSpreadDeg = Mathf.Clamp(this.m_dispersion / 2f, 0f, 89.9f);
+		float spreadTan = Mathf.Tan(0.0174532924f * halfSpreadDeg);
 		if (this.m_mountedOn == null)
 		{
 			this.m_mountedOn = base.GetComponent<Building>();
@@ -565,18 +565,18 @@ public class Weapon : CWUpdatable, ISheetLoadable
 				this.m_mountedOn = base.GetComponent<Unit>();
 			}
 		}
-		GizmosExtra.GizmosDrawCircle(this.m_mountedOn.transform.position, Vector3.up, num, 30);
-		Debug.DrawLine(position, position + num * (vector - num2 * vector2));
-		Debug.DrawLine(position, position + num * (vector + num2 * vector2));
-		Debug.DrawLine(position + num * (vector - num2 * vector2), position + num * (vector + num2 * vector2));
+		GizmosExtra.GizmosDrawCircle(this.m_mountedOn.transform.position, Vector3.up, range, 30);
+		Debug.DrawLine(position, position + range * (forward - spreadTan * side));
+		Debug.DrawLine(position, position + range * (forward + spreadTan * side));
+		Debug.DrawLine(position + range * (forward - spreadTan * side), position + range * (forward + spreadTan * side));
 		if (this.m_dispersionVertical > 0f)
 		{
-			f = Mathf.Clamp(this.m_dispersionVertical / 2f, 0f, 89.9f);
-			num2 = Mathf.Tan(0.0174532924f * f);
+			halfSpreadDeg = Mathf.Clamp(this.m_dispersionVertical / 2f, 0f, 89.9f);
+			spreadTan = Mathf.Tan(0.0174532924f * halfSpreadDeg);
 			Vector3 up = Vector3.up;
-			Debug.DrawLine(position, position + num * (vector - num2 * up));
-			Debug.DrawLine(position, position + num * (vector + num2 * up));
-			Debug.DrawLine(position + num * (vector - num2 * up), position + num * (vector + num2 * up));
+			Debug.DrawLine(position, position + range * (forward - spreadTan * up));
+			Debug.DrawLine(position, position + range * (forward + spreadTan * up));
+			Debug.DrawLine(position + range * (forward - spreadTan * up), position + range * (forward + spreadTan * up));
 		}
 		Gizmos.DrawWireSphere(new Vector3(this.m_idleTargetPos.x, 0f, this.m_idleTargetPos.y), 3f);
 	}

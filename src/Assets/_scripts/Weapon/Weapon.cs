@@ -389,12 +389,12 @@ public class Weapon : CWUpdatable, ISheetLoadable
 		if (this.m_target != null)
 		{
 			Vector2 toTarget = (this.m_attackHitPos - this.mountedOn.position).normalized;
-			this.m_targetRotation = Mathf.Atan2(toTarget.x, toTarget.y) * 180f / 3.14159274f;
+			this.m_targetRotation = Mathf.Atan2(toTarget.x, toTarget.y) * 180f / Mathf.PI;
 		}
 		else if (this.m_updateIdleTarget)
 		{
 			Vector2 toIdleTarget = (this.m_idleTargetPos - this.mountedOn.position).normalized;
-			this.m_targetRotation = Mathf.Atan2(toIdleTarget.x, toIdleTarget.y) * 180f / 3.14159274f;
+			this.m_targetRotation = Mathf.Atan2(toIdleTarget.x, toIdleTarget.y) * 180f / Mathf.PI;
 		}
 		if (this.m_projectile != null && this.m_projectile.m_type == Projectile.Type.Ballistic)
 		{
@@ -498,14 +498,14 @@ public class Weapon : CWUpdatable, ISheetLoadable
 			Vector2 toTarget = new Vector2(target.x, target.z) - new Vector2(this.m_muzzleTransforms[barrelIndex].position.x, this.m_muzzleTransforms[barrelIndex].position.z);
 			Vector2 aimDir = toTarget.normalized;
 			float halfSpreadDeg = Mathf.Clamp(this.m_dispersion / 2f, 0f, 89.9f);
-			float maxOffset = Mathf.Tan(0.0174532924f * halfSpreadDeg) * toTarget.magnitude;
+			float maxOffset = Mathf.Tan(Mathf.Deg2Rad * halfSpreadDeg) * toTarget.magnitude;
 			float sideOffset = CWRandom.Range(-maxOffset, maxOffset);
 			Vector2 sideStep = new Vector2(aimDir.y, -aimDir.x);
 			sideStep *= sideOffset;
 			target.x += sideStep.x;
 			target.z += sideStep.y;
 			halfSpreadDeg = Mathf.Clamp(this.m_dispersionVertical / 2f, 0f, 89.9f);
-			maxOffset = Mathf.Tan(0.0174532924f * halfSpreadDeg) * toTarget.magnitude;
+			maxOffset = Mathf.Tan(Mathf.Deg2Rad * halfSpreadDeg) * toTarget.magnitude;
 			float aimOffset = CWRandom.Range(-maxOffset, maxOffset);
 			Vector2 aimStep = new Vector2(aimDir.x, aimDir.y);
 			aimStep *= aimOffset;
@@ -555,7 +555,7 @@ public class Weapon : CWUpdatable, ISheetLoadable
 		Vector3 side = Vector3.Cross(forward, Vector3.up);
 		Vector3 position = this.m_muzzleTransforms[0].transform.position;
 		float halfSpreadDeg = Mathf.Clamp(this.m_dispersion / 2f, 0f, 89.9f);
-		float spreadTan = Mathf.Tan(0.0174532924f * halfSpreadDeg);
+		float spreadTan = Mathf.Tan(Mathf.Deg2Rad * halfSpreadDeg);
 		if (this.m_mountedOn == null)
 		{
 			this.m_mountedOn = base.GetComponent<Building>();
@@ -572,7 +572,7 @@ public class Weapon : CWUpdatable, ISheetLoadable
 		if (this.m_dispersionVertical > 0f)
 		{
 			halfSpreadDeg = Mathf.Clamp(this.m_dispersionVertical / 2f, 0f, 89.9f);
-			spreadTan = Mathf.Tan(0.0174532924f * halfSpreadDeg);
+			spreadTan = Mathf.Tan(Mathf.Deg2Rad * halfSpreadDeg);
 			Vector3 up = Vector3.up;
 			Debug.DrawLine(position, position + range * (forward - spreadTan * up));
 			Debug.DrawLine(position, position + range * (forward + spreadTan * up));

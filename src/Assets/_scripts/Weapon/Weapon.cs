@@ -403,8 +403,7 @@ public class Weapon : CWUpdatable, ISheetLoadable
 			Vector3 aimPoint = (this.m_target != null) ? new Vector3(this.m_attackHitPos.x, 0f, this.m_attackHitPos.y) : new Vector3(this.m_idleTargetPos.x, 0f, this.m_idleTargetPos.y);
 			if (BasicSingleton<BattleController>.instance.currentState == BattleController.StateID.Battle)
 			{
-				bool flag = MathUtil.calcProjectileBearing(muzzlePos, aimPoint, this.m_projectile.m_initialSpeed, out bearing, this.m_projectile.m_ballisticHump, -9.81f);
-				if (flag)
+				if (MathUtil.calcProjectileBearing(muzzlePos, aimPoint, this.m_projectile.m_initialSpeed, out bearing, this.m_projectile.m_ballisticHump, -9.81f))
 				{
 					this.m_targetVerticalRotation = 360f - bearing.eulerAngles.x;
 				}

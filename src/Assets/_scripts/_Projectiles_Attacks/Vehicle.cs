@@ -127,12 +127,12 @@ public class Vehicle : PathfinderAgent
 
 	private TSTATE loadState<TSTATE>() where TSTATE : StateFX
 	{
-		TSTATE tSTATE = base.GetComponent<TSTATE>();
-		if (tSTATE == null)
+		TSTATE state = base.GetComponent<TSTATE>();
+		if (state == null)
 		{
-			tSTATE = base.GetComponentInChildren<TSTATE>();
+			state = base.GetComponentInChildren<TSTATE>();
 		}
-		return tSTATE;
+		return state;
 	}
 
 	private void addState<T>(Vehicle.StateID stateID) where T : VehicleState
@@ -163,8 +163,8 @@ public class Vehicle : PathfinderAgent
 		}
 		if (this.m_currentState != Vehicle.StateID.None)
 		{
-			VehicleState vehicleState = this.m_states[this.m_currentState];
-			if (vehicleState != null)
+			VehicleState oldState = this.m_states[this.m_currentState];
+			if (oldState != null)
 			{
 				this.m_states[this.m_currentState].stopAnim(this.m_animCtrl, false, false);
 				this.m_states[this.m_currentState].killFX();
@@ -175,11 +175,11 @@ public class Vehicle : PathfinderAgent
 			}
 		}
 		this.m_currentState = state;
-		VehicleState vehicleState2 = this.m_states[this.m_currentState];
-		if (vehicleState2 != null)
+		VehicleState newState = this.m_states[this.m_currentState];
+		if (newState != null)
 		{
-			vehicleState2.playFX(base.transform, false);
-			vehicleState2.playAnim(this.m_animCtrl, false, false);
+			newState.playFX(base.transform, false);
+			newState.playAnim(this.m_animCtrl, false, false);
 			if (this.m_currentState == Vehicle.StateID.Start)
 			{
 				if (!this.m_retreating && !(this.m_unit.target != null) && BasicSingleton<BattleController>.instance.hasFlare())
@@ -188,11 +188,11 @@ public class Vehicle : PathfinderAgent
 			}
 			else
 			{
-				vehicleState2.playSound(base.transform, true);
+				newState.playSound(base.transform, true);
 			}
 			if (invokeFunc != null)
 			{
-				this.CWInvoke(invokeFunc, vehicleState2.getAnimDuration());
+				this.CWInvoke(invokeFunc, newState.getAnimDuration());
 			}
 		}
 	}
@@ -280,20 +280,20 @@ public class Vehicle : PathfinderAgent
 
 	public override void CWLateUpdate()
 	{
-		float y = base.transform.eulerAngles.y;
-		Vector3 position = base.transform.position;
+		float yawBefore = base.transform.eulerAngles.y;
+		Vector3 posBefore = base.transform.position;
 		base.CWLateUpdate();
 		if (this.m_hasTreads && this.m_LTreadAnimState != null && this.m_RTreadAnimState != null)
 		{
-			Vector3 position2 = base.transform.position;
-			float y2 = base.transform.eulerAngles.y;
-			float num = (this.currentSpeed != 0f) ? (Vector3.Distance(position2, position) / GameController.deltaTime) : 0f;
-			float num2 = (this.m_curRotationSpeed != 0f) ? ((y2 - y) / (this.m_curRotationSpeed * GameController.deltaTime) * 2f) : 0f;
+			Vector3 posAfter = base.transform.position;
+			float yawAfter = base.transform.eulerAngles.y;
+			float moveSpeed = (this.currentSpeed != 0f) ? (Vector3.Distance(posAfter, posBefore) / GameController.deltaTime) : 0f;
+			float turnRate = (this.m_curRotationSpeed != 0f) ? ((yawAfter - yawBefore) / (this.m_curRotationSpeed * GameController.deltaTime) * 2f) : 0f;
 			float d = 10f;
-			num2 *= d;
-			float num3 = Mathf.Max(1f, num + Mathf.Abs(num2));
-			this.m_LTreadAnimState.speed = (num + num2) / num3;
-			this.m_RTreadAnimState.speed = (num - num2) / num3;
+			turnRate *= d;
+			float treadScale = Mathf.Max(1f, moveSpeed + Mathf.Abs(turnRate));
+			this.m_LTreadAnimState.speed = (moveSpeed + turnRate) / treadScale;
+			this.m_RTreadAnimState.speed = (moveSpeed - turnRate) / treadScale;
 		}
 		if (this.m_isMoving)
 		{
@@ -305,15 +305,15 @@ public class Vehicle : PathfinderAgent
 		}
 		if (this.m_pushSpeed > 1f)
 		{
-			Vector3 b = this.m_pushSpeed * this.m_unit.hitDir * GameController.deltaTime;
-			this.m_unit.transform.position += b;
+			Vector3 push = this.m_pushSpeed * this.m_unit.hitDir * GameController.deltaTime;
+			this.m_unit.transform.position += push;
 			this.m_pushSpeed = Mathf.Lerp(this.m_pushSpeed, 0f, GameController.deltaTime * 4f);
-			Vector2 vector = new Vector2(this.m_unit.transform.position.x, this.m_unit.transform.position.z);
-			if (!BasicSingleton<Pathfinder>.instance.isPointInWalkable(vector, 0.1f))
+			Vector2 groundPos = new Vector2(this.m_unit.transform.position.x, this.m_unit.transform.position.z);
+			if (!BasicSingleton<Pathfinder>.instance.isPointInWalkable(groundPos, 0.1f))
 			{
-				vector = BasicSingleton<Pathfinder>.instance.forcePointToWalkable(vector, 0.1f);
-				b.Set(vector.x, 0f, vector.y);
-				this.m_unit.transform.position = b;
+				groundPos = BasicSingleton<Pathfinder>.instance.forcePointToWalkable(groundPos, 0.1f);
+				push.Set(groundPos.x, 0f, groundPos.y);
+				this.m_unit.transform.position = push;
 			}
 		}
 		else

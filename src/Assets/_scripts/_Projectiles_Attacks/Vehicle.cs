@@ -137,7 +137,7 @@ public class Vehicle : PathfinderAgent
 
 	private void addState<T>(Vehicle.StateID stateID) where T : VehicleState
 	{
-		this.m_states.Add(stateID, this.loadState<T>() as T);
+		this.m_states.Add(stateID, this.loadState<T>());
 	}
 
 	public Vector2 baseDirection
@@ -289,8 +289,7 @@ public class Vehicle : PathfinderAgent
 			float yawAfter = base.transform.eulerAngles.y;
 			float moveSpeed = (this.currentSpeed != 0f) ? (Vector3.Distance(posAfter, posBefore) / GameController.deltaTime) : 0f;
 			float turnRate = (this.m_curRotationSpeed != 0f) ? ((yawAfter - yawBefore) / (this.m_curRotationSpeed * GameController.deltaTime) * 2f) : 0f;
-			float d = 10f;
-			turnRate *= d;
+			turnRate *= 10f;
 			float treadScale = Mathf.Max(1f, moveSpeed + Mathf.Abs(turnRate));
 			this.m_LTreadAnimState.speed = (moveSpeed + turnRate) / treadScale;
 			this.m_RTreadAnimState.speed = (moveSpeed - turnRate) / treadScale;

@@ -98,27 +98,27 @@ public class Playfab : Singleton<Playfab>
                             PSLog.Log(PSLog.FileFlag.Game, PSLog.Level.Normal, "FB.API returned");
 
                             FacebookName = result.ResultDictionary["name"].ToString();
-                            object username, first_name, last_name, email, bio;
+                            object facebookId, first_name, last_name, email, bio;
 
-                            result.ResultDictionary.TryGetValue("id", out username);
+                            result.ResultDictionary.TryGetValue("id", out facebookId);
                             result.ResultDictionary.TryGetValue("first_name", out first_name);
                             result.ResultDictionary.TryGetValue("last_name", out last_name);
                             result.ResultDictionary.TryGetValue("email", out email);
                             result.ResultDictionary.TryGetValue("bio", out bio);
 
-                            object jsonResponse = string.Empty;
+                            object genderValue = string.Empty;
                             object location;
                             result.ResultDictionary.TryGetValue("user_location", out location);
-                            result.ResultDictionary.TryGetValue("gender", out jsonResponse);
+                            result.ResultDictionary.TryGetValue("gender", out genderValue);
 
                             object birthday;
                             result.ResultDictionary.TryGetValue("birthday", out birthday);
 
                             string bd = (bio ?? string.Empty).ToString();
-                            string block = (username ?? string.Empty).ToString();
+                            string block = (facebookId ?? string.Empty).ToString();
 
                             Gender? gender = null;
-                            switch((jsonResponse ?? string.Empty).ToString())
+                            switch((genderValue ?? string.Empty).ToString())
                             {
                                 case "male":
                                     gender = Appboy.Models.Gender.Male;

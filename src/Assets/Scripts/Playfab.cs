@@ -396,7 +396,7 @@ public class Playfab : Singleton<Playfab>
         PlayfabCall.RunCloudScript(request,
                result =>
                {
-                   cb((uint)uint.Parse(result.Results.ToString()));
+                   cb(uint.Parse(result.Results.ToString()));
                },
                error =>
                {

@@ -77,53 +77,53 @@ public class OfflineEventQueue : ICloneable, IAmazonFunctions
 
 	public virtual object Clone()
 	{
-		OfflineEventQueue input = new OfflineEventQueue
+		OfflineEventQueue copy = new OfflineEventQueue
 		{
 			playerid = this.playerid,
 			events = ((this.events == null) ? null : new List<MemoryStream>(this.events)),
 			procd = this.procd
 		};
-		input.inf1 = new MemoryStream();
-		if (this.inf1 != null) this.inf1.WriteTo(input.inf1); else input.inf1 = null;
-		input.inf2 = new MemoryStream();
-		if (this.inf2 != null) this.inf2.WriteTo(input.inf2); else input.inf2 = null;
-		input.inf3 = new MemoryStream();
-		if (this.inf3 != null) this.inf3.WriteTo(input.inf3); else input.inf3 = null;
-		input.inf4 = new MemoryStream();
-		if (this.inf4 != null) this.inf4.WriteTo(input.inf4); else input.inf4 = null;
-		input.inf5 = new MemoryStream();
-		if (this.inf5 != null) this.inf5.WriteTo(input.inf5); else input.inf5 = null;
-		input.inf6 = new MemoryStream();
-		if (this.inf6 != null) this.inf6.WriteTo(input.inf6); else input.inf6 = null;
-		input.inf7 = new MemoryStream();
-		if (this.inf7 != null) this.inf7.WriteTo(input.inf7); else input.inf7 = null;
-		input.inf8 = new MemoryStream();
-		if (this.inf8 != null) this.inf8.WriteTo(input.inf8); else input.inf8 = null;
-		input.inf9 = new MemoryStream();
-		if (this.inf9 != null) this.inf9.WriteTo(input.inf9); else input.inf9 = null;
-		input.inf10 = new MemoryStream();
-		if (this.inf10 != null) this.inf10.WriteTo(input.inf10); else input.inf10 = null;
-		input.inf11 = new MemoryStream();
-		if (this.inf11 != null) this.inf11.WriteTo(input.inf11); else input.inf11 = null;
-		input.inf12 = new MemoryStream();
-		if (this.inf12 != null) this.inf12.WriteTo(input.inf12); else input.inf12 = null;
-		input.inf13 = new MemoryStream();
-		if (this.inf13 != null) this.inf13.WriteTo(input.inf13); else input.inf13 = null;
-		input.inf14 = new MemoryStream();
-		if (this.inf14 != null) this.inf14.WriteTo(input.inf14); else input.inf14 = null;
-		input.inf15 = new MemoryStream();
-		if (this.inf15 != null) this.inf15.WriteTo(input.inf15); else input.inf15 = null;
-		input.inf16 = new MemoryStream();
-		if (this.inf16 != null) this.inf16.WriteTo(input.inf16); else input.inf16 = null;
-		input.inf17 = new MemoryStream();
-		if (this.inf17 != null) this.inf17.WriteTo(input.inf17); else input.inf17 = null;
-		input.inf18 = new MemoryStream();
-		if (this.inf18 != null) this.inf18.WriteTo(input.inf18); else input.inf18 = null;
-		input.inf19 = new MemoryStream();
-		if (this.inf19 != null) this.inf19.WriteTo(input.inf19); else input.inf19 = null;
-		input.inf20 = new MemoryStream();
-		if (this.inf20 != null) this.inf20.WriteTo(input.inf20); else input.inf20 = null;
-		return input;
+		copy.inf1 = new MemoryStream();
+		if (this.inf1 != null) this.inf1.WriteTo(copy.inf1); else copy.inf1 = null;
+		copy.inf2 = new MemoryStream();
+		if (this.inf2 != null) this.inf2.WriteTo(copy.inf2); else copy.inf2 = null;
+		copy.inf3 = new MemoryStream();
+		if (this.inf3 != null) this.inf3.WriteTo(copy.inf3); else copy.inf3 = null;
+		copy.inf4 = new MemoryStream();
+		if (this.inf4 != null) this.inf4.WriteTo(copy.inf4); else copy.inf4 = null;
+		copy.inf5 = new MemoryStream();
+		if (this.inf5 != null) this.inf5.WriteTo(copy.inf5); else copy.inf5 = null;
+		copy.inf6 = new MemoryStream();
+		if (this.inf6 != null) this.inf6.WriteTo(copy.inf6); else copy.inf6 = null;
+		copy.inf7 = new MemoryStream();
+		if (this.inf7 != null) this.inf7.WriteTo(copy.inf7); else copy.inf7 = null;
+		copy.inf8 = new MemoryStream();
+		if (this.inf8 != null) this.inf8.WriteTo(copy.inf8); else copy.inf8 = null;
+		copy.inf9 = new MemoryStream();
+		if (this.inf9 != null) this.inf9.WriteTo(copy.inf9); else copy.inf9 = null;
+		copy.inf10 = new MemoryStream();
+		if (this.inf10 != null) this.inf10.WriteTo(copy.inf10); else copy.inf10 = null;
+		copy.inf11 = new MemoryStream();
+		if (this.inf11 != null) this.inf11.WriteTo(copy.inf11); else copy.inf11 = null;
+		copy.inf12 = new MemoryStream();
+		if (this.inf12 != null) this.inf12.WriteTo(copy.inf12); else copy.inf12 = null;
+		copy.inf13 = new MemoryStream();
+		if (this.inf13 != null) this.inf13.WriteTo(copy.inf13); else copy.inf13 = null;
+		copy.inf14 = new MemoryStream();
+		if (this.inf14 != null) this.inf14.WriteTo(copy.inf14); else copy.inf14 = null;
+		copy.inf15 = new MemoryStream();
+		if (this.inf15 != null) this.inf15.WriteTo(copy.inf15); else copy.inf15 = null;
+		copy.inf16 = new MemoryStream();
+		if (this.inf16 != null) this.inf16.WriteTo(copy.inf16); else copy.inf16 = null;
+		copy.inf17 = new MemoryStream();
+		if (this.inf17 != null) this.inf17.WriteTo(copy.inf17); else copy.inf17 = null;
+		copy.inf18 = new MemoryStream();
+		if (this.inf18 != null) this.inf18.WriteTo(copy.inf18); else copy.inf18 = null;
+		copy.inf19 = new MemoryStream();
+		if (this.inf19 != null) this.inf19.WriteTo(copy.inf19); else copy.inf19 = null;
+		copy.inf20 = new MemoryStream();
+		if (this.inf20 != null) this.inf20.WriteTo(copy.inf20); else copy.inf20 = null;
+		return copy;
 	}
 }
 
@@ -508,14 +508,14 @@ public class PlanetData : ICloneable, IAmazonFunctions
 	{
 		MemoryStream xstr = new MemoryStream();
 		this.data.WriteTo(xstr);
-		PlanetData input = new PlanetData
+		PlanetData copy = new PlanetData
 		{
 			playerId = this.playerId,
 			planetId = this.planetId,
 			data = xstr,
 			ver = this.ver
 		};
-		return input;
+		return copy;
 	}
 
 	[DynamoDBHashKey]
@@ -781,7 +781,7 @@ public class PlanetController : Singleton<PlanetController>
 
 	public Planet getPlanet(string planetName)
 	{
-		Planet input = Array.Find<Planet>(this.Planets, (Planet x) => x.planetName == planetName);
-		return input;
+		Planet planet = Array.Find<Planet>(this.Planets, (Planet x) => x.planetName == planetName);
+		return planet;
 	}
 }

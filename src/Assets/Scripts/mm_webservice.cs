@@ -541,8 +541,7 @@ public class PlanetData : ICloneable, IAmazonFunctions
 			bw.Write(buildingStream.ToArray(), 0, (int)buildingStream.Length);
 			bw.Flush();
 			ms.Position = 0;
-			MemoryStream msc = new MemoryStream(Ionic.Zlib.GZipStream.CompressBuffer(ms.GetBuffer()));
-			return msc;
+			return new MemoryStream(Ionic.Zlib.GZipStream.CompressBuffer(ms.GetBuffer()));
 		}
 		set
 		{

@@ -694,8 +694,8 @@ public class Building : Killable {
 		if (m_scaffShield != null)
 			return m_scaffShield;
 
-		string raceSuffix = (PrefabSingleton<Player>.instance.m_playerProfile.race == 0) ? "A_" : "T_";
-		string prefabName = raceSuffix + "Scaff_shield_" + m_playfieldObstacle.m_cellWidth.ToString() + m_playfieldObstacle.m_cellHeight.ToString();
+		string racePrefix = (PrefabSingleton<Player>.instance.m_playerProfile.race == 0) ? "A_" : "T_";
+		string prefabName = racePrefix + "Scaff_shield_" + m_playfieldObstacle.m_cellWidth.ToString() + m_playfieldObstacle.m_cellHeight.ToString();
 
 		GameObject scaffObj = Singleton<CWFactory>.instance.create( prefabName );
 		if (scaffObj != null) {
@@ -716,8 +716,8 @@ public class Building : Killable {
 		if (m_scaff != null)
 			return m_scaff;
 
-		string raceSuffix = (PrefabSingleton<Player>.instance.m_playerProfile.race == 0) ? "A_" : "T_";
-		string prefabName = raceSuffix + "Scaff_";
+		string racePrefix = (PrefabSingleton<Player>.instance.m_playerProfile.race == 0) ? "A_" : "T_";
+		string prefabName = racePrefix + "Scaff_";
 		if (hasWeapon) {
 			prefabName += "Turret";
 		}

@@ -694,7 +694,7 @@ public class Building : Killable {
 		if (m_scaffShield != null)
 			return m_scaffShield;
 
-		string racePrefix = (PrefabSingleton<Player>.instance.m_playerProfile.race == 0) ? "A_" : "T_";
+		string racePrefix = (PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Alterian) ? "A_" : "T_";
 		string prefabName = racePrefix + "Scaff_shield_" + m_playfieldObstacle.m_cellWidth.ToString() + m_playfieldObstacle.m_cellHeight.ToString();
 
 		GameObject scaffObj = Singleton<CWFactory>.instance.create( prefabName );
@@ -716,7 +716,7 @@ public class Building : Killable {
 		if (m_scaff != null)
 			return m_scaff;
 
-		string racePrefix = (PrefabSingleton<Player>.instance.m_playerProfile.race == 0) ? "A_" : "T_";
+		string racePrefix = (PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Alterian) ? "A_" : "T_";
 		string prefabName = racePrefix + "Scaff_";
 		if (hasWeapon) {
 			prefabName += "Turret";

@@ -456,8 +456,8 @@ public class StoryController : Singleton<StoryController>, IUIElementListener
 				string[] flags = si.splitFlag(GameData.StoryInfo.fType);
 
 				// filter by faction
-				if((si.hasFlag("Alterian") && PrefabSingleton<Player>.instance.m_playerProfile.race == 1) ||
-				   (si.hasFlag("Terran") && PrefabSingleton<Player>.instance.m_playerProfile.race == 0))
+				if((si.hasFlag("Alterian") && PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Terran) ||
+				   (si.hasFlag("Terran") && PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Alterian))
 				{
 					// if callable already called & enqueued - post to execute otherwise stop processing
 					if(!si.dlgEnqueued)
@@ -1027,7 +1027,7 @@ public class StoryController : Singleton<StoryController>, IUIElementListener
 		//LOAD HOMEBASE
 		PrefabSingleton<Player>.instance.m_playerProfile.homebase = Matchmaking.SavePlanetFromTxtToAWS(
 			PrefabSingleton<Player>.instance.m_playerProfile.playerid, 0,
-			PrefabSingleton<Player>.instance.m_playerProfile.race == 1 ? PrefabSingleton<NewUserPrefab>.instance.TerranScene.name : PrefabSingleton<NewUserPrefab>.instance.AlterianScene.name,
+			PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Terran ? PrefabSingleton<NewUserPrefab>.instance.TerranScene.name : PrefabSingleton<NewUserPrefab>.instance.AlterianScene.name,
 			0,0, null);
 		
 		LoadingScreen.instance.nudgeProgressBar();
@@ -1082,7 +1082,7 @@ public class StoryController : Singleton<StoryController>, IUIElementListener
 		StoryControllerCallables.ManualNextStory();
 		
 		PrefabSingleton<Player>.instance.m_playerProfile.clearAllTroops();
-		PrefabSingleton<Player>.instance.m_playerProfile.addTroop(PrefabSingleton<Player>.instance.m_playerProfile.race == 0 ? 
+		PrefabSingleton<Player>.instance.m_playerProfile.addTroop(PrefabSingleton<Player>.instance.m_playerProfile.race == (int)Player.eRaceType.Alterian ? 
 		                                                          "A_Raider_unit" : "T_Space_marine_unit" , 3,1);
 		PrefabSingleton<Player>.instance.initTroops();
 		

@@ -92,7 +92,7 @@ public class StoryController : Singleton<StoryController>, IUIElementListener
 		PSLog.Log(PSLog.FileFlag.Story, PSLog.Level.Normal, "Setting tutorial mode {0}", state.ToString());
 		PrefabSingleton<Player>.instance.m_playerProfile.tutorialState = (byte)state;
 		if(state == eTutorialStates.NotInTutorial)
-			m_guiMode = 999;
+			m_guiMode = m_guiModeUnrestricted;
 		if (Singleton<StoryController>.instance.onTutorialChanged != null)
 		{
 			Singleton<StoryController>.instance.onTutorialChanged();

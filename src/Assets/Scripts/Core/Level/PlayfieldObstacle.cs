@@ -106,8 +106,7 @@ public class PlayfieldObstacle : MonoBehaviour
 
             
             
-            Vector2 pos = new Vector2();
-            pos = vertices[i];
+            Vector2 pos = vertices[i];
 
             for (int j = 0; j < count; j++)
             {
@@ -129,15 +128,12 @@ public class PlayfieldObstacle : MonoBehaviour
     {
         float distanceToCenter = (u.vehicle.m_size / 2.0f) + 1.5f;
 
-        float firingCoeff = (u.hasWeapon) ? (u.weapon.m_fireRangeMax) - distanceToCenter : 1.0f;
-
-        return firingCoeff;
+        return (u.hasWeapon) ? (u.weapon.m_fireRangeMax) - distanceToCenter : 1.0f;
     }
 
     private int getGroupId(Unit u)
     {
-        int groupId = ((int)u.vehicle.m_size) * 256 + ((int)getUnitAttackDistance(u));
-        return groupId;
+        return ((int)u.vehicle.m_size) * 256 + ((int)getUnitAttackDistance(u));
     }
 
     private PlayfieldOccupiableGroup allocOccupiableGroup(int groupId, float size, float distance, int numAttackLines, float attackLineSpacing, float dispersion)
@@ -317,9 +313,7 @@ public class PlayfieldObstacle : MonoBehaviour
         Vector2 d = 0.5f * (-p0 + 3.0f * p1 - 3.0f * p2 + p3);
 
         //pos = 0.5 * ((2 * P1) + (P2 - P0) * t + (2 * P0 - 5 * P1 + 4 * P2 - P3) * t2 + (-P0 + 3 * P1 - 3 * P2 + P3) * t3);
-        Vector2 pos = a + b * t + c * t * t + d * t * t * t;
-
-        return pos;
+        return a + b * t + c * t * t + d * t * t * t;
     }
 
     void OnDrawGizmos()

@@ -211,8 +211,8 @@ public class PlayfieldObstacle : MonoBehaviour
         Vector2 tempPos = new Vector2(transform.position.x, transform.position.z);
 
         int gridSize = BasicSingleton<Playfield>.instance.gridSize;
-        int cellX = (int)(((float)tempPos.x) / 2.0f) + (gridSize / 2);
-        int cellZ = (int)(((float)tempPos.y) / 2.0f) + (gridSize / 2);
+        int cellX = (int)(tempPos.x / 2.0f) + (gridSize / 2);
+        int cellZ = (int)(tempPos.y / 2.0f) + (gridSize / 2);
 
         cellX -= m_cellWidth / 2;
         cellZ -= m_cellHeight / 2;

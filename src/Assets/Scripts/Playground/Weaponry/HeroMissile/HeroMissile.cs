@@ -56,7 +56,7 @@ public class HeroMissile : CWGameObject, ISheetLoadable {
             smoothtime = smoothmaxtime;
         }
 
-        float smoothtimefactor = (float)Mathf.Pow(smoothtime / smoothmaxtime, smoothexponent);
+        float smoothtimefactor = Mathf.Pow(smoothtime / smoothmaxtime, smoothexponent);
 
         Vector3 targetdirection = targetpos - mainpos;
         targetdirection.Normalize();

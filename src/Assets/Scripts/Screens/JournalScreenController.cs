@@ -227,8 +227,7 @@ public class JournalScreenController : CWScreen
     {
         if (PlayerPrefs.HasKey("Journal timestamp"))
         {
-            var result = (long)PlayerPrefs.GetFloat("Journal timestamp", 0.0f);
-            return result;
+            return (long)PlayerPrefs.GetFloat("Journal timestamp", 0.0f);
         }
         return 0L;
     }

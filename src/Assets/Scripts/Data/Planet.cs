@@ -166,7 +166,7 @@ public class Planet : MonoBehaviour
 		if (data != null)
 		{
 			PSLog.Log (PSLog.FileFlag.Game, PSLog.Level.Normal, logstr + "success");
-			MessageDispatcher.sendMessage (this, "PLANET_CACHE_SAVE", data.planetId);
+			MessageDispatcher.sendMessage (this, PlanetData.PLANET_CACHE_SAVE, data.planetId);
 			CallPlanetLoaded();
 		}
 		else

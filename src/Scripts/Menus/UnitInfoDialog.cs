@@ -210,19 +210,19 @@ public class UnitInfoDialog : MonoBehaviour
 
         if (building != null && building.GetComponent<Warehouse>() != null)
         {
-            bool isHeadquarter = building.m_specialBuildingType != Building.eSpecialBuildingType.Hq;
+            bool isNotHeadquarter = building.m_specialBuildingType != Building.eSpecialBuildingType.Hq;
 			
 			if (getIntValuesFromSheet("StoreIridium", out value, out addendum, out maxValue))
 			{
-				UnitInfoRow.create(m_infoHolder, "Storage capacity iridium", "iridium", value, addendum, isHeadquarter ? maxValue : (int?)null);
+				UnitInfoRow.create(m_infoHolder, "Storage capacity iridium", "iridium", value, addendum, isNotHeadquarter ? maxValue : (int?)null);
 			}
 			if (getIntValuesFromSheet("StoreCarbon", out value, out addendum, out maxValue))
 			{
-				UnitInfoRow.create(m_infoHolder, "Storage capacity carbon", "carbon", value, addendum, isHeadquarter ? maxValue : (int?)null);
+				UnitInfoRow.create(m_infoHolder, "Storage capacity carbon", "carbon", value, addendum, isNotHeadquarter ? maxValue : (int?)null);
 			}
 			if (getIntValuesFromSheet("StoreUranium", out value, out addendum, out maxValue))
 			{
-				UnitInfoRow.create(m_infoHolder, "Storage capacity uranium", "uranium", value, addendum, isHeadquarter ? maxValue : (int?)null);
+				UnitInfoRow.create(m_infoHolder, "Storage capacity uranium", "uranium", value, addendum, isNotHeadquarter ? maxValue : (int?)null);
 			}
 			float percentValue, percentAddendum;
 			if (getIntPercentValuesFromSheet("StoreProtectPercent", out percentValue, out percentAddendum, null, 100))

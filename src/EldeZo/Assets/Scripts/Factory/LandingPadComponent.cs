@@ -152,24 +152,24 @@ public class LandingPadComponent : MonoBehaviour
 
         } 
 
-		int totalControllerHeat;
-		int maxControllerHeat;
+		int unitCount;
+		int maxUnitCount;
 		
 		if(!m_troop.hasNoType() && m_troop.m_unitTypeDescriptor.m_slotsNeeded != 0)
 		{
-			totalControllerHeat = m_troop.m_unitCount;
-			maxControllerHeat = m_troop.getMaxUnitCount();
+			unitCount = m_troop.m_unitCount;
+			maxUnitCount = m_troop.getMaxUnitCount();
 		}
 		else {
-			totalControllerHeat = 0;
-			maxControllerHeat = m_troop.m_slotCapacity;
+			unitCount = 0;
+			maxUnitCount = m_troop.m_slotCapacity;
         }
 
 		if (m_unitCountTen && m_unitCountOne)
 		{
             /// Needed to display 30 in a 08/30 format on a game that has a mixed font between highblockade and normal ascii of the texture
-            m_unitCountTen.material.SetTextureOffset("_MainTex", new Vector2(0.0f, 1.0f - (maxControllerHeat / 10 % 10) / 16.0f));
-            m_unitCountOne.material.SetTextureOffset("_MainTex", new Vector2(0.0f, 1.0f - (maxControllerHeat % 10) / 16.0f));
+            m_unitCountTen.material.SetTextureOffset("_MainTex", new Vector2(0.0f, 1.0f - (maxUnitCount / 10 % 10) / 16.0f));
+            m_unitCountOne.material.SetTextureOffset("_MainTex", new Vector2(0.0f, 1.0f - (maxUnitCount % 10) / 16.0f));
         }
 
 		if (m_animation)
@@ -191,7 +191,7 @@ public class LandingPadComponent : MonoBehaviour
 				{
                     animationState.blendMode = AnimationBlendMode.Blend;
 					animationState.weight = 1;
-					animationState.time = (float)(totalControllerHeat * m_troop.m_unitTypeDescriptor.m_slotsNeeded) / (float)m_troop.m_slotCapacity * animationState.length;
+					animationState.time = (float)(unitCount * m_troop.m_unitTypeDescriptor.m_slotsNeeded) / (float)m_troop.m_slotCapacity * animationState.length;
 					animationState.enabled = true;
 					animationState.speed = 0.0f;
 					m_animation.Sample();
@@ -207,11 +207,11 @@ public class LandingPadComponent : MonoBehaviour
 					animationState.blendMode = AnimationBlendMode.Blend;
 					animationState.weight = 1;
 					float timeOffset;
-					if (totalControllerHeat == 0)
+					if (unitCount == 0)
 					{
 						timeOffset = 0.0f;
 					}
-					else if (totalControllerHeat == maxControllerHeat)
+					else if (unitCount == maxUnitCount)
 					{
 						timeOffset = 1.0f;
 					}

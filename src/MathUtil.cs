@@ -27,13 +27,13 @@ public static partial class MathUtil
 	/// <param name="vector">The vector whose magnitude we are to calculate</param>
 	public static float FastInvMagnitude(this Vector3 vector)
 	{
-		float num = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
+		float sqrMagnitude = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
 
 		var union = new FloatIntUnion();
 
 		union.i = 0;
-		union.f = num;
-		float xhalf = 0.5f * num;
+		union.f = sqrMagnitude;
+		float xhalf = 0.5f * sqrMagnitude;
 		union.i = (int)((1597463174 - (union.i >> 1)));
 		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
 		return union.f;
@@ -46,16 +46,16 @@ public static partial class MathUtil
 	/// <param name="vector">The vector whose magnitude we are to calculate</param>
 	public static float FastMagnitude(this Vector3 vector)
 	{
-		float num = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
+		float sqrMagnitude = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
 
 		var union = new FloatIntUnion();
 
 		union.i = 0;
-		union.f = num;
-		float xhalf = 0.5f * num;
+		union.f = sqrMagnitude;
+		float xhalf = 0.5f * sqrMagnitude;
 		union.i = (int)((1597463174 - (union.i >> 1)));
 		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
-		return (float)(union.f * num);
+		return (float)(union.f * sqrMagnitude);
 	}
 
 	/// <summary>
@@ -65,13 +65,13 @@ public static partial class MathUtil
 	/// <param name="vector">The vector to normalize</param>
 	public static Vector3 FastNormalized(this Vector3 vector){
 
-		float num = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
+		float sqrMagnitude = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
 
 		var union = new FloatIntUnion();
 
 		union.i = 0;
-		union.f = num;
-		float xhalf = 0.5f * num;
+		union.f = sqrMagnitude;
+		float xhalf = 0.5f * sqrMagnitude;
 		union.i = (int)((1597463174 - (union.i >> 1)));
 		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
 		vector.x = (float)(((double)vector.x) * union.f);
@@ -666,10 +666,10 @@ public static partial class MathUtil
 		bearing = new Quaternion();
 
 		Vector3 vector = targetPosition - startPos;
-        float num6 = Mathf.Sqrt(Mathf.Pow(vector.x, 2f) + Mathf.Pow(vector.z, 2f));
-        float num = -vector.y;
+        float horizontalDist = Mathf.Sqrt(Mathf.Pow(vector.x, 2f) + Mathf.Pow(vector.z, 2f));
+        float heightDrop = -vector.y;
 
-        float frac = (gravity * (gravity * Mathf.Pow(num6, 2f) + (2f * num * Mathf.Pow(initialVelocity, 2f))));
+        float frac = (gravity * (gravity * Mathf.Pow(horizontalDist, 2f) + (2f * heightDrop * Mathf.Pow(initialVelocity, 2f))));
         float square2 = Mathf.Sqrt(Mathf.Pow(initialVelocity, 4f) - frac);
 
         if (float.IsNaN(square2))
@@ -679,12 +679,12 @@ public static partial class MathUtil
             return false;
         }
 
-        float velTarg = (Mathf.Pow(initialVelocity, 2f) + (square2 * ((!highTrajectory) ? -1f : 1f))) / (gravity * num6);
-		float targetRad = (float)(Mathf.Rad2Deg * Mathf.Atan(velTarg));
+        float velTarg = (Mathf.Pow(initialVelocity, 2f) + (square2 * ((!highTrajectory) ? -1f : 1f))) / (gravity * horizontalDist);
+		float pitchDeg = (float)(Mathf.Rad2Deg * Mathf.Atan(velTarg));
 
 		bearing = Quaternion.LookRotation(vector);
 		Vector3 angles = bearing.eulerAngles;
-		angles.x = targetRad;
+		angles.x = pitchDeg;
 		bearing.eulerAngles = angles;
 
         return true;

@@ -16,9 +16,9 @@ public static partial class MathUtil
 		union.i = 0;
 		union.f = x;
 		float xhalf = 0.5f * x;
-		union.i = (int)((1597463174 - (union.i >> 1)));
-		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
-		return (float)(union.f * x);
+		union.i = 1597463174 - (union.i >> 1);
+		union.f = union.f * (1.5f - (xhalf * union.f * union.f));
+		return union.f * x;
 	}
 
 	/// <summary>
@@ -34,8 +34,8 @@ public static partial class MathUtil
 		union.i = 0;
 		union.f = sqrMagnitude;
 		float xhalf = 0.5f * sqrMagnitude;
-		union.i = (int)((1597463174 - (union.i >> 1)));
-		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
+		union.i = 1597463174 - (union.i >> 1);
+		union.f = union.f * (1.5f - (xhalf * union.f * union.f));
 		return union.f;
 	}
 
@@ -53,9 +53,9 @@ public static partial class MathUtil
 		union.i = 0;
 		union.f = sqrMagnitude;
 		float xhalf = 0.5f * sqrMagnitude;
-		union.i = (int)((1597463174 - (union.i >> 1)));
-		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
-		return (float)(union.f * sqrMagnitude);
+		union.i = 1597463174 - (union.i >> 1);
+		union.f = union.f * (1.5f - (xhalf * union.f * union.f));
+		return union.f * sqrMagnitude;
 	}
 
 	/// <summary>
@@ -72,8 +72,8 @@ public static partial class MathUtil
 		union.i = 0;
 		union.f = sqrMagnitude;
 		float xhalf = 0.5f * sqrMagnitude;
-		union.i = (int)((1597463174 - (union.i >> 1)));
-		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
+		union.i = 1597463174 - (union.i >> 1);
+		union.f = union.f * (1.5f - (xhalf * union.f * union.f));
 		vector.x = (float)(((double)vector.x) * union.f);
 		vector.y = (float)(((double)vector.y) * union.f);
 		vector.z = (float)(((double)vector.z) * union.f);
@@ -680,7 +680,7 @@ public static partial class MathUtil
         }
 
         float velTarg = (Mathf.Pow(initialVelocity, 2f) + (square2 * ((!highTrajectory) ? -1f : 1f))) / (gravity * horizontalDist);
-		float pitchDeg = (float)(Mathf.Rad2Deg * Mathf.Atan(velTarg));
+		float pitchDeg = Mathf.Rad2Deg * Mathf.Atan(velTarg);
 
 		bearing = Quaternion.LookRotation(vector);
 		Vector3 angles = bearing.eulerAngles;

@@ -327,7 +327,7 @@ public static partial class MathUtil
 	{
 		float minDistSqr = float.PositiveInfinity;
 		Vector2 inters;
-		closestIntersection = closestIntersection = new Vector2();
+		closestIntersection = new Vector2();
 
 		for(int i = 0; i < polyPoints.Length; i++) {
 			if( lineVsLineIntersection(a, b, polyPoints[i], polyPoints[(i + 1) % polyPoints.Length], out inters) ) {
@@ -613,9 +613,7 @@ public static partial class MathUtil
 		Vector3 C1 = o1 + d1 * dist1; 
 		Vector3 C2 = o2 + d2 * dist2; 
 
-		var dist = (C1 - C2).magnitude;
-
-		return dist;
+		return (C1 - C2).magnitude;
 	}
 
 	public static float closestPointRayVsSegment(Vector3 ro, Vector3 rd, Vector3 s1, Vector3 s2, out float dist)
@@ -642,15 +640,13 @@ public static partial class MathUtil
 	{
 		float a = 0.017453292f * euler.y;
 		float b = 0.017453292f * euler.z;
-		Vector3 vector = new Vector3(Mathf.Cos(a) * Mathf.Sin(b), Mathf.Sin(a), Mathf.Cos(a) * Mathf.Cos(b));
-		return vector;
+		return new Vector3(Mathf.Cos(a) * Mathf.Sin(b), Mathf.Sin(a), Mathf.Cos(a) * Mathf.Cos(b));
 	}
 
 	public static Vector2 angle2DirVec(float angle)
 	{
 		angle *= 0.017453292f;
-		Vector2 vector = new Vector2(Mathf.Cos(angle), -Mathf.Sin(angle));
-		return vector;
+		return new Vector2(Mathf.Cos(angle), -Mathf.Sin(angle));
 	}
 
 	public static float getLookAtRot2D(Vector2 a, Vector2 b, float maxDiff)
@@ -707,9 +703,7 @@ public static partial class MathUtil
 	{
 		float w = -Vector3.Dot(normal, position) - offset;
 		
-		Vector4 result = new Vector4(normal.x, normal.y, normal.z, w);
-		
-		return result;
+		return new Vector4(normal.x, normal.y, normal.z, w);
 	}
 
 	public static float getSideOnPlane(Vector3 normal, Vector3 position, float offset, Vector3 testPos)

@@ -88,7 +88,7 @@ public static partial class MathUtil
 	/// <param name="x">value in range from -1 tp 1</param>
 	public static float fastPseudoAcos(float x){
 		return (-0.69813170079773212f * x * x - 0.87266462599716477f) * x
-			+ 1.5707963267948966f;
+			+ kHalfPi;
 	}
 
 	public  const float kDoublePi = 2*Mathf.PI;
@@ -638,14 +638,14 @@ public static partial class MathUtil
 
 	public static Vector3 euler2DirVec(Vector3 euler)
 	{
-		float a = 0.017453292f * euler.y;
-		float b = 0.017453292f * euler.z;
+		float a = Mathf.Deg2Rad * euler.y;
+		float b = Mathf.Deg2Rad * euler.z;
 		return new Vector3(Mathf.Cos(a) * Mathf.Sin(b), Mathf.Sin(a), Mathf.Cos(a) * Mathf.Cos(b));
 	}
 
 	public static Vector2 angle2DirVec(float angle)
 	{
-		angle *= 0.017453292f;
+		angle *= Mathf.Deg2Rad;
 		return new Vector2(Mathf.Cos(angle), -Mathf.Sin(angle));
 	}
 

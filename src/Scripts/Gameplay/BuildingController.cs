@@ -167,17 +167,17 @@ public class BuildingController : KillableController {
 		// save
 		var oldTargetId = m_killable.target != null ? m_killable.target.id : 0;
 		var oldAngle = 361f;
-		var builders = BasicSingleton<BattleController>.instance.findUnitsInRange(m_killable.position, m_killable.weapon.m_fireRangeMin, m_killable.weapon.m_fireRangeMax);
-		if (builders.Count > 0) {
+		var unitsInRange = BasicSingleton<BattleController>.instance.findUnitsInRange(m_killable.position, m_killable.weapon.m_fireRangeMin, m_killable.weapon.m_fireRangeMax);
+		if (unitsInRange.Count > 0) {
 			Unit foundTarget = null;
 			float minAngle = 361f;
-			if (builders.Count == 1 ) {
-				foundTarget = builders[0];
+			if (unitsInRange.Count == 1 ) {
+				foundTarget = unitsInRange[0];
 				m_killable.target = foundTarget;
 				return foundTarget;
 			}
-			if (m_killable.weapon.projectile.m_damageType == Projectile.DamageType.OverTime && builders.Count > 1) {
-				var us = findClosestUnitsByAngle(builders, 90);
+			if (m_killable.weapon.projectile.m_damageType == Projectile.DamageType.OverTime && unitsInRange.Count > 1) {
+				var us = findClosestUnitsByAngle(unitsInRange, 90);
 				if (us.Count > 0) {
 					foundTarget = m_killable.target == null ? us[0] : (Unit)m_killable.target;
 					for (int i = 0; i < us.Count; i++) {
@@ -192,7 +192,7 @@ public class BuildingController : KillableController {
 				}
 			}
 
-			foreach (var b in builders) {
+			foreach (var b in unitsInRange) {
 				Vector2 dir = (b.position - m_killable.position).normalized;
 				float angle = Mathf.Atan2(dir.x, dir.y) * 180 / Mathf.PI;
 				float diff = Mathf.Abs(Mathf.DeltaAngle(m_killable.weapon.weaponRotation, angle));

@@ -47,8 +47,8 @@ public class EMPKillableOp : KillableOperator {
 			return null;
 		}
 
-		var buildAddr = Mathf.Clamp( pfo.m_cellWidth, 3, 5 );
-		return Singleton<CWFactory>.instance.create( "T_EMP_mkdmg_"+buildAddr );
+		var fxWidth = Mathf.Clamp( pfo.m_cellWidth, 3, 5 );
+		return Singleton<CWFactory>.instance.create( "T_EMP_mkdmg_"+fxWidth );
 	}
 
 	//---------------------------------------------------------------

@@ -143,7 +143,7 @@ public class Matchmaking : MonoBehaviour
         playfieldData.load(planettxt);
 
         PlanetData npctbd = new PlanetData();
-        npctbd.planetId = (short)planetId;
+        npctbd.planetId = planetId;
         npctbd.playerId = playerid;
         npctbd.buildingLayoutId = buildingLayoutID;
         npctbd.planetLevel = planetLevel;

@@ -82,7 +82,7 @@ public class EconomyController : Singleton<EconomyController>, ISheetLoadable
      */
     public int timeToQuanta(float time)
     {
-        return ((int)hoursToQuanta(time/3600));
+        return hoursToQuanta(time/3600);
     }
     
     /**

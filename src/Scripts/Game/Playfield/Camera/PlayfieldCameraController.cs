@@ -194,7 +194,7 @@ public class PlayfieldCameraController : BasicSingleton<PlayfieldCameraControlle
 		m_curSmooth						= m_accelerationDamping;
 		
 		transform.eulerAngles			= new Vector3(m_pitchAngle, 0, 0);
-		Vector3	zPos					= Quaternion.AngleAxis((float)m_pitchAngle, Vector3.up) * Vector3.forward * m_distanceFromGround;
+		Vector3	zPos					= Quaternion.AngleAxis(m_pitchAngle, Vector3.up) * Vector3.forward * m_distanceFromGround;
 		zPos.x							+= m_position.x;
 		zPos.z							+= m_position.y;
 		transform.position				= new Vector3(0, zPos.x, -zPos.z);
@@ -455,7 +455,7 @@ public class PlayfieldCameraController : BasicSingleton<PlayfieldCameraControlle
 			m_position							+= delta;
 		}
 		transform.eulerAngles					= new Vector3(m_pitchAngle, 0, 0);
-		Vector3		pos							= Quaternion.AngleAxis((float)m_pitchAngle, Vector3.up) * Vector3.forward * m_distanceFromGround;
+		Vector3		pos							= Quaternion.AngleAxis(m_pitchAngle, Vector3.up) * Vector3.forward * m_distanceFromGround;
 		transform.position						= new Vector3(m_position.x, pos.x, -pos.z + m_position.y);
 		transform.RotateAround(Vector3.zero, Vector3.up, -45);
 		m_camRot								= transform.rotation;
@@ -529,7 +529,7 @@ public class PlayfieldCameraController : BasicSingleton<PlayfieldCameraControlle
 		m_position				= pos;
 		
 		transform.eulerAngles						= new Vector3(m_pitchAngle, 0, 0);
-		Vector3	zPos								= Quaternion.AngleAxis((float)m_pitchAngle, Vector3.up) * Vector3.forward * m_distanceFromGround;
+		Vector3	zPos								= Quaternion.AngleAxis(m_pitchAngle, Vector3.up) * Vector3.forward * m_distanceFromGround;
 		transform.position							= new Vector3(m_position.x, zPos.x, -zPos.z + m_position.y);
 		transform.RotateAround(Vector3.zero, Vector3.up, -45);
 		m_camPos									= transform.position;

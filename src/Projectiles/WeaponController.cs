@@ -459,7 +459,7 @@ public class WeaponController : KillableController
             {
                 loaded = false;
                 float time = m_shotWS.getAnimDuration() - m_shotWS.animEvents[m_shotWS.animEvents.Count - 1].m_time;
-                CWInvoke(endReload, m_shotWS.getAnimDuration() - m_shotWS.animEvents[m_shotWS.animEvents.Count - 1].m_time);
+                CWInvoke(endReload, time);
             }
         }
         else

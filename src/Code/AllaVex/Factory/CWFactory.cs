@@ -155,9 +155,7 @@ public class CWFactory : Singleton<CWFactory>
 
     GameObject loadPrefab(string path)
     {
-        GameObject prefab = Resources.Load<GameObject>(path);
-
-        return prefab;
+        return Resources.Load<GameObject>(path);
     }
 
     public string getPrefabByMurMurHash(int mmhash)

@@ -47,11 +47,11 @@ public class AlterianUnitDeployFX : MonoBehaviour
         foreach (Renderer rend in renderers)
         {
             string shaderName = rend.material.shader.name;
-            if (rend.material.shader.name == "CW/DiffuseLit")
+            if (shaderName == "CW/DiffuseLit")
             {
                 Material curMat = rend.material;
                 var tex = curMat.GetTexture("_MainTex");
-                string matTextureName = (tex != null ?  curMat.GetTexture("_MainTex").name : "@_@");
+                string matTextureName = (tex != null ?  tex.name : "@_@");
                 List<Renderer> matchingRenderers = null;
                 if (texToRenderers.TryGetValue(matTextureName, out matchingRenderers))
                 {

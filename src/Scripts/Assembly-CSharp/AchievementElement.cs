@@ -69,7 +69,7 @@ public class AchievementElement : MonoBehaviour
 		m_Title.text = LocalizationManager.GetTermTranslation(string.Format("Achievements/{0}/Title", m_Achievement));
 		int currentLevel = m_achievementData.GetCurrentLevel();
 		int previousLevel = Mathf.Max(currentLevel - 1, 0);
-		AchievementLevel achievementLevel = m_achievementData.m_Settings.Levels[Mathf.Min(currentLevel, 2)];
+		AchievementLevel achievementLevel = m_achievementData.m_Settings.Levels[Mathf.Min(currentLevel, AchievementController.MAX_ACHIEVEMENT_LEVEL - 1)];
 		if (previousLevel != currentLevel && m_achievementData.m_RewardState[previousLevel] != AchievementDataBase.eRewardState.COLLECTED)
 		{
 			achievementLevel = m_achievementData.m_Settings.Levels[previousLevel];
@@ -81,7 +81,7 @@ public class AchievementElement : MonoBehaviour
 			m_ProgressValue.gameObject.SetActive(true);
 			m_Progress.gameObject.SetActive(true);
 		}
-		bool isCompleted = currentLevel >= 3;
+		bool isCompleted = currentLevel >= AchievementController.MAX_ACHIEVEMENT_LEVEL;
 		m_RewardAmount.text = achievementLevel.Reward.ToString();
 		m_ProgressValue.text = string.Format("{0}/{1}", m_achievementData.GetProgress(), achievementLevel.Goal);
 		m_Progress.minValue = 0f;
@@ -120,7 +120,7 @@ public class AchievementElement : MonoBehaviour
 				enabledDisabledGraphic.changeGraphic(!isCompleted);
 			}
 		}
-		for (int i = 1; i <= 3; i++)
+		for (int i = 1; i <= AchievementController.MAX_ACHIEVEMENT_LEVEL; i++)
 		{
 			if (i <= currentLevel)
 			{

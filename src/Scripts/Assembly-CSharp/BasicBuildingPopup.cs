@@ -30,7 +30,7 @@ public class BasicBuildingPopup : PopupController
 		m_building = base.gameObject.GetComponentInParent<Building>();
 		if (m_building != null)
 		{
-			if (m_building.m_upgradeTypeInProgess != 0)
+			if (m_building.m_upgradeTypeInProgess != Building.eUpgradeProcessType.None)
 			{
 				m_building.getUpgradingIcon();
 			}

@@ -96,7 +96,7 @@ public class MaterialSaturator : MonoBehaviour
     {
         if (_applyToChildren)
         {
-            foreach (var item in transform.GetComponentsInChildren<MaterialSaturator>() as MaterialSaturator[])
+            foreach (var item in transform.GetComponentsInChildren<MaterialSaturator>())
             {
                 if (item._nestingId != _nestingId)
                 {

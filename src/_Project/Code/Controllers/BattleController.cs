@@ -1086,7 +1086,7 @@ public class BattleController : BasicSingleton<BattleController>
                 {
                     Vector2 pt2 = m_unitDestinations[m_targIndices[j]].position;
                     float s2 = units[j].getSize() / 2;
-                    Vector2 dir = (Vector2)newtarget - pt2;
+                    Vector2 dir = newtarget - pt2;
                     float d_square = dir.sqrMagnitude;
                     float totald = s1 + s2;
 
@@ -1920,7 +1920,7 @@ public class BattleController : BasicSingleton<BattleController>
 
     private void onEnterReplayEnded()
     {
-        ReplayScreen _screen = FindObjectOfType<ReplayScreen>() as ReplayScreen;
+        ReplayScreen _screen = FindObjectOfType<ReplayScreen>();
         if (_screen)
         {
             _screen.onReplayEnd();

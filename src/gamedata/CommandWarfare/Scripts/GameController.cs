@@ -110,7 +110,7 @@ public class GameController : Singleton<GameController>
         }
         else
         {
-            return (uint)((float)m_InvasionTimeInMinutes * 60.0f);
+            return (uint)(m_InvasionTimeInMinutes * 60.0f);
         }
     }
 

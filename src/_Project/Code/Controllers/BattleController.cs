@@ -67,8 +67,8 @@ public class BattleController : BasicSingleton<BattleController>
     }
 	
 	private int m_nUnitDestinations = 0;
-    private PlayfieldOccupiable[] m_unitDestinations = new PlayfieldOccupiable[192];
-    private int[] m_targIndices = new int[192];    // for any ordering algorithms
+    private PlayfieldOccupiable[] m_unitDestinations = new PlayfieldOccupiable[Unit.kMaxUnits];
+    private int[] m_targIndices = new int[Unit.kMaxUnits];    // for any ordering algorithms
     public Unit m_hero = null; // hero, if any (for easy access, bypassing the list)
 
     public Dictionary<string, uint> m_startingUnits = new Dictionary<string, uint>();
@@ -1562,7 +1562,7 @@ public class BattleController : BasicSingleton<BattleController>
         {
             AchievementData WarHammer = PrefabSingleton<AchievementController>.instance.GetAchievement(eAchievements.WarHammer);
             int WarhammerLevel = WarHammer.GetCurrentLevel();
-            if(WarhammerLevel < 3)
+            if(WarhammerLevel < AchievementController.MAX_ACHIEVEMENT_LEVEL)
             {
                 DefeatOpponentAchievementLevel l = WarHammer.m_Settings.Levels[WarhammerLevel] as DefeatOpponentAchievementLevel;
                 if(opponentLevel >= l.OpponentLevel)
@@ -1578,7 +1578,7 @@ public class BattleController : BasicSingleton<BattleController>
         {
             AchievementData BlazeOfGlory = PrefabSingleton<AchievementController>.instance.GetAchievement(eAchievements.BlazeOfGlory);
             int level = BlazeOfGlory.GetCurrentLevel();
-            if (level < 3)
+            if (level < AchievementController.MAX_ACHIEVEMENT_LEVEL)
             {
                 DefeatOpponentAchievementLevel l = BlazeOfGlory.m_Settings.Levels[level] as DefeatOpponentAchievementLevel;
                 if (opponentLevel >= l.OpponentLevel)

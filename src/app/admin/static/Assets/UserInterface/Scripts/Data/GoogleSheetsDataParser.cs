@@ -320,7 +320,7 @@ public class GoogleSheetsDataParser : GameDataParser
       int value = 0;
       int reward = 0;
       string attackerUnitType = string.Empty;
-      AchievementLevel[] levels = new AchievementLevel[3];
+      AchievementLevel[] levels = new AchievementLevel[AchievementController.MAX_ACHIEVEMENT_LEVEL];
 
       Int32.TryParse(j["Parameter Level 1"].ToString(), out value); // Level 1
       attackerUnitType = j.Keys.Contains("Parameter Level 1 ID") ? j["Parameter Level 1 ID"].ToString() : null;

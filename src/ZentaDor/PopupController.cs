@@ -305,10 +305,10 @@ public class PopupController : MonoBehaviour
 
         if (this.m_buildingRect && amount != 0)
         {
-            float clamp = this.m_building.getPopupRectHeight();
+            float rectSize = this.m_building.getPopupRectHeight();
 
-            clamp = (this.m_buildingRectToDecalMultiplier * clamp) / amount;
-            this.m_buildingRect.sizeDelta = new Vector2(clamp, clamp);
+            rectSize = (this.m_buildingRectToDecalMultiplier * rectSize) / amount;
+            this.m_buildingRect.sizeDelta = new Vector2(rectSize, rectSize);
         }
 
         return (carmComplitionLevel);
@@ -373,7 +373,7 @@ public class PopupController : MonoBehaviour
 
         float amount = holder.preferredHeight;
 
-        List<LayoutElement> clamp = new List<LayoutElement>();
+        List<LayoutElement> activeButtons = new List<LayoutElement>();
         foreach (Transform item in this.m_buttonsHolder)
         {
             if (item.gameObject.activeSelf)
@@ -381,23 +381,23 @@ public class PopupController : MonoBehaviour
                 holder = item.GetComponent<LayoutElement>();
                 if (holder != null)
                 {
-                    clamp.Add(holder);
+                    activeButtons.Add(holder);
                 }
             }
         }
 
-        if (clamp.Count == 1)
+        if (activeButtons.Count == 1)
         {
-            clamp[0].preferredHeight = amount;
+            activeButtons[0].preferredHeight = amount;
         }
         else
         {
-            for (int i = 0; i < clamp.Count; ++i)
+            for (int i = 0; i < activeButtons.Count; ++i)
             {
-                float width = clamp[i].preferredWidth;
-                float lerp = Mathf.Abs(Mathf.Lerp(-1, 1, ((float)i / (float)(clamp.Count - 1))));
+                float width = activeButtons[i].preferredWidth;
+                float lerp = Mathf.Abs(Mathf.Lerp(-1, 1, ((float)i / (float)(activeButtons.Count - 1))));
                
-                clamp[i].preferredHeight = Mathf.Lerp(width, amount, lerp);
+                activeButtons[i].preferredHeight = Mathf.Lerp(width, amount, lerp);
             }
         }
     }

@@ -69,16 +69,16 @@ public class RaceChooseScreen : CWScreen
 			var a = Mathf.InverseLerp(aspectAt4_3, aspectAt16_9, currentScreenAspect);
 			a = Mathf.Clamp01(a);
 
-			var now = Mathf.Lerp(m_minimumTextSizeAt4_3, m_maximumTextSizeAt16_9, a);
+			var fontSize = Mathf.Lerp(m_minimumTextSizeAt4_3, m_maximumTextSizeAt16_9, a);
 			var spacing = Mathf.Lerp(m_lineSpacingAt4_3, m_lineSpacingAt16_9, a);
 			if (m_alterianLongText)
 			{
-				m_alterianLongText.fontSize = Mathf.RoundToInt(now);
+				m_alterianLongText.fontSize = Mathf.RoundToInt(fontSize);
 				m_alterianLongText.lineSpacing = spacing;
 			}
 			if (m_terranLongText)
 			{
-				m_terranLongText.fontSize = Mathf.RoundToInt(now);
+				m_terranLongText.fontSize = Mathf.RoundToInt(fontSize);
 				m_terranLongText.lineSpacing = spacing;
 			}
 		}

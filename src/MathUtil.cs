@@ -16,9 +16,9 @@ public static partial class MathUtil
 		union.i = 0;
 		union.f = x;
 		float xhalf = 0.5f * x;
-		union.i = (int)((1597463174 - (union.i >> 1)));
-		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
-		return (float)(union.f * x);
+		union.i = 1597463174 - (union.i >> 1);
+		union.f = union.f * (1.5f - (xhalf * union.f * union.f));
+		return union.f * x;
 	}
 
 	/// <summary>
@@ -27,15 +27,15 @@ public static partial class MathUtil
 	/// <param name="vector">The vector whose magnitude we are to calculate</param>
 	public static float FastInvMagnitude(this Vector3 vector)
 	{
-		float num = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
+		float sqrMagnitude = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
 
 		var union = new FloatIntUnion();
 
 		union.i = 0;
-		union.f = num;
-		float xhalf = 0.5f * num;
-		union.i = (int)((1597463174 - (union.i >> 1)));
-		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
+		union.f = sqrMagnitude;
+		float xhalf = 0.5f * sqrMagnitude;
+		union.i = 1597463174 - (union.i >> 1);
+		union.f = union.f * (1.5f - (xhalf * union.f * union.f));
 		return union.f;
 	}
 
@@ -46,16 +46,16 @@ public static partial class MathUtil
 	/// <param name="vector">The vector whose magnitude we are to calculate</param>
 	public static float FastMagnitude(this Vector3 vector)
 	{
-		float num = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
+		float sqrMagnitude = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
 
 		var union = new FloatIntUnion();
 
 		union.i = 0;
-		union.f = num;
-		float xhalf = 0.5f * num;
-		union.i = (int)((1597463174 - (union.i >> 1)));
-		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
-		return (float)(union.f * num);
+		union.f = sqrMagnitude;
+		float xhalf = 0.5f * sqrMagnitude;
+		union.i = 1597463174 - (union.i >> 1);
+		union.f = union.f * (1.5f - (xhalf * union.f * union.f));
+		return union.f * sqrMagnitude;
 	}
 
 	/// <summary>
@@ -65,15 +65,15 @@ public static partial class MathUtil
 	/// <param name="vector">The vector to normalize</param>
 	public static Vector3 FastNormalized(this Vector3 vector){
 
-		float num = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
+		float sqrMagnitude = ((vector.x * vector.x) + (vector.y * vector.y)) + (vector.z * vector.z);
 
 		var union = new FloatIntUnion();
 
 		union.i = 0;
-		union.f = num;
-		float xhalf = 0.5f * num;
-		union.i = (int)((1597463174 - (union.i >> 1)));
-		union.f = (float)(union.f * (1.5f - (xhalf * union.f * union.f)));
+		union.f = sqrMagnitude;
+		float xhalf = 0.5f * sqrMagnitude;
+		union.i = 1597463174 - (union.i >> 1);
+		union.f = union.f * (1.5f - (xhalf * union.f * union.f));
 		vector.x = (float)(((double)vector.x) * union.f);
 		vector.y = (float)(((double)vector.y) * union.f);
 		vector.z = (float)(((double)vector.z) * union.f);
@@ -88,7 +88,7 @@ public static partial class MathUtil
 	/// <param name="x">value in range from -1 tp 1</param>
 	public static float fastPseudoAcos(float x){
 		return (-0.69813170079773212f * x * x - 0.87266462599716477f) * x
-			+ 1.5707963267948966f;
+			+ kHalfPi;
 	}
 
 	public  const float kDoublePi = 2*Mathf.PI;
@@ -327,7 +327,7 @@ public static partial class MathUtil
 	{
 		float minDistSqr = float.PositiveInfinity;
 		Vector2 inters;
-		closestIntersection = closestIntersection = new Vector2();
+		closestIntersection = new Vector2();
 
 		for(int i = 0; i < polyPoints.Length; i++) {
 			if( lineVsLineIntersection(a, b, polyPoints[i], polyPoints[(i + 1) % polyPoints.Length], out inters) ) {
@@ -613,9 +613,7 @@ public static partial class MathUtil
 		Vector3 C1 = o1 + d1 * dist1; 
 		Vector3 C2 = o2 + d2 * dist2; 
 
-		var dist = (C1 - C2).magnitude;
-
-		return dist;
+		return (C1 - C2).magnitude;
 	}
 
 	public static float closestPointRayVsSegment(Vector3 ro, Vector3 rd, Vector3 s1, Vector3 s2, out float dist)
@@ -640,17 +638,15 @@ public static partial class MathUtil
 
 	public static Vector3 euler2DirVec(Vector3 euler)
 	{
-		float a = 0.017453292f * euler.y;
-		float b = 0.017453292f * euler.z;
-		Vector3 vector = new Vector3(Mathf.Cos(a) * Mathf.Sin(b), Mathf.Sin(a), Mathf.Cos(a) * Mathf.Cos(b));
-		return vector;
+		float a = Mathf.Deg2Rad * euler.y;
+		float b = Mathf.Deg2Rad * euler.z;
+		return new Vector3(Mathf.Cos(a) * Mathf.Sin(b), Mathf.Sin(a), Mathf.Cos(a) * Mathf.Cos(b));
 	}
 
 	public static Vector2 angle2DirVec(float angle)
 	{
-		angle *= 0.017453292f;
-		Vector2 vector = new Vector2(Mathf.Cos(angle), -Mathf.Sin(angle));
-		return vector;
+		angle *= Mathf.Deg2Rad;
+		return new Vector2(Mathf.Cos(angle), -Mathf.Sin(angle));
 	}
 
 	public static float getLookAtRot2D(Vector2 a, Vector2 b, float maxDiff)
@@ -666,10 +662,10 @@ public static partial class MathUtil
 		bearing = new Quaternion();
 
 		Vector3 vector = targetPosition - startPos;
-        float num6 = Mathf.Sqrt(Mathf.Pow(vector.x, 2f) + Mathf.Pow(vector.z, 2f));
-        float num = -vector.y;
+        float horizontalDist = Mathf.Sqrt(Mathf.Pow(vector.x, 2f) + Mathf.Pow(vector.z, 2f));
+        float heightDrop = -vector.y;
 
-        float frac = (gravity * (gravity * Mathf.Pow(num6, 2f) + (2f * num * Mathf.Pow(initialVelocity, 2f))));
+        float frac = (gravity * (gravity * Mathf.Pow(horizontalDist, 2f) + (2f * heightDrop * Mathf.Pow(initialVelocity, 2f))));
         float square2 = Mathf.Sqrt(Mathf.Pow(initialVelocity, 4f) - frac);
 
         if (float.IsNaN(square2))
@@ -679,12 +675,12 @@ public static partial class MathUtil
             return false;
         }
 
-        float velTarg = (Mathf.Pow(initialVelocity, 2f) + (square2 * ((!highTrajectory) ? -1f : 1f))) / (gravity * num6);
-		float targetRad = (float)(Mathf.Rad2Deg * Mathf.Atan(velTarg));
+        float velTarg = (Mathf.Pow(initialVelocity, 2f) + (square2 * ((!highTrajectory) ? -1f : 1f))) / (gravity * horizontalDist);
+		float pitchDeg = Mathf.Rad2Deg * Mathf.Atan(velTarg);
 
 		bearing = Quaternion.LookRotation(vector);
 		Vector3 angles = bearing.eulerAngles;
-		angles.x = targetRad;
+		angles.x = pitchDeg;
 		bearing.eulerAngles = angles;
 
         return true;
@@ -707,9 +703,7 @@ public static partial class MathUtil
 	{
 		float w = -Vector3.Dot(normal, position) - offset;
 		
-		Vector4 result = new Vector4(normal.x, normal.y, normal.z, w);
-		
-		return result;
+		return new Vector4(normal.x, normal.y, normal.z, w);
 	}
 
 	public static float getSideOnPlane(Vector3 normal, Vector3 position, float offset, Vector3 testPos)

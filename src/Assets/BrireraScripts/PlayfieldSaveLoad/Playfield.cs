@@ -286,7 +286,7 @@ public class Playfield : BasicSingleton<Playfield>
 				if (buildingInst.m_landingPadComponent != null)
 				{
 					if (buildingInst.m_specialBuildingType == Building.eSpecialBuildingType.SpacePort)
-						buildingInst.m_landingPadComponent.m_markerIndex = 7;
+						buildingInst.m_landingPadComponent.m_markerIndex = HeroMarker.staticIndex;
 					else
 						buildingInst.m_landingPadComponent.m_markerIndex = landingPadIdx++;
 
@@ -464,7 +464,7 @@ public class Playfield : BasicSingleton<Playfield>
 			int highestLandingPadIndex = -1;
 			foreach(var landingPad in m_landingPadComponents)
 			{
-				if(landingPad == null || landingPad.m_markerIndex == 7)
+				if(landingPad == null || landingPad.m_markerIndex == HeroMarker.staticIndex)
 					continue;
 
 				highestLandingPadIndex = Mathf.Max (highestLandingPadIndex, landingPad.m_markerIndex);
@@ -1124,15 +1124,15 @@ public class Playfield : BasicSingleton<Playfield>
 
 	public bool isBuildingInPos(Building building, Vector2 pos)
     {
-        bool bPosClear = false;
+        bool bPosOnBuilding = false;
         PlayfieldObstacle buildingObstacle = building.GetComponent<PlayfieldObstacle>();
         Vector3 center = building.transform.position;
         if (center.x - buildingObstacle.m_cellWidth <= pos.x && center.x + buildingObstacle.m_cellWidth >= pos.x &&
             center.z - buildingObstacle.m_cellHeight <= pos.y && center.z + buildingObstacle.m_cellHeight >= pos.y)
         {
-            bPosClear = true;
+            bPosOnBuilding = true;
         }
-        return bPosClear;
+        return bPosOnBuilding;
     }
 
 	private bool isBuildingPosValid(Building building, Vector2 pos)
@@ -1297,8 +1297,8 @@ public class Playfield : BasicSingleton<Playfield>
 		{
 			for (int px = 1; px < width; ++px)
 			{
-				float tx = -(px*cellSize - (int)x*cellSize - gridOrigo.x - width * 2) - gridSize;
-				float ty = -(py*cellSize - (int)y*cellSize - gridOrigo.y - height * 2) - gridSize;
+				float tx = -(px*cellSize - x*cellSize - gridOrigo.x - width * 2) - gridSize;
+				float ty = -(py*cellSize - y*cellSize - gridOrigo.y - height * 2) - gridSize;
 				Vector2 cellPos = new Vector2( tx+1.0f, ty+1.0f );
 				float r2 = (pos - cellPos).SqrMagnitude();
 				var effectiveRadiusSq = effectiveRadius * effectiveRadius;
@@ -2172,31 +2172,31 @@ public class Playfield : BasicSingleton<Playfield>
 	{
 		if (HomebaseScreenController.instance != null && HomebaseScreenController.instance.gameObject.activeSelf)
 		{
-			var unfolded = m_landingPadComponents.Where(x => x.m_troop != null && x.m_troop.isPartial());
-			foreach (var unit in unfolded)
+			var partialPads = m_landingPadComponents.Where(x => x.m_troop != null && x.m_troop.isPartial());
+			foreach (var pad in partialPads)
 			{
-				unit.m_troop.load(unit.m_troop.m_unitType, true);
-				unit.m_building.startTimedUnitLoad();
-				unit.updateDisplay();
+				pad.m_troop.load(pad.m_troop.m_unitType, true);
+				pad.m_building.startTimedUnitLoad();
+				pad.updateDisplay();
 			}
 		}
 		else
 		{
-			var unfolded = PrefabSingleton<Player>.instance.m_troopsInLandingPads.Where(x => x.isPartial());
-			foreach (var unit in unfolded)
+			var partialTroops = PrefabSingleton<Player>.instance.m_troopsInLandingPads.Where(x => x.isPartial());
+			foreach (var troop in partialTroops)
 			{
-				unit.load(unit.m_unitType, true);
+				troop.load(troop.m_unitType, true);
 
 				PrefabSingleton<Player>.instance.m_offlineUpgradeTimers.Add(new OfflineUpgradeTimer()
 				{
 					m_type = Building.eUpgradeProcessType.LandingPadLoad,
-					m_troop = unit,
-					m_typeName = unit.m_unitType,
-					m_endTime  = unit.m_loadingEnds
+					m_troop = troop,
+					m_typeName = troop.m_unitType,
+					m_endTime  = troop.m_loadingEnds
 				});
 			}
 
-			MessageDispatcher.sendMessage("OfflineUpgradeFinished");
+			MessageDispatcher.sendMessage(OfflineUpgradeTimer.onFinishedMessageType);
 		}
 	}
 
@@ -2204,26 +2204,26 @@ public class Playfield : BasicSingleton<Playfield>
 	{
 		if (HomebaseScreenController.instance != null && HomebaseScreenController.instance.gameObject.activeSelf)
 		{
-			var unfolded = m_landingPadComponents.Where(x => x.m_troop != null && x.m_troop.isLoading());
-			foreach (var unit in unfolded)
+			var loadingPads = m_landingPadComponents.Where(x => x.m_troop != null && x.m_troop.isLoading());
+			foreach (var pad in loadingPads)
 			{
-				unit.m_building.rush();
+				pad.m_building.rush();
 			}
 		}
 		else
 		{
-			var unfolded = PrefabSingleton<Player>.instance.m_troopsInLandingPads.Where(x => x.isLoading());
-			foreach (var unit in unfolded)
+			var loadingTroops = PrefabSingleton<Player>.instance.m_troopsInLandingPads.Where(x => x.isLoading());
+			foreach (var troop in loadingTroops)
 			{
-				unit.rushWithQuanta();
-				unit.finishLoading(true);
+				troop.rushWithQuanta();
+				troop.finishLoading(true);
 			}
 			
 			PendingEconomyOperation op = new PendingEconomyOperation();
 			op.m_operationType = PendingEconomyOperation.eOperationType.LoadUnit;
 			Singleton<StoryController>.instance.onEconomyEvent(op, true);
 			
-			MessageDispatcher.sendMessage("OfflineUpgradeFinished");
+			MessageDispatcher.sendMessage(OfflineUpgradeTimer.onFinishedMessageType);
 			
 		}
 	}

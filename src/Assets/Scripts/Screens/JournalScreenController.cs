@@ -156,10 +156,7 @@ public class JournalScreenController : CWScreen
             }
             else if (dayStats.m_firstTimestampOfDay != timestamp.Date && m_defensesHighlight.enabled) //new day
             {
-                var journalDayOverview = (GameObject)Instantiate(m_journalDayOverviewPrefab);
-                journalDayOverview.transform.SetParent(m_eventsHolder, false);
-                JournalDayElement journalDayElement = journalDayOverview.GetComponent<JournalDayElement>();
-                if (journalDayElement) journalDayElement.create(dayStats);
+                addDayOverview(dayStats);
 
                 dayStats = new DayStats { m_firstTimestampOfDay = timestamp.Date };
             }
@@ -201,11 +198,16 @@ public class JournalScreenController : CWScreen
         //last (oldest) day => add its dayStats overview too
         if (dayStats.m_firstTimestampOfDay.Ticks != 0L && m_defensesHighlight.enabled)
         {
-            var lastDayOverview = (GameObject)Instantiate(m_journalDayOverviewPrefab);
-            lastDayOverview.transform.SetParent(m_eventsHolder, false);
-            JournalDayElement lastDayElement = lastDayOverview.GetComponent<JournalDayElement>();
-            if (lastDayElement) lastDayElement.create(dayStats);
+            addDayOverview(dayStats);
         }
+    }
+
+    private void addDayOverview(DayStats dayStats)
+    {
+        var journalDayOverview = (GameObject)Instantiate(m_journalDayOverviewPrefab);
+        journalDayOverview.transform.SetParent(m_eventsHolder, false);
+        JournalDayElement journalDayElement = journalDayOverview.GetComponent<JournalDayElement>();
+        if (journalDayElement) journalDayElement.create(dayStats);
     }
 
     public void filterElements(bool attacksButton)

@@ -183,17 +183,13 @@ public class LeaderboardScreenController : CWScreen
             BatchGet[] batches = { batchGet };
             PrefabSingleton<AmazonCloud>.instance.executeBatchGetAsync<PlayerProfileTable>(batches, result2 =>
             {
+                loadingDone(tab);
                 if (result2.Exception == null)
                 {
                     var ppts = new Dictionary<uint, PlayerProfileTable>();
                     foreach (PlayerProfileTable ppt in batches[0].Results) ppts[ppt.playerid] = ppt;
                         //exceptionally populate via foreach, because null objects may be stored
-                    loadingDone(tab);
                     FillLeaderboard(ppts, tab);
-                }
-                else
-                {
-                    loadingDone(tab);
                 }
             });
         }

@@ -893,9 +893,7 @@ public class BattleController : BasicSingleton<BattleController>
 
     private int cmpunitsbysize(Unit u1, Unit u2)
     {
-        return u1.getSize() < u2.getSize()
-            ? 1
-            : (u1.getSize() > u2.getSize() ? -1 : 0);
+        return u2.getSize().CompareTo(u1.getSize());
     }
 
 

@@ -885,9 +885,7 @@ public class BattleController : BasicSingleton<BattleController>
     {
         float d1_square = (u1.position - m_primaryDestination).sqrMagnitude;
         float d2_square = (u2.position - m_primaryDestination).sqrMagnitude;
-        if (d1_square < d2_square)
-            return -1;
-        return 1;
+        return d1_square.CompareTo(d2_square);
     }
 
 

@@ -168,6 +168,22 @@ public class BattleTests : GameTest
         }
     }
 
+    [Fact]
+    public void AnAgentSentElsewhereWhileItsPathIsFoundGoesToTheNewDestination()
+    {
+        attack();
+        Vector2 hq = BattleController.instance.hqBuilding.position;
+        PathfinderAgent agent = new GameObject("Agent").AddComponent<PathfinderAgent>();
+        agent.position = hq - new Vector2(0, 12);
+        Vector2 back = hq - new Vector2(0, 30);
+
+        Assert.True(agent.setDestination(hq + new Vector2(0, 12)));
+        Assert.True(agent.setDestination(back));
+        frames(2);
+
+        Assert.Equal(back, agent.activePath.Last());
+    }
+
     // The player presses the ability button of a weaponry type and taps its target; the weaponry flies in.
     static void use(string type, Vector2 at, int wait = 90)
     {

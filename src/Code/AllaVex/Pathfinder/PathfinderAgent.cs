@@ -261,6 +261,13 @@ public class PathfinderAgent : CWUpdatable
             return;
         }
 
+        //the path to a goal that a newer destination replaced: find the way to the new goal
+        if (path[path.Length - 1] != primeGoal)
+        {
+            repath();
+            return;
+        }
+
         activePath = path.ToList<Vector2>();
 
         if (m_onNavigationStarted != null)

@@ -308,6 +308,9 @@ public class Matchmaking : MonoBehaviour
                 case 'C':
                     type = eResourceType.Carbon;
                     break;
+                case 'I':
+                    type = eResourceType.Iridium;
+                    break;
                 case 'N':
                     type = eResourceType.None;
                     int.TryParse(groups[0].Value, out result.m_buildingLayoutId);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -50,6 +51,28 @@ public class GalaxyMapTests : GameTest
         Assert.Equal(GalaxyMapArea.eDiscoverState.discovered, area.discovered);
         Assert.True(Player.instance.IsAreaDiscovered(2));
         Assert.Empty(Engine.exceptions);
+    }
+
+    [Fact]
+    public void AnIridiumResourceBaseLayoutIsTheOneAnIridiumPlanetGets()
+    {
+        // An iridium layout among the game's resource bases (the carbon one's content under an iridium file name).
+        string iridium = Path.Combine(Application.dataPath, "Iridium");
+        Directory.CreateDirectory(Path.Combine(iridium, "Resources", Matchmaking.resourceBaseFilesPath));
+        File.Copy(Path.Combine(Application.dataPath, "Resources", Matchmaking.resourceBaseFilesPath, "201_c1_01_rb.txt"),
+            Path.Combine(iridium, "Resources", Matchmaking.resourceBaseFilesPath, "203_i1_01_rb.txt"), true);
+        try
+        {
+            bootToGalaxyMap();
+            PlanetController.instance.getPlanet(3).resourceType = eResourceType.Iridium;
+            buyArea(GalaxyMapAreaEditor.instance.getArea(2));
+
+            Assert.Equal(203, PlanetController.instance.getPlanet(3).GetOpponent().scavengerLayoutId);
+        }
+        finally
+        {
+            Directory.Delete(iridium, true);
+        }
     }
 
     [Fact]

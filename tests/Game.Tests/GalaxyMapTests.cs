@@ -241,6 +241,9 @@ public class GalaxyMapTests : GameTest
         ((MapScreenController)GUIController.instance.getScreenByType(ScreenType.map)).onJournalButton();
         JournalElement element = Assert.Single(JournalScreenController.instance.m_eventsHolder.GetComponentsInChildren<JournalElement>());
         Assert.Equal("Home Base defense failed", element.m_titleText.text);
+        long opened = DateTime.UtcNow.Ticks;
+        element.onOpenButtonClicked();
+        Assert.InRange(JournalScreenController.getReadTimestampTicks(), opened, DateTime.UtcNow.Ticks);
         Assert.Empty(Engine.exceptions);
     }
 

@@ -229,14 +229,14 @@ public class JournalScreenController : CWScreen
     {
         if (PlayerPrefs.HasKey("Journal timestamp"))
         {
-            return (long)PlayerPrefs.GetFloat("Journal timestamp", 0.0f);
+            return long.Parse(PlayerPrefs.GetString("Journal timestamp", "0"));
         }
         return 0L;
     }
 
     public static void setReadTimestampToNow()
     {
-        PlayerPrefs.SetFloat("Journal timestamp", DateTime.UtcNow.Ticks);
+        PlayerPrefs.SetString("Journal timestamp", DateTime.UtcNow.Ticks.ToString());
     }
 
     public Vector3 setPlanetPopupTarget()

@@ -184,6 +184,24 @@ public class BattleTests : GameTest
         Assert.Equal(back, agent.activePath.Last());
     }
 
+    // A unit state's looping effect, as the sparks of a stun: when the state ends, the effect stops, its particles fade out, and it goes.
+    [Fact]
+    public void AStoppedLoopingEffectFadesOutAndIsRemoved()
+    {
+        attack();
+        StunnedUnitState stunned = new GameObject("Stunned").AddComponent<StunnedUnitState>();
+        stunned.m_fx = new GameObject("Sparks");
+        stunned.m_fx.AddComponent<ParticleSystem>();
+        stunned.play(null, stunned.transform);
+        ParticleSystem sparks = Assert.Single(Object.FindObjectsOfType<ParticleSystem>(), ps => ps.gameObject != stunned.m_fx);
+
+        stunned.stop(null);
+        frames(30);
+        Assert.True(sparks != null && sparks.IsAlive());
+        frames(6 * 30);
+        Assert.True(sparks == null);
+    }
+
     // The player presses the ability button of a weaponry type and taps its target; the weaponry flies in.
     static void use(string type, Vector2 at, int wait = 90)
     {

@@ -660,13 +660,21 @@ public class StateFX : CWUpdatable
             if (m_instancedFXs[i] != null)
             {
                 ParticleSystem[] psArray = m_instancedFXs[i].GetComponentsInChildren<ParticleSystem>();
+                float fadeTime = 0;
                 foreach (ParticleSystem ps in psArray)
+                {
                     ps.Stop();
+                    fadeTime = Mathf.Max(fadeTime, ps.startLifetime);
+                }
 
                 DemoFXBase fx = m_instancedFXs[i].GetComponent<DemoFXBase>();
                 if (fx != null)
                 {
                     Destroy(m_instancedFXs[i]);
+                }
+                else
+                {
+                    Destroy(m_instancedFXs[i], fadeTime);
                 }
                 m_instancedFXs[i] = null;
             }

@@ -123,6 +123,23 @@ public class HomeBaseTests : GameTest
         noExceptions();
     }
 
+    // At the home base the player peeks at his base: the camera keeps to the scene's scan limits, the zoomed out ones when zoomed out.
+    [Fact]
+    public void TheHomeBaseCameraKeepsToTheScanLimitsZoomedInAndOut()
+    {
+        bootToHomeBase(screens);
+        PlayfieldCameraController camera = BasicSingleton<PlayfieldCameraController>.instance;
+        camera.m_moveLimitMinScan = new Vector2(-50, -40);
+        camera.m_moveLimitMaxScan = new Vector2(50, 40);
+        camera.m_moveLimitMinZoomScan = new Vector2(-80, -70);
+        camera.m_moveLimitMaxZoomScan = new Vector2(80, 70);
+        camera.reset();
+
+        Assert.True(BasicSingleton<PlayfieldPlayerController>.instance.isPeeking());
+        Assert.Equal(new Vector2(50, 40), get<Vector2[]>(camera, "m_polyCollider")[2]);
+        Assert.Equal(new Vector2(80, 70), get<Vector2[]>(camera, "m_polyColliderZoom")[2]);
+    }
+
     [Fact]
     public void ProfileHomeBaseIsLaidOutOnTheGrid()
     {

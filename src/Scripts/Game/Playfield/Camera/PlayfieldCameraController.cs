@@ -162,8 +162,8 @@ public class PlayfieldCameraController : BasicSingleton<PlayfieldCameraControlle
 		{
 			m_moveLimitMinU				= m_moveLimitMinScan;
 			m_moveLimitMaxU				= m_moveLimitMaxScan;
-			m_moveLimitMinZoomU			= m_moveLimitMinScan;
-			m_moveLimitMaxZoomU			= m_moveLimitMaxScan;
+			m_moveLimitMinZoomU			= m_moveLimitMinZoomScan;
+			m_moveLimitMaxZoomU			= m_moveLimitMaxZoomScan;
 			m_position						= m_startPositionScan;
 		}
 

@@ -633,6 +633,9 @@ public static partial class MathUtil
 			}
 		}
 
+		if(dist != closestPointDistSeg)
+			ret = Vector3.Cross(rd, s1 + seg * dist - ro).magnitude / rd.magnitude;
+
 		return ret;
 	}
 

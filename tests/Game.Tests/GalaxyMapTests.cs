@@ -58,9 +58,8 @@ public class GalaxyMapTests : GameTest
     {
         // An iridium layout among the game's resource bases (the carbon one's content under an iridium file name).
         string iridium = Path.Combine(Application.dataPath, "Iridium");
-        Directory.CreateDirectory(Path.Combine(iridium, "Resources", Matchmaking.resourceBaseFilesPath));
-        File.Copy(Path.Combine(Application.dataPath, "Resources", Matchmaking.resourceBaseFilesPath, "201_c1_01_rb.txt"),
-            Path.Combine(iridium, "Resources", Matchmaking.resourceBaseFilesPath, "203_i1_01_rb.txt"), true);
+        string resourceBases = Directory.CreateDirectory(Path.Combine(iridium, "Resources", Matchmaking.resourceBaseFilesPath)).FullName;
+        File.Copy(Path.Combine(Application.dataPath, "Resources", Matchmaking.resourceBaseFilesPath, "201_c1_01_rb.txt"), Path.Combine(resourceBases, "203_i1_01_rb.txt"), true);
         try
         {
             bootToGalaxyMap();
